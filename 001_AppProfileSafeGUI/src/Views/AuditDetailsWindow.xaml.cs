@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Input;
+using AppProfileSafe.Core.Logging;
+using AppProfileSafe.GUI.ViewModels;
+
+namespace AppProfileSafe.GUI.Views;
+
+public partial class AuditDetailsWindow : Window
+{
+    /// <summary>
+    /// The details view model is built from the selected entry, so the window needs no DataContext
+    /// from its caller.
+    /// </summary>
+    public AuditDetailsWindow(AuditEntryViewModel entry)
+    {
+        InitializeComponent();
+        var vm = new AuditDetailsViewModel(entry);
+        DataContext = vm;
+    }
+
+    private void Window_KeyDown(object sender, KeyEventArgs e)
+    {
+        WindowShortcuts.CloseOnEscape(this, e);
+    }
+}
