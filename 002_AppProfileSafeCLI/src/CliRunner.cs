@@ -899,9 +899,9 @@ namespace AppProfileSafe.CLI
                 Directory.CreateDirectory(reportDir);
             }
             string csvPath = Path.Combine(reportDir, DiffCsvWriter.GenerateFileName(DiffReportKind.DryRun));
-            // useSecureWrite is required here. On failure, nothing is written and the run is
+            // restrictAcl is required here. On failure, nothing is written and the run is
             // marked failed rather than retried without protection.
-            if (!DiffCsvWriter.Write(dryRunReport, csvPath, useSecureWrite: true))
+            if (!DiffCsvWriter.Write(dryRunReport, csvPath, restrictAcl: true))
             {
                 // Same rule as RegistryManager.ExportRegistry: never persist unprotected copies of registry values.
                 string message = "SECURITY: the simulation report was NOT written — its ACL-restricted write failed and writing it unprotected would expose registry values to every local user.";
@@ -1115,7 +1115,7 @@ namespace AppProfileSafe.CLI
                         // The audit entry is written in both strict and lenient mode. Only the
                         // strict-mode result stops the export.
                         _auditLogService?.LogAudit(
-                            AuditAction.OpFailure,
+                            AuditAction.AppSchemaValidationFailed,
                             appName,
                             false,
                             errorMsg,
@@ -1397,7 +1397,7 @@ namespace AppProfileSafe.CLI
                         UncPath = manifestFilePath,
                         Username = username,
                         Password = password,
-                        Source = CredentialSource.CredentialStore
+                        Source = CredentialSource.CredentialManager
                     };
                 }
 

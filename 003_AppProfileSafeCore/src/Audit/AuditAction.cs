@@ -99,6 +99,11 @@ namespace AppProfileSafe.Core.Audit
         /// <summary>
         /// Audit log file was removed due to retention policy.
         /// </summary>
-        LogArchived
+        LogArchived,
+
+        /// <summary>
+        /// Dry-run failed after validation.
+        /// </summary>
+        DryRunFailed
     }
 }

@@ -13,6 +13,11 @@ namespace AppProfileSafe.Core.Audit
         /// <summary>
         /// Local password authentication.
         /// </summary>
-        Local
+        Local,
+
+        /// <summary>
+        /// Authentication method not recorded or not recognised.
+        /// </summary>
+        Unknown
     }
 }

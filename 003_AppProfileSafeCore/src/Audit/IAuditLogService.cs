@@ -1,5 +1,4 @@
 using System;
-using AppProfileSafe.Shared.Constants;
 
 namespace AppProfileSafe.Core.Audit
 {
@@ -63,6 +62,11 @@ namespace AppProfileSafe.Core.Audit
         /// <summary>
         /// Command Line Interface.
         /// </summary>
-        CLI
+        CLI,
+
+        /// <summary>
+        /// Interface not recorded or not recognised.
+        /// </summary>
+        Unknown
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using AppProfileSafe.Shared.Logging;
-using AppProfileSafe.Shared.Constants;
 using AppProfileSafe.Shared.Configuration;
 using AppProfileSafe.Core.Events;
 using AppProfileSafe.Core.Events.Pipeline;

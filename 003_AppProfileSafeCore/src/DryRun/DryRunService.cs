@@ -1,6 +1,5 @@
 using System.Xml.Linq;
 using AppProfileSafe.Core.Models;
-using AppProfileSafe.Shared.Exceptions;
 using AppProfileSafe.Shared.Logging;
 using AppProfileSafe.Core.Audit;
 using AppProfileSafe.Core.Manifest;

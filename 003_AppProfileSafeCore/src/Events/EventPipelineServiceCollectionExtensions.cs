@@ -235,8 +235,8 @@ namespace AppProfileSafe.Core.Events
 
                     return new WindowsEventLogSink(
                         eventLogService,
-                        isEnabled: true,
-                        isCritical: sinkConfig.Critical,
+                        enabled: true,
+                        critical: sinkConfig.Critical,
                         sourceName: sinkConfig.SourceName ?? "AppProfileSafe",
                         logName: sinkConfig.LogName ?? "Application");
                 });

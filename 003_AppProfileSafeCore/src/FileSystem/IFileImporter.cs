@@ -52,6 +52,6 @@ namespace AppProfileSafe.Core.FileSystem
             IProgressCallback? progressCallback,
             bool isSimulation,
             IImportChangeCollector? changeCollector,
-            HashSet<(string resolvedPath, string appName, string scenarioName)>? dryRunFilter);
+            HashSet<(string App, string Type, string Path)>? dryRunFilter);
     }
 }

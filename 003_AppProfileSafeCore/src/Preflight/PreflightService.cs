@@ -1122,7 +1122,7 @@ public sealed class PreflightService : IPreflightService
             var schemaPath = Path.Combine(_config.SchemaFolder, "AppProfileSafe.Siem-v1.0.0.xsd");
             // No audit service is passed to the config service, so loading the SIEM configuration
             // during preflight does not itself write audit events.
-            var siemService = new AppProfileSafe.Core.Siem.SiemConfigService(siemConfigPath, schemaPath, auditService: null, logger: _logger);
+            var siemService = new AppProfileSafe.Core.Siem.SiemConfigService(siemConfigPath, schemaPath, secretStore: null, logger: _logger);
             var config = siemService.LoadConfiguration();
 
             if (!config.Connection.Active)

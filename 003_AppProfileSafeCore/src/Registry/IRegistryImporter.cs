@@ -32,6 +32,6 @@ namespace AppProfileSafe.Core.Registry
         /// <summary>
         /// Imports registry data from an XML document, optionally recording changes and applying a processing filter.
         /// </summary>
-        void ImportRegistry(string entryName, XDocument registryExport, IProgressCallback? progressCallback, bool isSimulation, IImportChangeCollector? changeCollector, HashSet<(string resolvedPath, string appName, string scenarioName)>? dryRunFilter);
+        void ImportRegistry(string entryName, XDocument registryExport, IProgressCallback? progressCallback, bool isSimulation, IImportChangeCollector? changeCollector, HashSet<(string AppName, string Type, string DestId)>? dryRunFilter);
     }
 }

@@ -430,7 +430,7 @@ namespace AppProfileSafe.Core.Registry
                         ? DiffAction.Created
                         : string.Equals(oldValue, afterValue, StringComparison.Ordinal)
                             ? DiffAction.Unchanged
-                            : DiffAction.Modified,
+                            : DiffAction.Changed,
                 });
             }
             catch (Exception ex)
@@ -567,7 +567,7 @@ namespace AppProfileSafe.Core.Registry
                             ? DiffAction.Created
                             : string.Equals(oldValue, afterValue, StringComparison.Ordinal)
                                 ? DiffAction.Unchanged
-                                : DiffAction.Modified,
+                                : DiffAction.Changed,
                     });
                 }
                 catch (Exception ex)
@@ -929,7 +929,7 @@ namespace AppProfileSafe.Core.Registry
             // The text is built from the XML type name as written, not upper-cased, while the
             // read-back side always emits the canonical upper-case prefix. A lower-case "reg_sz"
             // in the export therefore never compares equal to the read-back and reports a
-            // verification mismatch and a Modified diff. DWORD and QWORD use the raw XML number
+            // verification mismatch and a Changed diff. DWORD and QWORD use the raw XML number
             // text: "0x10" or "007" is written by ParseU64 as 0 or 7 but displayed as typed here,
             // so the comparison depends on the export holding plain decimal.
             return valueType.ToUpperInvariant() switch

@@ -451,11 +451,11 @@ public sealed class ImportService : IImportService
                              (diffCsvFileName is not null ? $" | DiffCSV={diffCsvFileName}" : string.Empty) +
                              (diffCsvHash is not null ? $" | DiffHash={diffCsvHash}" : string.Empty),
                     durationMs: sw.ElapsedMilliseconds,
-                    foldersWritten: foldersWritten,
-                    filesWritten: filesWritten,
-                    bytesWritten: totalBytesWritten,
-                    regKeysWritten: regKeysWritten,
-                    regValuesWritten: regValuesWritten,
+                    folderCount: foldersWritten,
+                    fileCount: filesWritten,
+                    dataSize: totalBytesWritten,
+                    registryKeyCount: regKeysWritten,
+                    registryValueCount: regValuesWritten,
                     detailedInfo: auditDetails);
             }
         }

@@ -66,8 +66,8 @@ namespace AppProfileSafe.Core.Startup
             services.AddAllServices(
                 settingsXmlPath,
                 configOverrides,
-                configureEventPipeline: svc => svc.AddEventPipelineServices().AddEventPipeline(),
-                configureCoreServices: svc => svc.AddCoreServices());
+                registerEventPipeline: svc => svc.AddEventPipelineServices().AddEventPipeline(),
+                registerCoreServices: svc => svc.AddCoreServices());
 
             // Optional host-specific service overrides (e.g. Worker LocalAuditService)
             configureServices?.Invoke(services);

@@ -9,5 +9,6 @@ public enum CredentialSource
     None,
     CommandLine,
     CredentialManager,
-    GuiSession
+    GuiSession,
+    CurrentSession
 }

@@ -39,13 +39,11 @@ public class WindowsEventLogSink : IEventSink
     {
         try
         {
-            // The action is passed as eventID and the event id as the message, so the log entry
-            // carries no event body.
             _eventLog.Write(
-                eventID: (evt.Action ?? "Unknown"),
-                type: MapSeverity(evt.Severity),
-                message: evt.EventId.ToString(),
-                source: _sourceName,
+                action: (evt.Action ?? "Unknown"),
+                severity: MapSeverity(evt.Severity),
+                eventId: evt.EventId.ToString(),
+                sourceName: _sourceName,
                 logName: _logName);
 
             return new SinkSendResult { Success = true };

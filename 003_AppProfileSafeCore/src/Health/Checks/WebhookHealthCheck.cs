@@ -37,7 +37,7 @@ public class WebhookHealthCheck : IHealthCheck
             {
                 // Validation runs before any request, so a rejected URL counts as a failed
                 // endpoint through the catch.
-                EndpointSecurity.Validate(endpoint.Url, allowInsecureLoopback: false);
+                EndpointSecurity.Validate(endpoint.Url, carriesCredentials: false);
 
                 // A new client per endpoint with a 5 s timeout caps each probe; three unreachable
                 // endpoints take about 15 s in total.
