@@ -7,44 +7,20 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Threading;
 using AppProfileSafe.Core;
-using AppProfileSafe.Core.AppDefinitions;
 using AppProfileSafe.Core.Audit;
-using AppProfileSafe.Core.Domains;
 using AppProfileSafe.Core.Events;
 using AppProfileSafe.Core.Events.Pipeline;
 using AppProfileSafe.Core.License;
 using AppProfileSafe.Core.Models;
-using AppProfileSafe.Core.Preferences;
 using AppProfileSafe.Core.Services;
-using AppProfileSafe.Core.Settings;
 using AppProfileSafe.Core.Siem;
 using AppProfileSafe.Core.Startup;
-using AppProfileSafe.Core.Validation;
 using AppProfileSafe.GUI.Services;
-using AppProfileSafe.GUI.Services.PolicyWizard;
-using AppProfileSafe.GUI.Services.Preferences;
-using AppProfileSafe.GUI.Settings;
-using AppProfileSafe.GUI.Symbols;
 using AppProfileSafe.GUI.Theming;
 using AppProfileSafe.GUI.ViewModels;
-using AppProfileSafe.GUI.ViewModels.PolicyWizard;
 using AppProfileSafe.GUI.Views;
-using AppProfileSafe.GUI.Views.PolicyWizard;
-using AppProfileSafe.GUI.Diagnostics;
-using AppProfileSafe.GUI.Plumbing;
-using AppProfileSafe.GUI.Services.AppDefinitions;
-using AppProfileSafe.GUI.Services.Install;
-using AppProfileSafe.GUI.Services.Installed;
-using AppProfileSafe.GUI.Services.Licensing;
-using AppProfileSafe.GUI.Services.Updates;
-using AppProfileSafe.GUI.ViewModels.InstalledApp;
-using AppProfileSafe.GUI.ViewModels.Log;
-using AppProfileSafe.GUI.ViewModels.Stopcocks;
-using AppProfileSafe.Security.Signing;
 using AppProfileSafe.Shared;
 using AppProfileSafe.Shared.Configuration;
-using AppProfileSafe.Shared.Events;
-using AppProfileSafe.Shared.Eventlog;
 using AppProfileSafe.Shared.Logging;
 using AppProfileSafe.Shared.Utils;
 using Microsoft.Extensions.DependencyInjection;
@@ -200,9 +176,9 @@ namespace AppProfileSafe.GUI
             _themeManager = themeManager;
 
             var startup = ApplicationBootstrapper.Start(
-                ApplicationBootstrapper.ResolveSettingsXmlPath(forService: false),
+                ApplicationBootstrapper.ResolveSettingsXmlPath(allowCurrentDirectoryFallback: false),
                 services => services.BuildServiceProvider(),
-                registerExtraServices: services =>
+                configureServices: services =>
                 {
                     services.AddSingleton(themeManager);
                 });

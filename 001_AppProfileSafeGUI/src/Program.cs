@@ -5,17 +5,13 @@ using AppProfileSafe.Shared.Logging;
 using AppProfileSafe.Shared.Utils;
 using AppProfileSafe.Core.Startup;
 using AppProfileSafe.Core.Services;
-using AppProfileSafe.Core.Settings;
-using AppProfileSafe.Core.Preferences;
 using AppProfileSafe.Core.Events;
 using AppProfileSafe.Core.Events.Pipeline;
 using AppProfileSafe.Core.Models;
 using AppProfileSafe.Core.Siem;
 using AppProfileSafe.Core.License;
 using AppProfileSafe.GUI.Services;
-using AppProfileSafe.GUI.Settings;
 using AppProfileSafe.GUI.ViewModels;
-using AppProfileSafe.GUI.ViewModels.Stopcocks;
 using System.Windows;
 
 namespace AppProfileSafe.GUI

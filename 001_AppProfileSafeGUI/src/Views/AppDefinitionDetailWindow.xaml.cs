@@ -1,5 +1,4 @@
 using System.Windows;
-using AppProfileSafe.GUI.ViewModels.AppDefinitions;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AppProfileSafe.GUI.Views

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using AppProfileSafe.Core.Logging;
 using AppProfileSafe.GUI.ViewModels;
 
 namespace AppProfileSafe.GUI.Views;

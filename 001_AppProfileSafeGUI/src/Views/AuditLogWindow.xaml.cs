@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using AppProfileSafe.Core.Logging;
 using AppProfileSafe.GUI.ViewModels;
 using Microsoft.Win32;
 

@@ -1,11 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Navigation;
-using AppProfileSafe.Core.Logging;
 using AppProfileSafe.Core.Definition;
-using AppProfileSafe.Core.FileEventLog;
 using AppProfileSafe.Core.FileSystem;
-using AppProfileSafe.Core.Process;
 using AppProfileSafe.Core.Registry;
 using AppProfileSafe.GUI.ViewModels;
 using Microsoft.Win32;
