@@ -29,6 +29,8 @@ public sealed class DashboardViewModel : ViewModelBase
     {
         _services = services ?? throw new ArgumentNullException(nameof(services));
         _gui = gui ?? throw new ArgumentNullException(nameof(gui));
+        _refresh = new CoalescingRefreshScheduler(RefreshAsync, RefreshWindow,
+            onError: ex => _gui.Logger.LogError(Component, $"Dashboard refresh failed: {ex.Message}"));
 
         RefreshCommand = new RelayCommand(_ => _refresh.RequestNow());
         // A result without licence data (Community Edition) shows the Community panel.
@@ -42,9 +44,6 @@ public sealed class DashboardViewModel : ViewModelBase
         {
             DataContext = new AuditLogViewModel(new AuditReportService(_gui.Logger, AuditFolder))
         }));
-
-        _refresh = new CoalescingRefreshScheduler(RefreshAsync, RefreshWindow,
-            onError: ex => _gui.Logger.LogError(Component, $"Dashboard refresh failed: {ex.Message}"));
 
         var auditLog = _services.GetService<IAuditLogService>();
         if (auditLog is not null)
