@@ -28,8 +28,6 @@ public sealed class AuditLogService : IAuditLogService
     private readonly MachineSecretStore _secretStore;
     private readonly object _sync = new();
     private Mutex? _processMutex;
-    private bool _keyResolved;
-    private byte[]? _key;
 
     /// <inheritdoc />
     public event Action<AuditEntry>? AuditEntryWritten;
@@ -131,14 +129,10 @@ public sealed class AuditLogService : IAuditLogService
                 var (lastSequence, lastHash) = ReadLastEntry();
                 Fill(entry, lastSequence + 1, lastHash);
 
-                if (!_keyResolved)
-                {
-                    _key = AuditHashCalculator.TryReadKey(_secretStore, _logger);
-                    _keyResolved = true;
-                }
-
+                // Read per entry, so a key provisioned while the process runs seals the next entry.
+                byte[]? key = AuditHashCalculator.TryReadKey(_secretStore, _logger);
                 string[] row = ToRow(entry);
-                entry.EntryHash = AuditHashCalculator.ComputeEntryHash(row, _key);
+                entry.EntryHash = AuditHashCalculator.ComputeEntryHash(row, key);
                 row[AuditHashCalculator.EntryHashColumn] = entry.EntryHash;
 
                 string path = Path.Combine(_auditFolder,
