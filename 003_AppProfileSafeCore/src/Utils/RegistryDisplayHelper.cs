@@ -11,32 +11,28 @@ public static class RegistryDisplayHelper
     /// </summary>
     public static string ExtractRegistryValue(XElement valueElement, XNamespace ns)
     {
+        bool isMultiString = valueElement.Element(ns + "ValueType")?.Value.Trim() == "REG_MULTI_SZ";
+        if (isMultiString)
+        {
+            // Only the first two lines are shown, joined with "; ", and the result is cut to 50
+            // characters before the " (multi)" suffix.
+            var lines = valueElement.Elements(ns + "StringValue").Take(2).Select(l => l.Value);
+            return TruncateValue(string.Join("; ", lines), 50) + " (multi)";
+        }
+
         var stringValue = valueElement.Element(ns + "StringValue")?.Value;
         if (!string.IsNullOrEmpty(stringValue))
             return TruncateValue(stringValue, 50);
 
-        var dwordValue = valueElement.Element(ns + "DwordValue")?.Value;
-        if (!string.IsNullOrEmpty(dwordValue))
-            return dwordValue;
+        var numberValue = valueElement.Element(ns + "NumberValue")?.Value;
+        if (!string.IsNullOrEmpty(numberValue))
+            return numberValue;
 
-        var qwordValue = valueElement.Element(ns + "QwordValue")?.Value;
-        if (!string.IsNullOrEmpty(qwordValue))
-            return qwordValue;
-
-        var binaryValue = valueElement.Element(ns + "BinaryValue")?.Value;
+        var binaryValue = valueElement.Element(ns + "BinaryValueBase64")?.Value;
         if (!string.IsNullOrEmpty(binaryValue))
             return TruncateValue(binaryValue, 30) + " (binary)";
 
-        var multiStringValue = valueElement.Element(ns + "MultiStringValue");
-        if (multiStringValue != null)
-        {
-            // Only the first two lines are shown, joined with "; ", and the result is cut to 50
-            // characters before the " (multi)" suffix.
-            var lines = multiStringValue.Elements(ns + "Line").Take(2).Select(l => l.Value);
-            return TruncateValue(string.Join("; ", lines), 50) + " (multi)";
-        }
-
-        // Also returned when the only value element present is empty, except for MultiStringValue,
+        // Also returned when the only value element present is empty, except for REG_MULTI_SZ,
         // which yields " (multi)" even with no lines.
         return "(empty)";
     }
