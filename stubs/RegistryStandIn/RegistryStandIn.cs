@@ -70,6 +70,17 @@ public sealed class RegistryKey : IDisposable
             return Child(subkey, writable);
         });
 
+    /// <summary>Deletes a subkey with everything below it.</summary>
+    public void DeleteSubKeyTree(string subkey, bool throwOnMissingSubKey)
+        => Use(save: true, root =>
+        {
+            XElement? key = Find(root, subkey, create: false);
+            if (key is null && throwOnMissingSubKey)
+                throw new ArgumentException($"The subkey '{subkey}' does not exist.", nameof(subkey));
+            key?.Remove();
+            return true;
+        });
+
     public void SetValue(string? name, object value, RegistryValueKind valueKind)
     {
         ArgumentNullException.ThrowIfNull(value);
