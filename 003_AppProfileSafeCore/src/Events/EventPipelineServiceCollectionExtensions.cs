@@ -73,6 +73,12 @@ namespace AppProfileSafe.Core.Events
                 return new RedactionEngine(policies, envVarOverrides, logger);
             });
 
+            // IWindowsEventLogService — used by the eventlog sink below; writes only when
+            // eventpipeline.xml enables that sink (off Windows it disables itself).
+            services.AddSingleton<IWindowsEventLogService>(provider => new WindowsEventLogService(
+                provider.GetRequiredService<AppProfileSafe.Shared.Logging.ILogger>(),
+                provider.GetRequiredService<EventPipelineFullConfig>().WindowsEventLogEnabled));
+
             // IEventSinkRegistry — builds sinks from config, registers only the ones
             // whose dependencies are present (webhook configured, SIEM configured, event log enabled)
             services.AddSingleton<IEventSinkRegistry>(provider =>
