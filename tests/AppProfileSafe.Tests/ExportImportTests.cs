@@ -1,0 +1,247 @@
+using System.Xml.Linq;
+using AppProfileSafe.Core.Definition;
+using AppProfileSafe.Core.DryRun;
+using AppProfileSafe.Core.Integrity;
+using AppProfileSafe.Core.Mapping;
+using AppProfileSafe.Core.Models;
+using AppProfileSafe.Core.Preflight;
+using AppProfileSafe.Core.Services;
+using AppProfileSafe.Core.Utils;
+using AppProfileSafe.Shared.DependencyInjection;
+using AppProfileSafe.Shared.Models;
+using AppProfileSafe.Shared.Utils;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Win32;
+using Xunit;
+
+namespace AppProfileSafe.Tests;
+
+/// <summary>
+/// Export, verify, simulate and import through the services as AddCoreServices joins them, with
+/// the registry stand-in keeping its keys in this test's temp folder.
+/// </summary>
+public sealed class ExportImportTests : IDisposable
+{
+    private const string App = "TestApp";
+    private const string KeyPath = @"HKEY_CURRENT_USER\Software\ApsTest";
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("aps-export-").FullName;
+    private readonly string? _previousRegistryFile = Environment.GetEnvironmentVariable("APS_REGISTRY_FILE");
+    private readonly ServiceProvider _services;
+    private readonly string _src;
+    private readonly string _manifest;
+
+    public ExportImportTests()
+    {
+        Environment.SetEnvironmentVariable("APS_REGISTRY_FILE", Path.Combine(_dir, "registry.xml"));
+        string settings = Path.Combine(_dir, "settings.xml");
+        File.WriteAllText(settings, """
+            <Settings xmlns="urn:appprofilesafe:settings:v1" SchemaVersion="1.1.0">
+              <Paths>
+                <LogFolder>Logs</LogFolder>
+                <AppDefinitionsFolder>Apps</AppDefinitionsFolder>
+                <MappingsFolder>Mappings</MappingsFolder>
+                <AuditFolder>Audit</AuditFolder>
+                <ReportFolder>Reports</ReportFolder>
+                <LicenseFilePath>License/License.json</LicenseFilePath>
+              </Paths>
+            </Settings>
+            """);
+        _services = new ServiceCollection()
+            .AddAllServices(settings, new Dictionary<string, string>(), registerCoreServices: s => s.AddCoreServices())
+            .BuildServiceProvider();
+        Directory.CreateDirectory(Path.Combine(_dir, "Apps"));
+
+        _src = Path.Combine(_dir, "src");
+        Directory.CreateDirectory(Path.Combine(_src, "folder", "sub"));
+        File.WriteAllText(Path.Combine(_src, "folder", "a.txt"), "alpha");
+        File.WriteAllText(Path.Combine(_src, "folder", "sub", "b.txt"), "beta");
+        File.WriteAllText(Path.Combine(_src, "single.txt"), "single");
+        _manifest = Path.Combine(_dir, "Backup", "Backup1.xml");
+
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\ApsTest\App"))
+        {
+            key.SetValue("", "default", RegistryValueKind.String);
+            key.SetValue("Expand", "%APS_UNSET%\\x", RegistryValueKind.ExpandString);
+            key.SetValue("Lines", new[] { "one", "two" }, RegistryValueKind.MultiString);
+            key.SetValue("Flags", -1, RegistryValueKind.DWord);
+            key.SetValue("Big", long.MinValue, RegistryValueKind.QWord);
+            key.SetValue("Blob", new byte[] { 1, 2, 255 }, RegistryValueKind.Binary);
+        }
+        using (RegistryKey sub = Registry.CurrentUser.CreateSubKey(@"Software\ApsTest\App\Sub"))
+            sub.SetValue("Inner", 7, RegistryValueKind.DWord);
+        using (RegistryKey other = Registry.CurrentUser.CreateSubKey(@"Software\ApsTest\Other"))
+            other.SetValue("Solo", "solo", RegistryValueKind.String);
+
+        // Saved through DefinitionService, which validates it against the App schema.
+        Get<IDefinitionService>().SaveDefinition(new AppDefinition
+        {
+            EntryName = App,
+            RegistryKeyPaths = { @"HKCU\Software\ApsTest\App", @"HKCU\Software\ApsTest\Missing" },
+            RegistryValuePaths = { @"HKCU\Software\ApsTest\Other\Solo", @"HKCU\Software\ApsTest\Other\Gone" },
+            FolderPaths = { Path.Combine(_src, "folder") },
+            FilePaths = { Path.Combine(_src, "single.txt") },
+        });
+    }
+
+    public void Dispose()
+    {
+        _services.Dispose();
+        Registry.CurrentUser.DeleteSubKeyTree(@"Software\ApsTest", throwOnMissingSubKey: false);
+        Registry.CurrentUser.DeleteSubKeyTree(@"Software\ApsRestored", throwOnMissingSubKey: false);
+        Environment.SetEnvironmentVariable("APS_REGISTRY_FILE", _previousRegistryFile);
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+
+    private Recorder Export()
+    {
+        var recorder = new Recorder();
+        var exporter = Get<IExportService>();
+        Assert.True(exporter.ExportApplications([App], _manifest, recorder));
+        Assert.Empty(exporter.FailedRegistryExports);
+        return recorder;
+    }
+
+    [Fact]
+    public void Export_ThenVerify_PassesUntilOneBackedUpByteChanges()
+    {
+        Recorder progress = Export();
+
+        // Keys and values that do not exist are reported, not fatal.
+        Assert.Contains(progress.Items, i => i.Source.EndsWith(@"ApsTest\Missing") && i.Result == "skipped (not found)");
+        Assert.Contains(progress.Items, i => i.Source.EndsWith(@"Other\Gone") && i.Result == "skipped (not found)");
+        Assert.Contains(progress.Items, i => i.Source.EndsWith(@"App\Sub::Inner") && i.Result == "exported");
+
+        var verifier = Get<IBackupVerifier>();
+        BackupVerificationResult passed = verifier.VerifyBackup(_manifest);
+        Assert.True(passed.IsValid);
+        Assert.Equal(4, passed.VerifiedCount); // registry XML and three files
+
+        string copy = Directory.EnumerateFiles(Path.Combine(_dir, "Backup", "Backup1"), "single.txt", SearchOption.AllDirectories).Single();
+        byte[] bytes = File.ReadAllBytes(copy);
+        bytes[0] ^= 1;
+        File.WriteAllBytes(copy, bytes);
+
+        BackupVerificationResult failed = verifier.VerifyBackup(_manifest);
+        Assert.False(failed.IsValid);
+        BackupVerificationFailure mismatch = Assert.Single(failed.Failures);
+        Assert.Equal(BackupVerificationIssue.HashMismatch, mismatch.Issue);
+        Assert.Equal(copy, mismatch.BackupPath);
+    }
+
+    [Fact]
+    public void Export_OfMissingDefinition_FailsWithoutManifestAndIsAudited()
+    {
+        Assert.False(Get<IExportService>().ExportApplications(["NoSuchApp"], _manifest, new Recorder()));
+
+        Assert.False(File.Exists(_manifest));
+        string audit = File.ReadAllText(Directory.EnumerateFiles(Path.Combine(_dir, "Audit"), "audit_*.csv").Single());
+        Assert.Contains("ExportStarted", audit);
+        Assert.Contains("ExportFailed", audit);
+    }
+
+    [Fact]
+    public void Import_WithMappingFile_RestoresFilesAndRegistryValuesAtMappedPaths()
+    {
+        Export();
+        string dst = Path.Combine(_dir, "dst");
+        string mappingFile = Path.Combine(_dir, "Mappings", "move.xml");
+        // Saved through MappingService, which validates it against the Mappings schema.
+        var writer = new MappingService(Get<IAppPaths>());
+        writer.RegistryMappings.Add(new MappingRule { Pattern = @"Software\ApsTest", Replacement = @"Software\ApsRestored" });
+        writer.FileMappings.Add(new MappingRule { Pattern = _src, Replacement = dst });
+        writer.SaveMappings(mappingFile);
+
+        var mapping = Get<IMappingService>();
+        mapping.LoadMappings(mappingFile);
+        Assert.True(mapping.MappingsLoaded);
+        var progress = new Recorder();
+        Get<IImportService>().ImportApplications(new ImportOptions
+        {
+            ManifestFilePath = _manifest,
+            MappingService = mapping,
+            ProgressCallback = progress,
+        });
+
+        Assert.DoesNotContain(progress.Items, i => i.Result.StartsWith("Failed") || i.Result.StartsWith("error"));
+        Assert.Equal("alpha", File.ReadAllText(Path.Combine(dst, "folder", "a.txt")));
+        Assert.Equal("beta", File.ReadAllText(Path.Combine(dst, "folder", "sub", "b.txt")));
+        Assert.Equal("single", File.ReadAllText(Path.Combine(dst, "single.txt")));
+
+        using RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\ApsRestored\App")!;
+        Assert.Equal("default", key.GetValue(""));
+        Assert.Equal(RegistryValueKind.ExpandString, key.GetValueKind("Expand"));
+        Assert.Equal("%APS_UNSET%\\x", key.GetValue("Expand", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+        Assert.Equal(new[] { "one", "two" }, key.GetValue("Lines"));
+        Assert.Equal(-1, key.GetValue("Flags"));
+        Assert.Equal(long.MinValue, key.GetValue("Big"));
+        Assert.Equal(new byte[] { 1, 2, 255 }, key.GetValue("Blob"));
+        using RegistryKey sub = Registry.CurrentUser.OpenSubKey(@"Software\ApsRestored\App\Sub")!;
+        Assert.Equal(7, sub.GetValue("Inner"));
+        using RegistryKey other = Registry.CurrentUser.OpenSubKey(@"Software\ApsRestored\Other")!;
+        Assert.Equal("solo", other.GetValue("Solo"));
+    }
+
+    [Fact]
+    public void Simulation_ReportsCreatedChangedUnchanged_AndWritesNothing()
+    {
+        Export();
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\ApsTest\App", writable: true)!)
+            key.SetValue("Flags", 5, RegistryValueKind.DWord);
+        File.Delete(Path.Combine(_src, "single.txt"));
+        byte[] registryBefore = File.ReadAllBytes(Path.Combine(_dir, "registry.xml"));
+
+        var progress = new Recorder();
+        Get<IImportService>().ImportApplications(new ImportOptions { ManifestFilePath = _manifest, ProgressCallback = progress, IsSimulation = true });
+        DiffReport report = Get<IDryRunService>().Analyze(_manifest);
+
+        Assert.All(progress.Items, i => Assert.StartsWith("simulated", i.Result));
+        Assert.Equal(DiffAction.Changed, report.Items.Single(i => i.Path == KeyPath + @"\App::Flags").Action);
+        Assert.Equal(DiffAction.Unchanged, report.Items.Single(i => i.Path == KeyPath + @"\App::Lines").Action);
+        Assert.Equal(DiffAction.Created, report.Items.Single(i => i.Path == Path.Combine(_src, "single.txt")).Action);
+        Assert.False(File.Exists(Path.Combine(_src, "single.txt")));
+        Assert.Equal(registryBefore, File.ReadAllBytes(Path.Combine(_dir, "registry.xml")));
+    }
+
+    [Fact]
+    public void Preflight_FlagsMissingDefinitionAndMissingManifest()
+    {
+        var preflight = Get<IPreflightService>();
+
+        PreflightReport export = preflight.RunExportPreflight(["NoSuchApp", App], _manifest, skipLicenseCheck: true);
+        Assert.Equal(PreflightSeverity.Error, export.Checks.Single(c => c.CheckId == "DEF_EXISTS:NoSuchApp").Severity);
+        Assert.Equal(PreflightSeverity.Pass, export.Checks.Single(c => c.CheckId == "DEF_SCHEMA:" + App).Severity);
+
+        PreflightReport import = preflight.RunImportPreflight([App], _manifest, skipLicenseCheck: true);
+        Assert.Equal(PreflightSeverity.Error, import.Checks.Single(c => c.CheckId == "MANIFEST_EXISTS").Severity);
+        Assert.True(import.HasErrors);
+        Assert.Equal("Failed", import.Result);
+        Assert.Contains("[FAIL] MANIFEST_EXISTS", import.ToSummary());
+
+        string json = Path.Combine(_dir, "Reports", "preflight.json");
+        import.SaveJson(json);
+        Assert.Contains("\"Severity\": \"Error\"", File.ReadAllText(json));
+    }
+
+    [Theory]
+    [InlineData("REG_DWORD", "<NumberValue>4294967295</NumberValue>", "4294967295")]
+    [InlineData("REG_QWORD", "<NumberValue>18446744073709551615</NumberValue>", "18446744073709551615")]
+    [InlineData("REG_BINARY", "<BinaryValueBase64>AQL/</BinaryValueBase64>", "AQL/ (binary)")]
+    [InlineData("REG_MULTI_SZ", "<StringValue>one</StringValue><StringValue>two</StringValue><StringValue>three</StringValue>", "one; two (multi)")]
+    public void RegistryDisplayHelper_ShowsTheDataOfEveryValueType(string type, string data, string expected)
+    {
+        XNamespace ns = "urn:appprofilesafe:registry:v1";
+        var value = XElement.Parse($"<Value xmlns=\"{ns}\"><ValueName>v</ValueName><ValueType>{type}</ValueType>{data}</Value>");
+        Assert.Equal(expected, RegistryDisplayHelper.ExtractRegistryValue(value, ns));
+    }
+
+    private sealed class Recorder : IProgressCallback
+    {
+        public List<(string App, string Type, string Source, string Result)> Items { get; } = new();
+
+        public void ReportDetailedProgress(string app, string type, string source, string destination, string result)
+            => Items.Add((app, type, source, result));
+    }
+}
