@@ -20,7 +20,8 @@ public sealed class AuditTests : IDisposable
     [Fact]
     public void WrittenTrail_PassesStartupCheck_AndReadsBackInOrder()
     {
-        Write(Store(), (AuditAction.ExportStarted, "App1, App2"), (AuditAction.ExportCompleted, "App1, App2"));
+        // The startup check reads the machine store, so the trail is written under the same store.
+        Write(new MachineSecretStore(_logger), (AuditAction.ExportStarted, "App1, App2"), (AuditAction.ExportCompleted, "App1, App2"));
 
         var config = new LayeredConfigService(new(), new() { ["Audit.AuditFolder"] = AuditFolder });
         Assert.True(StartupAuditIntegrityCheck.Run(_logger, config, null, "Test", "CLI"));
