@@ -33,6 +33,7 @@ public sealed class DashboardViewModel : ViewModelBase
             onError: ex => _gui.Logger.LogError(Component, $"Dashboard refresh failed: {ex.Message}"));
 
         RefreshCommand = new RelayCommand(_ => _refresh.RequestNow());
+        OpenExportCommand = new RelayCommand(_ => ShowDialog(new ExportWindow { DataContext = new ExportViewModel(_services, _gui) }));
         // A result without licence data (Community Edition) shows the Community panel.
         ShowLicenseInfoCommand = new RelayCommand(_ => ShowDialog(new LicenseInfoWindow(_gui.LicenseStatus)));
         ShowHealthDetailCommand = new RelayCommand(_ => ShowDialog(new HealthDetailWindow { DataContext = _lastHealth }));
@@ -59,6 +60,7 @@ public sealed class DashboardViewModel : ViewModelBase
     public StatusTileViewModel HealthTile { get; } = DashboardTileState.CreateChecking("Health");
 
     public ICommand RefreshCommand { get; }
+    public ICommand OpenExportCommand { get; }
     public ICommand ShowLicenseInfoCommand { get; }
     public ICommand ShowHealthDetailCommand { get; }
     public ICommand ShowPipelineDetailCommand { get; }
