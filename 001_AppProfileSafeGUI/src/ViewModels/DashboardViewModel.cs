@@ -34,6 +34,13 @@ public sealed class DashboardViewModel : ViewModelBase
 
         RefreshCommand = new RelayCommand(_ => _refresh.RequestNow());
         OpenExportCommand = new RelayCommand(_ => ShowDialog(new ExportWindow { DataContext = new ExportViewModel(_services, _gui) }));
+        // Shares connected for the import stay connected until its window closes.
+        OpenImportCommand = new RelayCommand(_ =>
+        {
+            using var importVm = new ImportViewModel(_services, _gui);
+            ShowDialog(new ImportWindow { DataContext = importVm });
+        });
+        OpenMappingCommand = new RelayCommand(_ => ShowDialog(new MappingWindow { DataContext = new MappingViewModel(_services) }));
         // A result without licence data (Community Edition) shows the Community panel.
         ShowLicenseInfoCommand = new RelayCommand(_ => ShowDialog(new LicenseInfoWindow(_gui.LicenseStatus)));
         ShowHealthDetailCommand = new RelayCommand(_ => ShowDialog(new HealthDetailWindow { DataContext = _lastHealth }));
@@ -61,6 +68,8 @@ public sealed class DashboardViewModel : ViewModelBase
 
     public ICommand RefreshCommand { get; }
     public ICommand OpenExportCommand { get; }
+    public ICommand OpenImportCommand { get; }
+    public ICommand OpenMappingCommand { get; }
     public ICommand ShowLicenseInfoCommand { get; }
     public ICommand ShowHealthDetailCommand { get; }
     public ICommand ShowPipelineDetailCommand { get; }
