@@ -4,6 +4,7 @@ using System.Windows.Input;
 using AppProfileSafe.Core.Audit;
 using AppProfileSafe.Core.Events.Pipeline;
 using AppProfileSafe.Core.Health;
+using AppProfileSafe.Core.Mapping;
 using AppProfileSafe.GUI.Services;
 using AppProfileSafe.GUI.Views;
 using AppProfileSafe.Shared.Configuration;
@@ -41,6 +42,7 @@ public sealed class DashboardViewModel : ViewModelBase
             ShowDialog(new ImportWindow { DataContext = importVm });
         });
         OpenMappingCommand = new RelayCommand(_ => ShowDialog(new MappingWindow { DataContext = new MappingViewModel(_services) }));
+
         // A result without licence data (Community Edition) shows the Community panel.
         ShowLicenseInfoCommand = new RelayCommand(_ => ShowDialog(new LicenseInfoWindow(_gui.LicenseStatus)));
         ShowHealthDetailCommand = new RelayCommand(_ => ShowDialog(new HealthDetailWindow { DataContext = _lastHealth }));
@@ -52,6 +54,10 @@ public sealed class DashboardViewModel : ViewModelBase
         {
             DataContext = new AuditLogViewModel(new AuditReportService(_gui.Logger, AuditFolder))
         }));
+
+        // The mapping chosen in an earlier session is active again.
+        if (MappingPreferences.GetSelectedMappingFile() is { } savedMapping)
+            _services.GetRequiredService<IMappingStateService>().SetMappingFilePath(savedMapping);
 
         var auditLog = _services.GetService<IAuditLogService>();
         if (auditLog is not null)

@@ -111,6 +111,7 @@ public sealed class ExportViewModel : ViewModelBase
         Progress = 0;
         _cancellation = new CancellationTokenSource();
         OnPropertyChanged(nameof(IsBusy));
+        CommandManager.InvalidateRequerySuggested();
         StatusText = "Exporting…";
         UncConnectionInfo? connection = null;
         try
@@ -142,6 +143,7 @@ public sealed class ExportViewModel : ViewModelBase
             _cancellation.Dispose();
             _cancellation = null;
             OnPropertyChanged(nameof(IsBusy));
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 

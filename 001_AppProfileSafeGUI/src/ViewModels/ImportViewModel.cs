@@ -40,14 +40,7 @@ public sealed class ImportViewModel : ViewModelBase, IDisposable
         SharedGui = gui ?? throw new ArgumentNullException(nameof(gui));
         _mappingState = services.GetRequiredService<IMappingStateService>();
 
-        // The mapping in use, else the one chosen in an earlier session, which is activated again.
-        string? mapping = _mappingState.CurrentMappingFilePath;
-        if (mapping is null && MappingPreferences.GetSelectedMappingFile() is { } saved)
-        {
-            _mappingState.SetMappingFilePath(saved);
-            mapping = _mappingState.CurrentMappingFilePath;
-        }
-        _selectedMapping = mapping ?? NoMapping;
+        _selectedMapping = _mappingState.CurrentMappingFilePath ?? NoMapping;
 
         MappingFiles.Add(NoMapping);
         if (Directory.Exists(gui.AppPaths.MappingsFolder))
@@ -183,6 +176,7 @@ public sealed class ImportViewModel : ViewModelBase, IDisposable
         Progress = 0;
         _cancellation = new CancellationTokenSource();
         OnPropertyChanged(nameof(IsBusy));
+        CommandManager.InvalidateRequerySuggested();
         try
         {
             ConnectShare();
@@ -229,6 +223,7 @@ public sealed class ImportViewModel : ViewModelBase, IDisposable
             _cancellation.Dispose();
             _cancellation = null;
             OnPropertyChanged(nameof(IsBusy));
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 

@@ -13,13 +13,12 @@ public sealed class UncCredentialViewModel : ViewModelBase
     private readonly INetworkShareService _networkShareService;
     private string _username = string.Empty;
     private string _statusMessage = string.Empty;
-    private bool _isTesting;
 
     public UncCredentialViewModel(INetworkShareService networkShareService, string shareRoot)
     {
         _networkShareService = networkShareService ?? throw new ArgumentNullException(nameof(networkShareService));
         ShareRoot = shareRoot;
-        TestConnectionCommand = new RelayCommand(async _ => await TestConnectionAsync(), _ => !_isTesting);
+        TestConnectionCommand = new RelayCommand(async _ => await TestConnectionAsync());
     }
 
     public string ShareRoot { get; }
@@ -65,7 +64,6 @@ public sealed class UncCredentialViewModel : ViewModelBase
             return;
         }
 
-        _isTesting = true;
         StatusMessage = "Testing…";
         try
         {
@@ -75,10 +73,6 @@ public sealed class UncCredentialViewModel : ViewModelBase
         catch (Exception ex)
         {
             StatusMessage = "Connection failed: " + ex.Message;
-        }
-        finally
-        {
-            _isTesting = false;
         }
     }
 }
