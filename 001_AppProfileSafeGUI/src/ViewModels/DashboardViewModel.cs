@@ -4,6 +4,7 @@ using System.Windows.Input;
 using AppProfileSafe.Core.Audit;
 using AppProfileSafe.Core.Events.Pipeline;
 using AppProfileSafe.Core.Health;
+using AppProfileSafe.Core.Mapping;
 using AppProfileSafe.GUI.Services;
 using AppProfileSafe.GUI.Views;
 using AppProfileSafe.Shared.Configuration;
@@ -33,6 +34,15 @@ public sealed class DashboardViewModel : ViewModelBase
             onError: ex => _gui.Logger.LogError(Component, $"Dashboard refresh failed: {ex.Message}"));
 
         RefreshCommand = new RelayCommand(_ => _refresh.RequestNow());
+        OpenExportCommand = new RelayCommand(_ => ShowDialog(new ExportWindow { DataContext = new ExportViewModel(_services, _gui) }));
+        // Shares connected for the import stay connected until its window closes.
+        OpenImportCommand = new RelayCommand(_ =>
+        {
+            using var importVm = new ImportViewModel(_services, _gui);
+            ShowDialog(new ImportWindow { DataContext = importVm });
+        });
+        OpenMappingCommand = new RelayCommand(_ => ShowDialog(new MappingWindow { DataContext = new MappingViewModel(_services) }));
+
         // A result without licence data (Community Edition) shows the Community panel.
         ShowLicenseInfoCommand = new RelayCommand(_ => ShowDialog(new LicenseInfoWindow(_gui.LicenseStatus)));
         ShowHealthDetailCommand = new RelayCommand(_ => ShowDialog(new HealthDetailWindow { DataContext = _lastHealth }));
@@ -44,6 +54,10 @@ public sealed class DashboardViewModel : ViewModelBase
         {
             DataContext = new AuditLogViewModel(new AuditReportService(_gui.Logger, AuditFolder))
         }));
+
+        // The mapping chosen in an earlier session is active again.
+        if (MappingPreferences.GetSelectedMappingFile() is { } savedMapping)
+            _services.GetRequiredService<IMappingStateService>().SetMappingFilePath(savedMapping);
 
         var auditLog = _services.GetService<IAuditLogService>();
         if (auditLog is not null)
@@ -59,6 +73,9 @@ public sealed class DashboardViewModel : ViewModelBase
     public StatusTileViewModel HealthTile { get; } = DashboardTileState.CreateChecking("Health");
 
     public ICommand RefreshCommand { get; }
+    public ICommand OpenExportCommand { get; }
+    public ICommand OpenImportCommand { get; }
+    public ICommand OpenMappingCommand { get; }
     public ICommand ShowLicenseInfoCommand { get; }
     public ICommand ShowHealthDetailCommand { get; }
     public ICommand ShowPipelineDetailCommand { get; }
