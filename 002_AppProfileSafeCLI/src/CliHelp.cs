@@ -42,7 +42,7 @@ public static class CliHelp
               --preflight                  Run the preflight checks, alone or before export/import.
               --reportFrom / --reportTo    Compliance report period (ISO dates, inclusive).
               --reportPath <path.json>     File for the run report (or the standalone preflight report).
-              --userSettingsFile <path.xml>  User settings overriding the settings file's paths.
+              --userSettingsFile <path>    User settings overriding the settings file's paths.
               --unc-user <user>            UNC share user (with --unc-password).
               --unc-password <password>    UNC share password (visible to other processes; prefer --unc-credential-store).
               --unc-credential-store       Use the Windows Credential Manager entry for the share.

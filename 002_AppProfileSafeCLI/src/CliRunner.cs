@@ -587,7 +587,7 @@ namespace AppProfileSafe.CLI
         }
 
 
-        private int ExecutePreflight(CliOptions options, bool isSilent)
+        internal int ExecutePreflight(CliOptions options, bool isSilent)
         {
             _logger.LogInfo(nameof(CliRunner), "Preflight mode started.");
 
@@ -1463,7 +1463,7 @@ namespace AppProfileSafe.CLI
             "--generateComplianceReport", "--reportFrom", "--reportTo", "--preflight", "--silentMode", "--help"
         };
 
-        private int ExecuteComplianceReport(CliOptions options, bool isSilent)
+        internal int ExecuteComplianceReport(CliOptions options, bool isSilent)
         {
             try
             {
