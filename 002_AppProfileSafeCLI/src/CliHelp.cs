@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 
 namespace AppProfileSafe.CLI;
 
@@ -12,7 +11,7 @@ public static class CliHelp
     public static void Print()
     {
         Console.WriteLine($"""
-            AppProfileSafe.CLI {GetProductVersion()}
+            AppProfileSafe.CLI {CliRunner.GetProductVersion()}
             Backs up and restores application settings (registry, files, folders).
 
             Usage:
@@ -55,19 +54,5 @@ public static class CliHelp
             Exit codes: 0 success, 1 invalid parameters, 2 system error, 3 licence error, 4 SIEM test failed,
                         5 audit trail violations, 6 items failed, 7 backup integrity failure.
             """);
-    }
-
-    // Same rule as CliRunner.GetProductVersion, so help and --version show the same version.
-    private static string GetProductVersion()
-    {
-        Assembly assembly = typeof(CliHelp).Assembly;
-        string? informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-        if (!string.IsNullOrWhiteSpace(informational))
-        {
-            int plus = informational.IndexOf('+');
-            return plus > 0 ? informational[..plus] : informational;
-        }
-
-        return assembly.GetName().Version?.ToString() ?? "unknown";
     }
 }

@@ -1297,7 +1297,7 @@ namespace AppProfileSafe.CLI
         /// The CLI's product version (AssemblyInformationalVersion without the SourceLink
         /// commit hash), so the help and --version output match the GUI footer (issue #134).
         /// </summary>
-        private static string GetProductVersion()
+        internal static string GetProductVersion()
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
             string? informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
