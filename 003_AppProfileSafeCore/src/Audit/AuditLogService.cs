@@ -22,6 +22,15 @@ public sealed class AuditLogService : IAuditLogService
     private const string Component = nameof(AuditLogService);
     private static readonly TimeSpan LockTimeout = TimeSpan.FromSeconds(10);
 
+    // Both are the same for every entry of a process, so they are worked out once, at the first entry.
+    private static readonly Lazy<string> ProcessVersion = new(ApplicationVersion);
+
+    // The GUI is the process that has WPF loaded.
+    private static readonly Lazy<InterfaceType> ProcessInterface = new(() =>
+        AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework")
+            ? InterfaceType.GUI
+            : InterfaceType.CLI);
+
     private readonly ILogger _logger;
     private readonly string _auditFolder;
     private readonly IEventDispatcher? _eventDispatcher;
@@ -194,11 +203,8 @@ public sealed class AuditLogService : IAuditLogService
 
         entry.MachineName = Environment.MachineName;
         entry.OsVersion = Environment.OSVersion.VersionString;
-        entry.ApplicationVersion = ApplicationVersion();
-        // The GUI is the process that has WPF loaded.
-        entry.Interface = AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework")
-            ? InterfaceType.GUI
-            : InterfaceType.CLI;
+        entry.ApplicationVersion = ProcessVersion.Value;
+        entry.Interface = ProcessInterface.Value;
 
         // The trail is read one line per row, so no field may hold a line break.
         entry.Target = SingleLine(entry.Target);
