@@ -29,7 +29,7 @@ public sealed class ExportViewModel : ViewModelBase
         SharedGui = gui ?? throw new ArgumentNullException(nameof(gui));
 
         foreach (AppEntry entry in SharedGui.LoadApplications())
-            (entry.IsValid ? Apps : InvalidApps).Add(entry);
+            List(entry);
 
         BrowseCommand = new RelayCommand(_ => Browse(), _ => !IsBusy);
         ExportCommand = new RelayCommand(async _ => await ExportAsync(), _ => !IsBusy);
@@ -83,7 +83,20 @@ public sealed class ExportViewModel : ViewModelBase
 
         AppEntry? entry = SharedGui.LoadSingleApplication(name);
         if (entry is not null)
+            List(entry);
+    }
+
+    /// <summary>Lists the entry by its validity and moves it to the other list when that changes.</summary>
+    private void List(AppEntry entry)
+    {
+        (entry.IsValid ? Apps : InvalidApps).Add(entry);
+        entry.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName != nameof(AppEntry.IsValid))
+                return;
+            (entry.IsValid ? InvalidApps : Apps).Remove(entry);
             (entry.IsValid ? Apps : InvalidApps).Add(entry);
+        };
     }
 
     private void Browse()

@@ -22,7 +22,7 @@ public sealed class GuiProgressCallback : IProgressCallback
     public CancellationToken CancellationToken { get; }
 
     public void ReportDetailedProgress(string app, string type, string source, string destination, string result)
-        => Post(() => _addActivity($"{app} {type}: {destination} - {result}"));
+        => Post(() => _addActivity($"{app} {type}: {(string.IsNullOrEmpty(destination) ? source : destination)} - {result}"));
 
     public void SetProgress(int current, int maximum) => Post(() => _setProgress(current, maximum));
 

@@ -182,7 +182,8 @@ public sealed class ImportViewModel : ViewModelBase, IDisposable
             ConnectShare();
             StatusText = "Analysing what the import would change…";
             var dryRun = _services.GetRequiredService<IDryRunService>();
-            DiffReport report = await Task.Run(() => dryRun.Analyze(manifestPath, names));
+            var callback = new GuiProgressCallback(_cancellation.Token, Activity.Add, SetProgress);
+            DiffReport report = await Task.Run(() => dryRun.Analyze(manifestPath, names, callback));
 
             var preview = new MappingPreviewViewModel(report, _mappingState.GetMappingFileName());
             var previewWindow = new MappingPreviewWindow
@@ -202,7 +203,7 @@ public sealed class ImportViewModel : ViewModelBase, IDisposable
                 ManifestFilePath = manifestPath,
                 AppNamesToImport = names,
                 MappingService = _mappingState.CurrentMappingService,
-                ProgressCallback = new GuiProgressCallback(_cancellation.Token, Activity.Add, SetProgress),
+                ProgressCallback = callback,
                 IsSimulation = false,
                 DryRunFilter = preview.BuildFilter()
             };
