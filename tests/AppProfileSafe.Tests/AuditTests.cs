@@ -1,5 +1,4 @@
 using AppProfileSafe.Core.Audit;
-using AppProfileSafe.Core.Compliance;
 using AppProfileSafe.Core.Events;
 using AppProfileSafe.Core.Events.Pipeline;
 using AppProfileSafe.Shared.Configuration;
@@ -126,23 +125,6 @@ public sealed class AuditTests : IDisposable
 
         var started = reports.Query(written[1].TimestampUtc, null, action: AuditAction.ExportStarted);
         Assert.Equal(new[] { "C", "D" }, started.Select(e => e.Target));
-    }
-
-    [Fact]
-    public void ComplianceReport_NamesThePeriodsEntriesAndTheIntegrityResult()
-    {
-        var written = Write(Store(), (AuditAction.ExportStarted, "BeforePeriod"), (AuditAction.ImportCompleted, "InPeriod")).Entries;
-        var service = new ComplianceReportService(_logger, new AuditReportService(_logger, AuditFolder),
-            new AuditIntegrityService(_logger, AuditFolder, Store()));
-
-        string path = service.GenerateReport(Path.Combine(_dir, "Report"), written[1].TimestampUtc, DateTime.UtcNow.AddMinutes(1));
-
-        string html = File.ReadAllText(path);
-        Assert.EndsWith(".html", path);
-        Assert.Contains("InPeriod", html);
-        Assert.DoesNotContain("BeforePeriod", html);
-        Assert.Contains("PASSED", html);
-        Assert.Contains("All 2 entries passed integrity verification.", html);
     }
 
     [Fact]

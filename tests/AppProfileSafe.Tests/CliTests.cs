@@ -11,6 +11,7 @@ using AppProfileSafe.Core.Services;
 using AppProfileSafe.Core.Startup;
 using AppProfileSafe.Shared.Utils;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Win32;
 using Xunit;
 
 namespace AppProfileSafe.Tests;
@@ -23,13 +24,14 @@ public sealed class CliTestsCollection
 
 /// <summary>
 /// The CLI through a CliRunner built as Program builds it (ApplicationBootstrapper.Start on a
-/// settings file with every folder under a temp dir): the modes behind the licence check through
+/// settings file with every folder under a temp dir, the registry stand-in's file too): the modes behind the licence check through
 /// the internal Execute methods, the rest through Run.
 /// </summary>
 [Collection(nameof(CliTests))]
 public sealed class CliTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("aps-cli-").FullName;
+    private readonly string? _previousRegistryFile = Environment.GetEnvironmentVariable("APS_REGISTRY_FILE");
     private readonly AppStartupContext _context;
     private readonly CliRunner _runner;
     private readonly string _src;
@@ -37,6 +39,7 @@ public sealed class CliTests : IDisposable
 
     public CliTests()
     {
+        Environment.SetEnvironmentVariable("APS_REGISTRY_FILE", Path.Combine(_dir, "registry.xml"));
         string config = Path.Combine(AppContext.BaseDirectory, "Config");
         string settings = Path.Combine(_dir, "settings.xml");
         File.WriteAllText(settings, $"""
@@ -80,18 +83,28 @@ public sealed class CliTests : IDisposable
         File.WriteAllText(Path.Combine(_src, "b.txt"), "beta");
         WriteDefinition("AppA", $"<Folder>{_src}/folder</Folder>");
         WriteDefinition("AppB", $"<File>{_src}/b.txt</File>");
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\ApsCli\App"))
+        {
+            key.SetValue("Flags", 1, RegistryValueKind.DWord);
+            key.SetValue("Name", "same", RegistryValueKind.String);
+            using RegistryKey sub = key.CreateSubKey("Sub");
+            sub.SetValue("Inner", 7, RegistryValueKind.DWord);
+        }
+        WriteDefinition("AppR", $"<File>{_src}/b.txt</File>",
+            @"<Registry><RegKey>HKCU\Software\ApsCli\App</RegKey><RegKey>HKCU\Software\ApsCli\Missing</RegKey><RegValue>HKCU\Software\ApsCli\App\Gone</RegValue></Registry>");
         _manifest = Path.Combine(_dir, "Backup", "Backup1.xml");
     }
 
     public void Dispose()
     {
         (_context.Services as IDisposable)?.Dispose();
+        Environment.SetEnvironmentVariable("APS_REGISTRY_FILE", _previousRegistryFile);
         Directory.Delete(_dir, recursive: true);
     }
 
-    private void WriteDefinition(string name, string files) => File.WriteAllText(
+    private void WriteDefinition(string name, string files, string registry = "") => File.WriteAllText(
         Path.Combine(_context.Config.AppDefinitionsFolder, name + ".xml"),
-        $"<AppDefinition xmlns=\"urn:appprofilesafe:app:v1\" EntryName=\"{name}\" SchemaVersion=\"1.0.0\"><Files>{files}</Files></AppDefinition>");
+        $"<AppDefinition xmlns=\"urn:appprofilesafe:app:v1\" EntryName=\"{name}\" SchemaVersion=\"1.0.0\">{registry}<Files>{files}</Files></AppDefinition>");
 
     private static (int Code, string Out, string Err) Capture(Func<int> run)
     {
@@ -147,15 +160,28 @@ public sealed class CliTests : IDisposable
     [Fact]
     public void Verify_PassesForTheBackup_AndReturns7AfterAByteChanges()
     {
-        Export();
-        Assert.Equal(0, Execute(r => r.ExecuteVerify, "--verify", "--manifestFile", _manifest).Code);
+        // Keys and values that do not exist are listed as failed items, not fatal.
+        (int exported, _, string missing) = Execute(r => r.ExecuteExport, "--export", "--manifestFile", _manifest, "--apps", "AppA,AppR");
+        Assert.Equal(6, exported);
+        Assert.Contains(@"ApsCli\Missing | skipped (not found)", missing);
+        Assert.Contains(@"App\Gone | skipped (not found)", missing);
+        using (JsonDocument report = JsonDocument.Parse(File.ReadAllText(Report("report_export_*.json"))))
+            Assert.Contains(report.RootElement.GetProperty("Items").EnumerateArray(), i =>
+                i.GetProperty("Source").GetString()!.EndsWith(@"App\Sub::Inner") && i.GetProperty("Result").GetString() == "exported");
+
+        (int code, string passed, _) = Execute(r => r.ExecuteVerify, "--verify", "--manifestFile", _manifest);
+        Assert.Equal(0, code);
+        Assert.Contains("3 verified", passed); // registry XML and two files
 
         string copy = Directory.EnumerateFiles(Path.Combine(_dir, "Backup"), "b.txt", SearchOption.AllDirectories).Single();
         byte[] bytes = File.ReadAllBytes(copy);
         bytes[0] ^= 1;
         File.WriteAllBytes(copy, bytes);
 
-        Assert.Equal(7, Execute(r => r.ExecuteVerify, "--verify", "--manifestFile", _manifest, "--apps", "AppB").Code);
+        (code, _, string failed) = Execute(r => r.ExecuteVerify, "--verify", "--manifestFile", _manifest, "--apps", "AppR");
+        Assert.Equal(7, code);
+        Assert.Contains($"[HashMismatch] AppR / File: {copy}", failed);
+        Assert.Contains("1 mismatched", failed);
     }
 
     [Fact]
@@ -180,14 +206,21 @@ public sealed class CliTests : IDisposable
     [Fact]
     public void Simulate_WritesTheDryRunCsv_AndChangesNothing()
     {
-        Export();
+        Export("AppR");
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\ApsCli\App", writable: true)!)
+            key.SetValue("Flags", 5, RegistryValueKind.DWord);
         File.Delete(Path.Combine(_src, "b.txt"));
+        byte[] registryBefore = File.ReadAllBytes(Path.Combine(_dir, "registry.xml"));
 
-        (int code, _, string err) = Execute(r => r.ExecuteImport, "--import", "--simulate", "--manifestFile", _manifest, "--apps", "AppB");
+        (int code, _, string err) = Execute(r => r.ExecuteImport, "--import", "--simulate", "--manifestFile", _manifest, "--apps", "AppR");
 
         Assert.True(code == 0, err);
         Assert.False(File.Exists(Path.Combine(_src, "b.txt")));
-        Assert.Contains("Created", File.ReadAllText(Report("DryRun_*.csv")));
+        Assert.Equal(registryBefore, File.ReadAllBytes(Path.Combine(_dir, "registry.xml")));
+        string[] csv = File.ReadAllLines(Report("DryRun_*.csv"));
+        Assert.Contains("Changed", csv.Single(l => l.Contains("App::Flags")));
+        Assert.Contains("Unchanged", csv.Single(l => l.Contains("App::Name")));
+        Assert.Contains("Created", csv.Single(l => l.Contains("b.txt")));
     }
 
     [Fact]
@@ -198,17 +231,32 @@ public sealed class CliTests : IDisposable
 
         Assert.Equal(0, Execute(r => r.ExecuteComplianceReport, "--generateComplianceReport", "--reportFrom", today, "--reportTo", today).Code);
 
-        Assert.Contains("ExportCompleted", File.ReadAllText(Report("ComplianceReport_*.html")));
+        string html = File.ReadAllText(Report("ComplianceReport_*.html"));
+        Assert.Contains("ExportCompleted", html);
+        Assert.Contains("PASSED", html);
+        Assert.Contains("entries passed integrity verification.", html);
     }
 
     [Fact]
     public void Preflight_Standalone_Returns2WhenTheManifestPathIsMissing()
     {
-        Assert.Equal(2, Execute(r => r.ExecutePreflight, "--preflight").Code);
+        (int code, string summary, _) = Execute(r => r.ExecutePreflight, "--preflight", "--apps", "NoSuchApp,AppA");
+        Assert.Equal(2, code);
+        Assert.Contains("Preflight (Export): Failed", summary);
+        Assert.Contains("[FAIL] DEF_EXISTS:NoSuchApp", summary);
+        Assert.Equal("Error", Severity("preflight_export_*.json", "EXPORT_TARGET"));
+        Assert.Equal("Error", Severity("preflight_export_*.json", "DEF_EXISTS:NoSuchApp"));
+        Assert.Equal("Pass", Severity("preflight_export_*.json", "DEF_SCHEMA:AppA"));
 
-        using JsonDocument report = JsonDocument.Parse(File.ReadAllText(Report("preflight_export_*.json")));
-        JsonElement target = report.RootElement.GetProperty("Checks").EnumerateArray().Single(c => c.GetProperty("CheckId").GetString() == "EXPORT_TARGET");
-        Assert.Equal("Error", target.GetProperty("Severity").GetString());
+        Assert.Equal(2, Execute(r => r.ExecutePreflight, "--preflight", "--import", "--apps", "AppA", "--manifestFile", _manifest).Code);
+        Assert.Equal("Error", Severity("preflight_import_*.json", "MANIFEST_EXISTS"));
+
+        string Severity(string report, string checkId)
+        {
+            using JsonDocument json = JsonDocument.Parse(File.ReadAllText(Report(report)));
+            return json.RootElement.GetProperty("Checks").EnumerateArray()
+                .Single(c => c.GetProperty("CheckId").GetString() == checkId).GetProperty("Severity").GetString()!;
+        }
     }
 
     [Fact]

@@ -1,10 +1,7 @@
 using System.Xml.Linq;
 using AppProfileSafe.Core.Definition;
-using AppProfileSafe.Core.DryRun;
-using AppProfileSafe.Core.Integrity;
 using AppProfileSafe.Core.Mapping;
 using AppProfileSafe.Core.Models;
-using AppProfileSafe.Core.Preflight;
 using AppProfileSafe.Core.Services;
 using AppProfileSafe.Core.Utils;
 using AppProfileSafe.Shared.DependencyInjection;
@@ -17,13 +14,12 @@ using Xunit;
 namespace AppProfileSafe.Tests;
 
 /// <summary>
-/// Export, verify, simulate and import through the services as AddCoreServices joins them, with
+/// Export and import through the services as AddCoreServices joins them, with
 /// the registry stand-in keeping its keys in this test's temp folder.
 /// </summary>
 public sealed class ExportImportTests : IDisposable
 {
     private const string App = "TestApp";
-    private const string KeyPath = @"HKEY_CURRENT_USER\Software\ApsTest";
 
     private readonly string _dir = Directory.CreateTempSubdirectory("aps-export-").FullName;
     private readonly string? _previousRegistryFile = Environment.GetEnvironmentVariable("APS_REGISTRY_FILE");
@@ -77,8 +73,8 @@ public sealed class ExportImportTests : IDisposable
         Get<IDefinitionService>().SaveDefinition(new AppDefinition
         {
             EntryName = App,
-            RegistryKeyPaths = { @"HKCU\Software\ApsTest\App", @"HKCU\Software\ApsTest\Missing" },
-            RegistryValuePaths = { @"HKCU\Software\ApsTest\Other\Solo", @"HKCU\Software\ApsTest\Other\Gone" },
+            RegistryKeyPaths = { @"HKCU\Software\ApsTest\App" },
+            RegistryValuePaths = { @"HKCU\Software\ApsTest\Other\Solo" },
             FolderPaths = { Path.Combine(_src, "folder") },
             FilePaths = { Path.Combine(_src, "single.txt") },
         });
@@ -95,40 +91,11 @@ public sealed class ExportImportTests : IDisposable
 
     private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
-    private Recorder Export()
+    private void Export()
     {
-        var recorder = new Recorder();
         var exporter = Get<IExportService>();
-        Assert.True(exporter.ExportApplications([App], _manifest, recorder));
+        Assert.True(exporter.ExportApplications([App], _manifest, new Recorder()));
         Assert.Empty(exporter.FailedRegistryExports);
-        return recorder;
-    }
-
-    [Fact]
-    public void Export_ThenVerify_PassesUntilOneBackedUpByteChanges()
-    {
-        Recorder progress = Export();
-
-        // Keys and values that do not exist are reported, not fatal.
-        Assert.Contains(progress.Items, i => i.Source.EndsWith(@"ApsTest\Missing") && i.Result == "skipped (not found)");
-        Assert.Contains(progress.Items, i => i.Source.EndsWith(@"Other\Gone") && i.Result == "skipped (not found)");
-        Assert.Contains(progress.Items, i => i.Source.EndsWith(@"App\Sub::Inner") && i.Result == "exported");
-
-        var verifier = Get<IBackupVerifier>();
-        BackupVerificationResult passed = verifier.VerifyBackup(_manifest);
-        Assert.True(passed.IsValid);
-        Assert.Equal(4, passed.VerifiedCount); // registry XML and three files
-
-        string copy = Directory.EnumerateFiles(Path.Combine(_dir, "Backup", "Backup1"), "single.txt", SearchOption.AllDirectories).Single();
-        byte[] bytes = File.ReadAllBytes(copy);
-        bytes[0] ^= 1;
-        File.WriteAllBytes(copy, bytes);
-
-        BackupVerificationResult failed = verifier.VerifyBackup(_manifest);
-        Assert.False(failed.IsValid);
-        BackupVerificationFailure mismatch = Assert.Single(failed.Failures);
-        Assert.Equal(BackupVerificationIssue.HashMismatch, mismatch.Issue);
-        Assert.Equal(copy, mismatch.BackupPath);
     }
 
     [Fact]
@@ -182,47 +149,6 @@ public sealed class ExportImportTests : IDisposable
         Assert.Equal(7, sub.GetValue("Inner"));
         using RegistryKey other = Registry.CurrentUser.OpenSubKey(@"Software\ApsRestored\Other")!;
         Assert.Equal("solo", other.GetValue("Solo"));
-    }
-
-    [Fact]
-    public void Simulation_ReportsCreatedChangedUnchanged_AndWritesNothing()
-    {
-        Export();
-        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\ApsTest\App", writable: true)!)
-            key.SetValue("Flags", 5, RegistryValueKind.DWord);
-        File.Delete(Path.Combine(_src, "single.txt"));
-        byte[] registryBefore = File.ReadAllBytes(Path.Combine(_dir, "registry.xml"));
-
-        var progress = new Recorder();
-        Get<IImportService>().ImportApplications(new ImportOptions { ManifestFilePath = _manifest, ProgressCallback = progress, IsSimulation = true });
-        DiffReport report = Get<IDryRunService>().Analyze(_manifest);
-
-        Assert.All(progress.Items, i => Assert.StartsWith("simulated", i.Result));
-        Assert.Equal(DiffAction.Changed, report.Items.Single(i => i.Path == KeyPath + @"\App::Flags").Action);
-        Assert.Equal(DiffAction.Unchanged, report.Items.Single(i => i.Path == KeyPath + @"\App::Lines").Action);
-        Assert.Equal(DiffAction.Created, report.Items.Single(i => i.Path == Path.Combine(_src, "single.txt")).Action);
-        Assert.False(File.Exists(Path.Combine(_src, "single.txt")));
-        Assert.Equal(registryBefore, File.ReadAllBytes(Path.Combine(_dir, "registry.xml")));
-    }
-
-    [Fact]
-    public void Preflight_FlagsMissingDefinitionAndMissingManifest()
-    {
-        var preflight = Get<IPreflightService>();
-
-        PreflightReport export = preflight.RunExportPreflight(["NoSuchApp", App], _manifest, skipLicenseCheck: true);
-        Assert.Equal(PreflightSeverity.Error, export.Checks.Single(c => c.CheckId == "DEF_EXISTS:NoSuchApp").Severity);
-        Assert.Equal(PreflightSeverity.Pass, export.Checks.Single(c => c.CheckId == "DEF_SCHEMA:" + App).Severity);
-
-        PreflightReport import = preflight.RunImportPreflight([App], _manifest, skipLicenseCheck: true);
-        Assert.Equal(PreflightSeverity.Error, import.Checks.Single(c => c.CheckId == "MANIFEST_EXISTS").Severity);
-        Assert.True(import.HasErrors);
-        Assert.Equal("Failed", import.Result);
-        Assert.Contains("[FAIL] MANIFEST_EXISTS", import.ToSummary());
-
-        string json = Path.Combine(_dir, "Reports", "preflight.json");
-        import.SaveJson(json);
-        Assert.Contains("\"Severity\": \"Error\"", File.ReadAllText(json));
     }
 
     [Theory]
