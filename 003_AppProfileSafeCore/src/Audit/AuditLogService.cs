@@ -1,9 +1,9 @@
 using System.Globalization;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using AppProfileSafe.Core.Events;
+using AppProfileSafe.Core.Events.Formatters;
 using AppProfileSafe.Core.Events.Pipeline;
 using AppProfileSafe.Shared.Logging;
 using AppProfileSafe.Shared.Utils;
@@ -22,10 +22,7 @@ public sealed class AuditLogService : IAuditLogService
     private const string Component = nameof(AuditLogService);
     private static readonly TimeSpan LockTimeout = TimeSpan.FromSeconds(10);
 
-    // Both are the same for every entry of a process, so they are worked out once, at the first entry.
-    private static readonly Lazy<string> ProcessVersion = new(ApplicationVersion);
-
-    // The GUI is the process that has WPF loaded.
+    // The GUI is the process that has WPF loaded; worked out once, at the process's first entry.
     private static readonly Lazy<InterfaceType> ProcessInterface = new(() =>
         AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework")
             ? InterfaceType.GUI
@@ -203,7 +200,7 @@ public sealed class AuditLogService : IAuditLogService
 
         entry.MachineName = Environment.MachineName;
         entry.OsVersion = Environment.OSVersion.VersionString;
-        entry.ApplicationVersion = ProcessVersion.Value;
+        entry.ApplicationVersion = SiemMessageFormatter.ProductVersion;
         entry.Interface = ProcessInterface.Value;
 
         // The trail is read one line per row, so no field may hold a line break.
@@ -267,19 +264,6 @@ public sealed class AuditLogService : IAuditLogService
         Add("RegistryKeys", info.RegistryKeys);
         Add("RegistryValues", info.RegistryValues);
         return sb.ToString();
-    }
-
-    private static string ApplicationVersion()
-    {
-        Assembly assembly = Assembly.GetEntryAssembly() ?? typeof(AuditLogService).Assembly;
-        string? informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-        if (!string.IsNullOrWhiteSpace(informational))
-        {
-            int plus = informational.IndexOf('+');
-            return plus > 0 ? informational[..plus] : informational;
-        }
-
-        return assembly.GetName().Version?.ToString() ?? string.Empty;
     }
 
     private static string FolderHash(string folder)

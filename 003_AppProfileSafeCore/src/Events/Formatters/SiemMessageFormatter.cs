@@ -23,9 +23,10 @@ namespace AppProfileSafe.Core.Events.Formatters
         public const string DefaultProduct = "AppProfileSafe";
 
         /// <summary>
-        /// Resolved once at type initialisation and reused for every CEF and LEEF header.
+        /// Resolved once at type initialisation and reused for every CEF and LEEF header and every
+        /// audit entry.
         /// </summary>
-        private static readonly string ProductVersion = ResolveProductVersion();
+        internal static readonly string ProductVersion = ResolveProductVersion();
 
         /// <summary>
         /// Must match the delimiter declared in the LEEF header, and EscapeLeefValue turns tabs
