@@ -72,8 +72,7 @@ public sealed class ConsoleProgressReporter : IProgressCallback
 
         string status = success ? "Success" : "Error";
         const string type = "Registry";
-        // The path fills both the second and third fields and appName is never written.
-        Writer.WriteLine($"{type}|{registryPath}|{registryPath}|{status}");
+        Writer.WriteLine($"{type}|{appName}|{registryPath}|{status}");
     }
 
     public void ReportFileOperation(string appName, string message, bool success)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using AppProfileSafe.Core.Audit;
 using AppProfileSafe.Core.Events;
 using AppProfileSafe.Core.Events.Pipeline;
@@ -125,6 +126,34 @@ public sealed class AuditTests : IDisposable
 
         var started = reports.Query(written[1].TimestampUtc, null, action: AuditAction.ExportStarted);
         Assert.Equal(new[] { "C", "D" }, started.Select(e => e.Target));
+        Assert.Equal(1, reports.GetSummary().ExportCount);
+
+        // A timestamp carrying a zone designator is read as the UTC time it names.
+        string file = Directory.GetFiles(AuditFolder, "audit_*.csv").Single();
+        string stamp = written[0].TimestampUtc.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
+        File.WriteAllText(file, File.ReadAllText(file).Replace(stamp, stamp + "Z"));
+        var first = reports.ReadAllEntries()[0];
+        Assert.Equal(DateTimeKind.Utc, first.TimestampUtc.Kind);
+        Assert.Equal(written[0].TimestampUtc, first.TimestampUtc);
+    }
+
+    [Fact]
+    public void Retention_DeletesTheLogsDiffCsv_ButNothingOutsideTheAuditFolder()
+    {
+        var service = Write(Store(), (AuditAction.ImportCompleted, "A")).Service;
+        service.LogAudit(AuditAction.ImportCompleted, "B", true, details: "Imported 1 applications | DiffCSV=diff.csv");
+        service.LogAudit(AuditAction.ImportCompleted, "C", true, details: "Imported 1 applications | DiffCSV=../outside.csv");
+        File.WriteAllText(Path.Combine(AuditFolder, "diff.csv"), "x");
+        File.WriteAllText(Path.Combine(_dir, "outside.csv"), "x");
+        string log = Directory.GetFiles(AuditFolder, "audit_*.csv").Single();
+        File.SetLastWriteTimeUtc(log, new DateTime(2000, 1, 31, 0, 0, 0, DateTimeKind.Utc));
+
+        var policy = new RetentionPolicy { RetentionDays = 30, ArchiveBeforeDelete = false, DeleteOldLogs = true };
+        var result = new AuditRetentionService(_logger, AuditFolder).ApplyRetentionPolicy(policy);
+
+        Assert.Equal(new[] { Path.GetFileName(log) }, result.DeletedFiles);
+        Assert.False(File.Exists(Path.Combine(AuditFolder, "diff.csv")));
+        Assert.True(File.Exists(Path.Combine(_dir, "outside.csv")));
     }
 
     [Fact]

@@ -343,4 +343,12 @@ public sealed class CliTests : IDisposable
         collector.ReportDetailedProgressEx("App", "File", "/t", null, null, result);
         Assert.Equal(failed ? 1 : 0, collector.FailureCount);
     }
+
+    [Fact]
+    public void ProgressReporter_RegistryLine_NamesTheAppAndThePath()
+    {
+        var output = new StringWriter();
+        new ConsoleProgressReporter(false, output).ReportRegistryOperation("App", @"HKCU\Software\X", true);
+        Assert.Equal(@"Registry|App|HKCU\Software\X|Success", output.ToString().TrimEnd());
+    }
 }

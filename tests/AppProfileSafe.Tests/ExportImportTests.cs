@@ -151,6 +151,41 @@ public sealed class ExportImportTests : IDisposable
         Assert.Equal("solo", other.GetValue("Solo"));
     }
 
+    [Fact]
+    public void Import_RefusesAHiveChangeForAValue_AndATargetBelowALinkedFolder()
+    {
+        Export();
+        string elsewhere = Directory.CreateDirectory(Path.Combine(_dir, "elsewhere")).FullName;
+        string link = Path.Combine(_dir, "link");
+        Directory.CreateSymbolicLink(link, elsewhere);
+        string mappingFile = Path.Combine(_dir, "Mappings", "cross.xml");
+        var writer = new MappingService(Get<IAppPaths>());
+        writer.RegistryMappings.Add(new MappingRule { Pattern = @"HKEY_CURRENT_USER\Software\ApsTest\Other", Replacement = @"HKEY_LOCAL_MACHINE\Software\ApsTest\Other" });
+        writer.FileMappings.Add(new MappingRule { Pattern = _src, Replacement = Path.Combine(link, "new") });
+        writer.SaveMappings(mappingFile);
+        var mapping = Get<IMappingService>();
+        mapping.LoadMappings(mappingFile);
+
+        var progress = new Recorder();
+        Get<IImportService>().ImportApplications(new ImportOptions { ManifestFilePath = _manifest, MappingService = mapping, ProgressCallback = progress });
+
+        Assert.Contains(progress.Items, i => i.Type == "Value" && i.Result == "Failed (hive change refused)");
+        Assert.Null(Registry.LocalMachine.OpenSubKey(@"Software\ApsTest\Other"));
+        Assert.Contains(progress.Items, i => i.Result == "Skipped (reparse point)");
+        Assert.Empty(Directory.EnumerateFileSystemEntries(elsewhere));
+    }
+
+    [Fact]
+    public void Import_WithDryRunFilter_LeavesADeselectedStandaloneValueAlone()
+    {
+        Export();
+        Registry.CurrentUser.DeleteSubKeyTree(@"Software\ApsTest\Other", throwOnMissingSubKey: true);
+
+        Get<IImportService>().ImportApplications(new ImportOptions { ManifestFilePath = _manifest, ProgressCallback = new Recorder(), DryRunFilter = new() });
+
+        Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\ApsTest\Other"));
+    }
+
     [Theory]
     [InlineData("REG_DWORD", "<NumberValue>4294967295</NumberValue>", "4294967295")]
     [InlineData("REG_QWORD", "<NumberValue>18446744073709551615</NumberValue>", "18446744073709551615")]

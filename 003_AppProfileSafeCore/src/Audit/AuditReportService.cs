@@ -142,8 +142,8 @@ public sealed class AuditReportService
     /// <summary>Gets a summary of audit log statistics.</summary>
     public AuditSummary GetSummary(DateTime? startDate = null, DateTime? endDate = null)
     {
-        // Export and import counts include the Started actions as well as the Completed ones, so
-        // one full run can be counted twice.
+        // Export and import counts take only the completion actions, so a run that writes a
+        // Started and a Completed entry counts once.
         var entries = Query(startDate, endDate);
 
         return new AuditSummary
@@ -151,8 +151,8 @@ public sealed class AuditReportService
             TotalEntries = entries.Count,
             SuccessCount = entries.Count(e => e.Success),
             FailureCount = entries.Count(e => !e.Success),
-            ExportCount = entries.Count(e => e.Action == AuditAction.ExportCompleted || e.Action == AuditAction.ExportCompletedWithErrors || e.Action == AuditAction.ExportStarted),
-            ImportCount = entries.Count(e => e.Action == AuditAction.ImportCompleted || e.Action == AuditAction.ImportCompletedWithErrors || e.Action == AuditAction.ImportStarted),
+            ExportCount = entries.Count(e => e.Action == AuditAction.ExportCompleted || e.Action == AuditAction.ExportCompletedWithErrors),
+            ImportCount = entries.Count(e => e.Action == AuditAction.ImportCompleted || e.Action == AuditAction.ImportCompletedWithErrors),
             UniqueUsers = entries.Select(e => e.UserId).Distinct().Count(),
             DateRange = entries.Any()
                 ? FormattableString.Invariant($"{entries.Min(e => e.TimestampUtc):yyyy-MM-dd} to {entries.Max(e => e.TimestampUtc):yyyy-MM-dd}")
@@ -185,7 +185,7 @@ public sealed class AuditReportService
             // becomes 0, and a bad count becomes null.
             var entry = new AuditEntry
             {
-                TimestampUtc = DateTime.Parse(Field("TimestampUtc"), CultureInfo.InvariantCulture),
+                TimestampUtc = DateTime.Parse(Field("TimestampUtc"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal),
                 SequenceNumber = long.Parse(Field("SequenceNumber"), CultureInfo.InvariantCulture),
                 UserId = Field("UserId"),
                 UserSid = Field("UserSid"),

@@ -236,11 +236,11 @@ public sealed class AuditRetentionService
                 if (string.IsNullOrWhiteSpace(diffCsvFileName))
                     continue;
 
-                // The name is resolved against the log's own folder, so a rooted or ".."-relative
-                // name points outside it.
-                string diffCsvFilePath = Path.Combine(auditDir, diffCsvFileName);
+                // The name is resolved against the log's own folder; a rooted or ".."-relative
+                // name that leaves it is refused by SafeCombine and nothing is deleted.
                 try
                 {
+                    string diffCsvFilePath = PathGuard.SafeCombine(auditDir, diffCsvFileName);
                     if (File.Exists(diffCsvFilePath))
                     {
                         File.Delete(diffCsvFilePath);

@@ -183,11 +183,12 @@ namespace AppProfileSafe.Core.FileSystem
                     if (IsReparsePoint(targetPath)) return true;
                 }
 
-                // Walk up the ancestor chain.
+                // Walk up the whole ancestor chain; missing folders are passed over, so an existing
+                // reparse ancestor above them is still found.
                 DirectoryInfo dir = Directory.GetParent(targetPath);
-                while (dir != null && dir.Exists)
+                while (dir != null)
                 {
-                    if ((dir.Attributes & FileAttributes.ReparsePoint) != 0) return true;
+                    if (dir.Exists && (dir.Attributes & FileAttributes.ReparsePoint) != 0) return true;
                     dir = dir.Parent;
                 }
 

@@ -232,8 +232,8 @@ public sealed class MappingService : IMappingService
 
             try
             {
-                // Only the pattern is escaped. "$" in a replacement still acts as a substitution
-                // token for String rules.
+                // String rules escape the pattern and, below, the "$" of the replacement, so both
+                // are taken literally.
                 var pattern = rule.Type == AppProfileSafe.Core.Models.PatternType.String
                     ? Regex.Escape(rule.Pattern)
                     : rule.Pattern;
@@ -241,6 +241,8 @@ public sealed class MappingService : IMappingService
                 // Variables are expanded on every call, so results follow the current process
                 // environment, not the one at load time.
                 var replacement = ExpandEnvironmentVariables(rule.Replacement ?? string.Empty);
+                if (rule.Type == AppProfileSafe.Core.Models.PatternType.String)
+                    replacement = replacement.Replace("$", "$$");
 
                 // No timeout is passed, so a costly regex runs to completion on each input.
                 result = Regex.Replace(result, pattern, replacement, RegexOptions.None);

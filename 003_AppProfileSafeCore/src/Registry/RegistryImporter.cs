@@ -172,9 +172,8 @@ namespace AppProfileSafe.Core.Registry
             try
             {
                 // Existence is probed before CreateOrOpenRegistryKey, because after that call the
-                // key always exists outside simulation. The probe runs only when a change
-                // collector is present, so without one every key reports "Created".
-                bool keyAlreadyExisted = _changeCollector != null && RegistryKeyExistsReadOnly(dstKeyPath);
+                // key always exists outside simulation.
+                bool keyAlreadyExisted = RegistryKeyExistsReadOnly(dstKeyPath);
 
                 using RegistryKey? key = CreateOrOpenRegistryKey(dstKeyPath, writable: true, isSimulation);
 
@@ -474,10 +473,39 @@ namespace AppProfileSafe.Core.Registry
                 return;
             }
 
+            // Security: as for keys, the mapping must stay within the source hive.
+            if (!IsSameHive(normalizedSource, mappedKeyPath))
+            {
+                _logger.LogError("RegistryImporter",
+                    $"{_modeText}: SECURITY — mapping would move '{sourceFullPath}' into a different " +
+                    $"registry hive ('{mappedFullPath}'). Skipped.");
+                progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedKeyPath + "::" + mappedValueName,
+                    string.Empty, string.Empty, "Failed (hive change refused)");
+                _changeCollector?.Record(new DiffItem
+                {
+                    App = entryName,
+                    Type = DiffItemType.RegValue,
+                    Path = mappedKeyPath + "::" + mappedValueName,
+                    Action = DiffAction.Error,
+                    OldValue = sourceFullPath,
+                    NewValue = "mapping crosses hive boundary — refused",
+                });
+                return;
+            }
+
+            // DryRun-UI: Skip this value if user deselected it in the preview
+            if (_dryRunFilter != null && !_dryRunFilter.Contains((entryName, "RegValue", mappedKeyPath + "::" + mappedValueName)))
+            {
+                _logger.LogInfo("RegistryImporter", $"{_modeText}: Skipped (DryRun filter): {mappedFullPath}");
+                progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedKeyPath + "::" + mappedValueName,
+                    string.Empty, string.Empty, "Skipped");
+                return;
+            }
+
             try
             {
-                // Unlike key import, standalone values skip the hive check and the dry-run filter
-                // and do not record a Created or Unchanged diff for the key itself.
+                // Unlike key import, standalone values do not record a Created or Unchanged diff
+                // for the key itself.
                 using var key = CreateOrOpenRegistryKey(mappedKeyPath, writable: true, isSimulation);
                 if (!isSimulation && key == null)
                 {
@@ -926,20 +954,17 @@ namespace AppProfileSafe.Core.Registry
         private static string FormatNewValueForDiff(
             string valueType, List<string> stringVals, string? num, string? bin)
         {
-            // The text is built from the XML type name as written, not upper-cased, while the
-            // read-back side always emits the canonical upper-case prefix. A lower-case "reg_sz"
-            // in the export therefore never compares equal to the read-back and reports a
-            // verification mismatch and a Changed diff. DWORD and QWORD use the raw XML number
-            // text: "0x10" or "007" is written by ParseU64 as 0 or 7 but displayed as typed here,
-            // so the comparison depends on the export holding plain decimal.
+            // The text uses the canonical upper-case prefix and, for DWORD and QWORD, the number
+            // as ParseU64 and WriteRegistryValue store it, so it compares equal to the read-back
+            // of a correct write. Unrecognised types are written as binary and labelled so.
             return valueType.ToUpperInvariant() switch
             {
-                "REG_SZ" => valueType + ":" + (stringVals.FirstOrDefault() ?? string.Empty),
-                "REG_EXPAND_SZ" => valueType + ":" + (stringVals.FirstOrDefault() ?? string.Empty),
-                "REG_MULTI_SZ" => valueType + ":" + string.Join("|", stringVals),
-                "REG_DWORD" => valueType + ":" + (num ?? "0"),
-                "REG_QWORD" => valueType + ":" + (num ?? "0"),
-                _ => valueType + ":" + (bin ?? string.Empty)
+                "REG_SZ" => "REG_SZ:" + (stringVals.FirstOrDefault() ?? string.Empty),
+                "REG_EXPAND_SZ" => "REG_EXPAND_SZ:" + (stringVals.FirstOrDefault() ?? string.Empty),
+                "REG_MULTI_SZ" => "REG_MULTI_SZ:" + string.Join("|", stringVals),
+                "REG_DWORD" => "REG_DWORD:" + unchecked((uint)ParseU64(num)),
+                "REG_QWORD" => "REG_QWORD:" + ParseU64(num),
+                _ => "REG_BINARY:" + (bin ?? string.Empty)
             };
         }
     }

@@ -148,30 +148,17 @@ public sealed class ImportService : IImportService
                 _logger.LogInfo("ImportService", "*** SIMULATION MODE - No actual changes will be made ***");
             }
 
-            // A missing manifest gets its own ImportFailed audit entry here, and the outer catch
-            // then writes a second ImportFailed entry when the exception reaches it.
+            // A missing manifest gets its ImportFailed audit entry from the outer catch.
             if (!File.Exists(manifestFilePath))
             {
                 _logger.LogError("ImportService", $"Manifest file not found: {manifestFilePath}");
-
-                if (!isSimulation)
-                {
-                    _auditLogService?.LogAudit(
-                        action: AuditAction.ImportFailed,
-                        target: appsList,
-                        success: false,
-                        details: "Manifest file not found",
-                        durationMs: sw.ElapsedMilliseconds,
-                        errorMessage: "File not found");
-                }
-
                 throw new FileNotFoundException("Manifest.xml not found.", manifestFilePath);
             }
 
             // The export root is the folder holding the manifest. For example,
             // D:\Exports\manifest.xml gives D:\Exports as the root and D:\Exports\APS as the data
             // folder.
-            string? exportRoot = Path.GetDirectoryName(manifestFilePath);
+            string? exportRoot = Path.GetDirectoryName(Path.GetFullPath(manifestFilePath));
             if (string.IsNullOrWhiteSpace(exportRoot))
             {
                 _logger.LogError("ImportService", "Cannot determine export root directory.");
@@ -228,8 +215,16 @@ public sealed class ImportService : IImportService
                 if (entriesToProcess.Count == 0)
                 {
                     _logger.LogWarning("ImportService", "No matching applications found in manifest.");
-                    // This return skips the completion and failure audit entries, so a real import
-                    // with no matches leaves only the ImportStarted record.
+                    if (!isSimulation)
+                    {
+                        _auditLogService?.LogAudit(
+                            action: AuditAction.ImportFailed,
+                            target: appsList,
+                            success: false,
+                            details: "No matching applications found in manifest",
+                            durationMs: sw.ElapsedMilliseconds,
+                            errorMessage: "No matching applications found in manifest");
+                    }
                     return;
                 }
             }

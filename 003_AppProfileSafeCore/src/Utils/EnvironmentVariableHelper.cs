@@ -32,7 +32,10 @@ public static class EnvironmentVariableHelper
         envValues.Sort((a, b) => b.Value.Length.CompareTo(a.Value.Length));
         foreach (var (name, val) in envValues)
         {
-            if (path.StartsWith(val, StringComparison.OrdinalIgnoreCase))
+            // The value must end at a path separator, so a sibling folder that only begins with
+            // it (C:\Users\Ann2 for C:\Users\Ann) is not replaced mid-name.
+            if (path.StartsWith(val, StringComparison.OrdinalIgnoreCase)
+                && (path.Length == val.Length || path[val.Length] is '\\' or '/' || val[^1] is '\\' or '/'))
             {
                 var rest = path.Substring(val.Length);
                 return "%" + name + "%" + rest;

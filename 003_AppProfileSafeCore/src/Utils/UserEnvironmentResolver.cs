@@ -74,7 +74,6 @@ public static class UserEnvironmentResolver
     {
         try
         {
-            // TryGetJoinDomainName also reports a "workgroup" join name as joined.
             TryGetJoinDomainName(out var isDomainJoined);
             return isDomainJoined;
         }
@@ -175,7 +174,7 @@ public static class UserEnvironmentResolver
         var joinedDomain = TryGetJoinDomainName(out var isDomainJoined);
         if (isDomainJoined && !string.IsNullOrWhiteSpace(joinedDomain))
         {
-            if (LooksLikeDnsName(joinedDomain) || string.Equals(joinedDomain, "workgroup", StringComparison.OrdinalIgnoreCase))
+            if (LooksLikeDnsName(joinedDomain))
                 return NormalizeDnsName(joinedDomain);
         }
 
@@ -239,13 +238,9 @@ public static class UserEnvironmentResolver
             if (status != 0 || nameBuffer == IntPtr.Zero)
                 return null;
 
-            // Only a domain-name join status counts as joined, except that a name equal to
-            // "workgroup" also sets it.
+            // Only a domain-name join status counts as joined.
             isDomainJoined = joinStatus == NetJoinStatus.NetSetupDomainName;
-            var name = Marshal.PtrToStringUni(nameBuffer);
-            if (string.Equals(name, "workgroup", StringComparison.OrdinalIgnoreCase))
-                isDomainJoined = true;
-            return name;
+            return Marshal.PtrToStringUni(nameBuffer);
         }
         catch
         {

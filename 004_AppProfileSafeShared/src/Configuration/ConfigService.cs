@@ -69,10 +69,10 @@ public sealed class ConfigService : IConfigService
         var appRoot = Path.GetDirectoryName(settingsXmlPath)
             ?? throw new InvalidOperationException("Unable to resolve the directory of settings.xml.");
 
-        // Without a custom folder the schema is looked for beside settings.xml, not beside the
-        // executable, even though SchemaFolder reports the executable's Schema folder.
+        // Without a custom folder the schema is looked for beside the executable first, then
+        // beside settings.xml, as LoadXmlValues does.
         var schemaPath = schemaFolder is null
-            ? ResolveSchemaPath(appRoot)
+            ? ResolveSchemaPath(AppContext.BaseDirectory) ?? ResolveSchemaPath(appRoot)
             : ResolveSchemaPath(_schemaFolder);
         XDocument document;
 

@@ -245,13 +245,13 @@ public class NdjsonEventQueueStore : IEventQueueStore, IDisposable
         entry.ResolvedUtc = null;
         entry.ResolvedComment = null;
 
-        // The dead-letter file is rewritten before the queue append, so a failed append loses the
-        // entry from both files.
-        deadLetters.Remove(entry);
-        WriteAllAtomic(_deadLetterPath, deadLetters);
-
+        // The entry is appended to the queue before the dead-letter file is rewritten, so a failed
+        // append leaves it dead-lettered instead of losing it from both files.
         var json = JsonSerializer.Serialize(entry);
         File.AppendAllText(_queuePath, json + Environment.NewLine);
+
+        deadLetters.Remove(entry);
+        WriteAllAtomic(_deadLetterPath, deadLetters);
     });
 
     /// <summary>
