@@ -571,8 +571,9 @@ public sealed class DryRunService : IDryRunService
 
             case "REG_BINARY":
             default:
+                // Unrecognised types are imported as binary, so they are labelled so.
                 var b64 = valueEl.Element(ns + "BinaryValueBase64")?.Value ?? string.Empty;
-                return valueType.ToUpperInvariant() + ":" + b64;
+                return "REG_BINARY:" + b64;
         }
     }
 
