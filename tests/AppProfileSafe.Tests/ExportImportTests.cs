@@ -118,8 +118,11 @@ public sealed class ExportImportTests : IDisposable
         // Saved through MappingService, which validates it against the Mappings schema.
         var writer = new MappingService(Get<IAppPaths>());
         writer.RegistryMappings.Add(new MappingRule { Pattern = @"Software\ApsTest", Replacement = @"Software\ApsRestored" });
+        writer.RegistryMappings.Add(new MappingRule { Pattern = "ApsRestored", Replacement = "ApsWrong", Enabled = false });
         writer.FileMappings.Add(new MappingRule { Pattern = _src, Replacement = dst });
         writer.SaveMappings(mappingFile);
+        // The schema's boolean form "0" switches a rule off as "false" does.
+        File.WriteAllText(mappingFile, File.ReadAllText(mappingFile).Replace("Enabled=\"false\"", "Enabled=\"0\""));
 
         var mapping = Get<IMappingService>();
         mapping.LoadMappings(mappingFile);

@@ -131,7 +131,7 @@ public sealed class AuditIntegrityService
         return files.OrderBy(f => f[0].Sequence).SelectMany(f => f).ToList();
     }
 
-    private static string[] ReadAllLinesShared(string path)
+    internal static string[] ReadAllLinesShared(string path)
     {
         // Another process may be appending; read without blocking it.
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);

@@ -67,7 +67,7 @@ public sealed class AuditReportService
             return entries;
 
         // Read all lines, parse the header to get column positions
-        var allLines = File.ReadAllLines(filePath);
+        var allLines = AuditIntegrityService.ReadAllLinesShared(filePath);
         // A header with no data rows, or an empty file, gives an empty list instead of an error.
         if (allLines.Length < 2)
             return entries;

@@ -289,8 +289,9 @@ public sealed class MappingService : IMappingService
 
         var enabledAttr = ruleEl.Attribute("Enabled");
         var enabled = true;
-        // A missing or unparseable Enabled attribute counts as enabled.
-        if (enabledAttr != null && bool.TryParse(enabledAttr.Value, out var isEnabled))
+        // A missing or unparseable Enabled attribute counts as enabled. The schema's boolean also
+        // allows "0" and "1".
+        if (enabledAttr != null && bool.TryParse(enabledAttr.Value.Trim() switch { "0" => "false", "1" => "true", var v => v }, out var isEnabled))
         {
             enabled = isEnabled;
         }

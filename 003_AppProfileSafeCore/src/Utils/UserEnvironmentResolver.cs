@@ -74,8 +74,10 @@ public static class UserEnvironmentResolver
     {
         try
         {
-            TryGetJoinDomainName(out var isDomainJoined);
-            return isDomainJoined;
+            // TryGetJoinDomainName also reports a "workgroup" join name as joined; a machine in
+            // that workgroup is not domain-joined.
+            var joinName = TryGetJoinDomainName(out var isDomainJoined);
+            return isDomainJoined && !string.Equals(joinName, "workgroup", StringComparison.OrdinalIgnoreCase);
         }
         catch
         {
@@ -174,7 +176,7 @@ public static class UserEnvironmentResolver
         var joinedDomain = TryGetJoinDomainName(out var isDomainJoined);
         if (isDomainJoined && !string.IsNullOrWhiteSpace(joinedDomain))
         {
-            if (LooksLikeDnsName(joinedDomain))
+            if (LooksLikeDnsName(joinedDomain) || string.Equals(joinedDomain, "workgroup", StringComparison.OrdinalIgnoreCase))
                 return NormalizeDnsName(joinedDomain);
         }
 
@@ -238,9 +240,13 @@ public static class UserEnvironmentResolver
             if (status != 0 || nameBuffer == IntPtr.Zero)
                 return null;
 
-            // Only a domain-name join status counts as joined.
+            // Only a domain-name join status counts as joined, except that a name equal to
+            // "workgroup" also sets it.
             isDomainJoined = joinStatus == NetJoinStatus.NetSetupDomainName;
-            return Marshal.PtrToStringUni(nameBuffer);
+            var name = Marshal.PtrToStringUni(nameBuffer);
+            if (string.Equals(name, "workgroup", StringComparison.OrdinalIgnoreCase))
+                isDomainJoined = true;
+            return name;
         }
         catch
         {
