@@ -212,7 +212,9 @@ public sealed class RegistryKey : IDisposable
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
                 string temp = path + ".tmp";
-                root.Save(temp);
+                // Carriage returns in values are kept as character references, so they survive a reload.
+                using (var writer = System.Xml.XmlWriter.Create(temp, new() { Indent = true, NewLineHandling = System.Xml.NewLineHandling.Entitize }))
+                    root.Save(writer);
                 File.Move(temp, path, overwrite: true);
             }
             return result;

@@ -58,6 +58,7 @@ public sealed class ExportImportTests : IDisposable
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\ApsTest\App"))
         {
             key.SetValue("", "default", RegistryValueKind.String);
+            key.SetValue("Text", "a\r\nb", RegistryValueKind.String);
             key.SetValue("Expand", "%APS_UNSET%\\x", RegistryValueKind.ExpandString);
             key.SetValue("Lines", new[] { "one", "two" }, RegistryValueKind.MultiString);
             key.SetValue("Flags", -1, RegistryValueKind.DWord);
@@ -142,6 +143,7 @@ public sealed class ExportImportTests : IDisposable
 
         using RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\ApsRestored\App")!;
         Assert.Equal("default", key.GetValue(""));
+        Assert.Equal("a\r\nb", key.GetValue("Text"));
         Assert.Equal(RegistryValueKind.ExpandString, key.GetValueKind("Expand"));
         Assert.Equal("%APS_UNSET%\\x", key.GetValue("Expand", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
         Assert.Equal(new[] { "one", "two" }, key.GetValue("Lines"));
@@ -176,6 +178,27 @@ public sealed class ExportImportTests : IDisposable
         Assert.Null(Registry.LocalMachine.OpenSubKey(@"Software\ApsTest\Other"));
         Assert.Contains(progress.Items, i => i.Result == "Skipped (reparse point)");
         Assert.Empty(Directory.EnumerateFileSystemEntries(elsewhere));
+    }
+
+    [Fact]
+    public void Import_OfAPathWithAVariableUnsetHere_FailsInsteadOfWritingARelativePath()
+    {
+        Environment.SetEnvironmentVariable("APS_PROBE", _src);
+        try
+        {
+            Get<IDefinitionService>().SaveDefinition(new AppDefinition { EntryName = "VarApp", FilePaths = { Path.Combine("%APS_PROBE%", "single.txt") } });
+            Assert.True(Get<IExportService>().ExportApplications(["VarApp"], _manifest, new Recorder()));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("APS_PROBE", null);
+        }
+
+        var progress = new Recorder();
+        Get<IImportService>().ImportApplications(new ImportOptions { ManifestFilePath = _manifest, ProgressCallback = progress });
+
+        Assert.Contains(progress.Items, i => i.Type == "File" && i.Result == "Failed (unresolved path)");
+        Assert.False(Directory.Exists("%APS_PROBE%"));
     }
 
     [Fact]

@@ -105,6 +105,8 @@ namespace AppProfileSafe.Core.FileSystem
                 catch (Exception ex)
                 {
                     _logger.LogError("FileImporter", $"{_modeText}: Restore failed for item Origin='{it.OriginPath}', Safe='{it.SafePath}': {ex.Message}");
+                    progressCallback.ReportDetailedProgressEx(entryName, it.ItemType == FileSystemItemType.Folder ? "Folder" : "File",
+                        it.OriginPath ?? string.Empty, string.Empty, string.Empty, "Failed (error)");
                 }
             }
         }
@@ -138,6 +140,15 @@ namespace AppProfileSafe.Core.FileSystem
             {
                 _logger.LogInfo("FileImporter", _modeText + ": Skipped (DryRun filter): " + target);
                 progressCallback.ReportDetailedProgressEx(entryName, itemTypeStr, target, "", "", "Skipped");
+                return;
+            }
+
+            // A variable that is not set on this machine stays as literal text and leaves a
+            // relative path, which would land in the working directory.
+            if (!Path.IsPathFullyQualified(target))
+            {
+                _logger.LogError("FileImporter", _modeText + ": Target path is not absolute (unresolved variable?): " + target);
+                progressCallback.ReportDetailedProgressEx(entryName, itemTypeStr, target, "", "", "Failed (unresolved path)");
                 return;
             }
 

@@ -19,7 +19,7 @@ public static class AtomicFileWriter
         string tempPath = CreateTempPath(path);
         try
         {
-            var settings = new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true };
+            var settings = new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true, NewLineHandling = NewLineHandling.Entitize };
             using (var writer = XmlWriter.Create(tempPath, settings))
             {
                 doc.Save(writer);
