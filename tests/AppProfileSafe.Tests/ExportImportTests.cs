@@ -181,6 +181,25 @@ public sealed class ExportImportTests : IDisposable
     }
 
     [Fact]
+    public void Import_OfAFileWhoseFolderCannotBeCreated_ReportsItFailed()
+    {
+        Export();
+        string blocker = Path.Combine(_dir, "blocker");
+        File.WriteAllText(blocker, "x");
+        string mappingFile = Path.Combine(_dir, "Mappings", "blocked.xml");
+        var writer = new MappingService(Get<IAppPaths>());
+        writer.FileMappings.Add(new MappingRule { Pattern = _src, Replacement = Path.Combine(blocker, "x") });
+        writer.SaveMappings(mappingFile);
+        var mapping = Get<IMappingService>();
+        mapping.LoadMappings(mappingFile);
+
+        var progress = new Recorder();
+        Get<IImportService>().ImportApplications(new ImportOptions { ManifestFilePath = _manifest, MappingService = mapping, ProgressCallback = progress });
+
+        Assert.Contains(progress.Items, i => i.Type == "File" && i.Result == "Failed (error)");
+    }
+
+    [Fact]
     public void Import_OfAPathWithAVariableUnsetHere_FailsInsteadOfWritingARelativePath()
     {
         Environment.SetEnvironmentVariable("APS_PROBE", _src);
