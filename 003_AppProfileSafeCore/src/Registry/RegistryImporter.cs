@@ -473,19 +473,21 @@ namespace AppProfileSafe.Core.Registry
                 return;
             }
 
+            string mappedValueId = mappedKeyPath + "::" + mappedValueName;
+
             // Security: as for keys, the mapping must stay within the source hive.
             if (!IsSameHive(normalizedSource, mappedKeyPath))
             {
                 _logger.LogError("RegistryImporter",
                     $"{_modeText}: SECURITY — mapping would move '{sourceFullPath}' into a different " +
                     $"registry hive ('{mappedFullPath}'). Skipped.");
-                progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedKeyPath + "::" + mappedValueName,
+                progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedValueId,
                     string.Empty, string.Empty, "Failed (hive change refused)");
                 _changeCollector?.Record(new DiffItem
                 {
                     App = entryName,
                     Type = DiffItemType.RegValue,
-                    Path = mappedKeyPath + "::" + mappedValueName,
+                    Path = mappedValueId,
                     Action = DiffAction.Error,
                     OldValue = sourceFullPath,
                     NewValue = "mapping crosses hive boundary — refused",
@@ -494,10 +496,10 @@ namespace AppProfileSafe.Core.Registry
             }
 
             // DryRun-UI: Skip this value if user deselected it in the preview
-            if (_dryRunFilter != null && !_dryRunFilter.Contains((entryName, "RegValue", mappedKeyPath + "::" + mappedValueName)))
+            if (_dryRunFilter != null && !_dryRunFilter.Contains((entryName, "RegValue", mappedValueId)))
             {
                 _logger.LogInfo("RegistryImporter", $"{_modeText}: Skipped (DryRun filter): {mappedFullPath}");
-                progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedKeyPath + "::" + mappedValueName,
+                progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedValueId,
                     string.Empty, string.Empty, "Skipped");
                 return;
             }
