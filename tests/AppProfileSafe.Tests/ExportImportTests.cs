@@ -163,13 +163,11 @@ public sealed class ExportImportTests : IDisposable
         string elsewhere = Directory.CreateDirectory(Path.Combine(_dir, "elsewhere")).FullName;
         string link = Path.Combine(_dir, "link");
         Directory.CreateSymbolicLink(link, elsewhere);
-        string mappingFile = Path.Combine(_dir, "Mappings", "cross.xml");
-        var writer = new MappingService(Get<IAppPaths>());
-        writer.RegistryMappings.Add(new MappingRule { Pattern = @"HKEY_CURRENT_USER\Software\ApsTest\Other", Replacement = @"HKEY_LOCAL_MACHINE\Software\ApsTest\Other" });
-        writer.FileMappings.Add(new MappingRule { Pattern = _src, Replacement = Path.Combine(link, "new") });
-        writer.SaveMappings(mappingFile);
-        var mapping = Get<IMappingService>();
-        mapping.LoadMappings(mappingFile);
+        var mapping = LoadMapping("cross.xml", writer =>
+        {
+            writer.RegistryMappings.Add(new MappingRule { Pattern = @"HKEY_CURRENT_USER\Software\ApsTest\Other", Replacement = @"HKEY_LOCAL_MACHINE\Software\ApsTest\Other" });
+            writer.FileMappings.Add(new MappingRule { Pattern = _src, Replacement = Path.Combine(link, "new") });
+        });
 
         var progress = new Recorder();
         Get<IImportService>().ImportApplications(new ImportOptions { ManifestFilePath = _manifest, MappingService = mapping, ProgressCallback = progress });
@@ -186,12 +184,8 @@ public sealed class ExportImportTests : IDisposable
         Export();
         string blocker = Path.Combine(_dir, "blocker");
         File.WriteAllText(blocker, "x");
-        string mappingFile = Path.Combine(_dir, "Mappings", "blocked.xml");
-        var writer = new MappingService(Get<IAppPaths>());
-        writer.FileMappings.Add(new MappingRule { Pattern = _src, Replacement = Path.Combine(blocker, "x") });
-        writer.SaveMappings(mappingFile);
-        var mapping = Get<IMappingService>();
-        mapping.LoadMappings(mappingFile);
+        var mapping = LoadMapping("blocked.xml", writer =>
+            writer.FileMappings.Add(new MappingRule { Pattern = _src, Replacement = Path.Combine(blocker, "x") }));
 
         var progress = new Recorder();
         Get<IImportService>().ImportApplications(new ImportOptions { ManifestFilePath = _manifest, MappingService = mapping, ProgressCallback = progress });
@@ -241,6 +235,17 @@ public sealed class ExportImportTests : IDisposable
         XNamespace ns = "urn:appprofilesafe:registry:v1";
         var value = XElement.Parse($"<Value xmlns=\"{ns}\"><ValueName>v</ValueName><ValueType>{type}</ValueType>{data}</Value>");
         Assert.Equal(expected, RegistryDisplayHelper.ExtractRegistryValue(value, ns));
+    }
+
+    private IMappingService LoadMapping(string name, Action<MappingService> addRules)
+    {
+        string mappingFile = Path.Combine(_dir, "Mappings", name);
+        var writer = new MappingService(Get<IAppPaths>());
+        addRules(writer);
+        writer.SaveMappings(mappingFile);
+        var mapping = Get<IMappingService>();
+        mapping.LoadMappings(mappingFile);
+        return mapping;
     }
 
     private sealed class Recorder : IProgressCallback
