@@ -64,7 +64,7 @@ namespace AppProfileSafe.CLI
         private const int MaxListedFailures = 20;
         private const int WarningViolationDetails = 5;
 
-        // D8: Set by ExecuteExport/ExecuteImport when startup HMAC audit-trail check finds violations.
+        // Set by PerformAuditIntegrityCheck when the startup HMAC audit-trail check finds violations.
         // Checked in Run() and mapped to RETURN_CODE_AUDIT_ERROR if no other error occurred.
         private bool _auditTrailViolationsFound;
 
@@ -147,7 +147,7 @@ namespace AppProfileSafe.CLI
         }
 
         /// <summary>
-        /// D8: Escalates a success exit code to RETURN_CODE_AUDIT_ERROR (= 5) when the startup
+        /// Escalates a success exit code to RETURN_CODE_AUDIT_ERROR (= 5) when the startup
         /// HMAC audit-trail check found violations; any other failure exit code takes precedence.
         /// Pure and side-effect-free so the precedence rule is unit-testable.
         /// </summary>
@@ -229,11 +229,11 @@ namespace AppProfileSafe.CLI
                     return ExecuteProvisionAuditKey(isSilent);
                 }
 
-                // ValidateOptions(args) logs invalid arguments, writes to console (unless Silent), returns 1
+                // An invalid command line is logged, written to the console (unless silent) and returns 1.
                 string? validationError = ValidateOptions(options);
                 if (!string.IsNullOrWhiteSpace(validationError))
                 {
-                    // Mask credential values before echoing them (issue #156): argv values would otherwise
+                    // Mask credential values before echoing them: argv values would otherwise
                     // be logged verbatim.
                     validationError = MaskSensitiveText(validationError);
                     string argvJson = JsonSerializer.Serialize(MaskSensitiveArgs(args), jsonOptions);
@@ -276,7 +276,7 @@ namespace AppProfileSafe.CLI
                     return RETURN_CODE_SIEM_ERROR;
                 }
 
-                // D8: startup HMAC audit-trail check (mirrors GUI AppStartupValidator.CheckAuditIntegrity)
+                // Startup HMAC audit-trail check (the GUI runs the same StartupAuditIntegrityCheck at startup)
                 PerformAuditIntegrityCheck(isSilent);
 
                 // Single-instance: fail fast if another instance (CLI or GUI) already holds the mutex
@@ -365,7 +365,7 @@ namespace AppProfileSafe.CLI
         /// <summary>
         /// Returns a copy of the CLI arguments with the value of every sensitive option masked
         /// (both the space-separated and the '='/':'-joined form). Used to keep credential values
-        /// out of the log and console output (issue #156).
+        /// out of the log and console output.
         /// </summary>
         internal static string[] MaskSensitiveArgs(string[] args)
         {
@@ -421,7 +421,7 @@ namespace AppProfileSafe.CLI
             return separator > 0 && IsSecretOptionName(token[..separator]) ? token[..(separator + 1)] + "***" : token;
         }
 
-        /// <summary>Masks 'something ending with the secret marker' = 'value' patterns in free text.</summary>
+        /// <summary>Masks the value of '--name=value' / '--name:value' patterns in free text whose name contains a secret marker.</summary>
         internal static string MaskSensitiveText(string text)
             => Regex.Replace(text, @"(--[A-Za-z-]*(?:password|passwort|pwd|secret)[A-Za-z-]*[=:])\S+",
                 "$1***", RegexOptions.IgnoreCase);
@@ -629,8 +629,7 @@ namespace AppProfileSafe.CLI
             // Save JSON report
             try
             {
-                string machineName = Environment.MachineName;
-                string fileName = $"preflight_{report.Mode.ToLowerInvariant()}_{machineName}_{report.TimestampUtc:yyyyMMdd_HHmmss}.json";
+                string fileName = $"preflight_{report.Mode.ToLowerInvariant()}_{Environment.MachineName}_{report.TimestampUtc:yyyyMMdd_HHmmss}.json";
                 // --reportPath is honoured here only for standalone preflight. When a mode
                 // follows, that path is left for the run report, so the two reports do not write
                 // to the same file.
@@ -711,8 +710,8 @@ namespace AppProfileSafe.CLI
                 }
                 else
                 {
-                    // M-07: the report and the ERROR log list every failed item instead of
-                    // a bare log hint — 'Export successful' stays truthful (issue #104).
+                    // The run report lists every failed item instead of a bare log hint —
+                    // 'Export successful' stays truthful.
                     WriteOutput($"Export written: {manifestFilePath}", isSilent);
                     ReportPartialFailure("Export", "the backup set is INCOMPLETE",
                         failureCollector.Failures, failedRegistryExports, reportBuilder, isSilent);
@@ -838,7 +837,7 @@ namespace AppProfileSafe.CLI
                 }
                 else if (failureCollector.FailureCount > 0)
                 {
-                    // M-07: log and report every failed item (issue #104).
+                    // Log the summary and report every failed item.
                     ReportPartialFailure(operationName, isSimulation ? "a real import would fail for these items" : "the restore is INCOMPLETE",
                         failureCollector.Failures, Array.Empty<string>(), reportBuilder, isSilent);
                 }
@@ -903,7 +902,7 @@ namespace AppProfileSafe.CLI
             // marked failed rather than retried without protection.
             if (!DiffCsvWriter.Write(dryRunReport, csvPath, restrictAcl: true))
             {
-                // Same rule as RegistryManager.ExportRegistry: never persist unprotected copies of registry values.
+                // Same rule as the import change report in ImportService: never persist unprotected copies of registry values.
                 string message = "SECURITY: the simulation report was NOT written — its ACL-restricted write failed and writing it unprotected would expose registry values to every local user.";
                 _logger.LogError(nameof(CliRunner), message);
                 reportBuilder.AddError(message);
@@ -1009,20 +1008,20 @@ namespace AppProfileSafe.CLI
 
         /// <summary>
         /// Exit code for export/import: success only when nothing failed; a completed run
-        /// with failed items uses the dedicated partial-failure code (issue #104).
+        /// with failed items uses the dedicated partial-failure code.
         /// </summary>
         internal static int CompletionExitCode(bool hadFailures) => hadFailures ? RETURN_CODE_PARTIAL_FAILURE : RETURN_CODE_SUCCESS;
 
         /// <summary>
         /// Exit code for verification: valid manifest AND all content hashes matching;
-        /// anything else uses the dedicated integrity-failure code (issue #103).
+        /// anything else uses the dedicated integrity-failure code.
         /// </summary>
         internal static int VerifyExitCode(bool isValid) => isValid ? RETURN_CODE_SUCCESS : RETURN_CODE_INTEGRITY_FAILURE;
 
         /// <summary>
         /// Reports partial-failure details: an error line with the exit code and consequence,
-        /// then every failed item in the run report and the ERROR log stream (console listing
-        /// is capped at <see cref="MaxListedFailures"/>). Issue #104.
+        /// then every failed item in the run report, and on the console up to
+        /// <see cref="MaxListedFailures"/> of them.
         /// </summary>
         private void ReportPartialFailure(string operation, string consequence,
             IReadOnlyList<CliFailedItem> failures, IReadOnlyCollection<string> failedRegistryEntries,
@@ -1104,13 +1103,13 @@ namespace AppProfileSafe.CLI
                         AppProfileSafe.Core.Utils.XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                             _config.SchemaFolder,
                             appDefPath,
-                            new[] { "AppProfileSafe.App-v1.0.0.xsd", "AppProfileSafe.App.xsd" });
+                            "AppProfileSafe.App-v1.0.0.xsd", "AppProfileSafe.App.xsd");
                         _logger.LogInfo(nameof(CliRunner), $"App definition validated: {appName}");
                     }
                     catch (Exception ex)
                     {
                         allValid = false;
-                        // G3: Audit schema validation failure
+                        // Audit the schema validation failure
                         string errorMsg = $"App definition validation failed for '{appName}': {ex.Message}";
                         // The audit entry is written in both strict and lenient mode. Only the
                         // strict-mode result stops the export.
@@ -1152,9 +1151,9 @@ namespace AppProfileSafe.CLI
         private bool HandleRestorePointCreation(CliOptions options, bool isSilent)
         {
             var restoreService = new SystemRestoreService(_logger);
-            RestorePointCheckResult canCreate = restoreService.CanCreateRestorePoint();
+            RestorePointCheckResult check = restoreService.CanCreateRestorePoint();
 
-            if (canCreate.CanCreate)
+            if (check.CanCreate)
             {
                 WriteOutput("Creating system restore point...", isSilent);
                 _logger.LogInfo(nameof(CliRunner), "Creating system restore point before import.");
@@ -1202,17 +1201,17 @@ namespace AppProfileSafe.CLI
             }
             else
             {
-                _logger.LogWarning(nameof(CliRunner), $"Cannot create restore point: {canCreate.Reason}");
+                _logger.LogWarning(nameof(CliRunner), $"Cannot create restore point: {check.Reason}");
 
                 if (options.IgnoreRestorePointLimit)
                 {
-                    WriteOutput($"Warning: Cannot create restore point: {canCreate.Reason}", isSilent);
+                    WriteOutput($"Warning: Cannot create restore point: {check.Reason}", isSilent);
                     WriteOutput("Continuing import (--ignoreRestorePointLimit specified).", isSilent);
                     return true;
                 }
 
-                _logger.LogError(nameof(CliRunner), $"Cannot proceed with import: {canCreate.Reason} Use --ignoreRestorePointLimit to continue anyway, or --noRestorePoint to skip.");
-                WriteError($"Error: Cannot create restore point: {canCreate.Reason}", isSilent);
+                _logger.LogError(nameof(CliRunner), $"Cannot proceed with import: {check.Reason} Use --ignoreRestorePointLimit to continue anyway, or --noRestorePoint to skip.");
+                WriteError($"Error: Cannot create restore point: {check.Reason}", isSilent);
                 WriteError("Use --ignoreRestorePointLimit to continue anyway, or --noRestorePoint to skip.", isSilent);
                 return false;
             }
@@ -1276,8 +1275,7 @@ namespace AppProfileSafe.CLI
         {
             try
             {
-                string machineName = Environment.MachineName;
-                string fileName = $"report_{report.Mode.ToLowerInvariant()}_{machineName}_{report.StartedUtc:yyyyMMdd_HHmmss}.json";
+                string fileName = $"report_{report.Mode.ToLowerInvariant()}_{Environment.MachineName}_{report.StartedUtc:yyyyMMdd_HHmmss}.json";
                 // With --reportPath, every run writes to that exact file. A whitespace-only
                 // override falls back to the generated name.
                 string reportPath = ResolveReportPath(_config.ReportFolder, fileName, useOverride: true);
@@ -1295,7 +1293,7 @@ namespace AppProfileSafe.CLI
 
         /// <summary>
         /// The CLI's product version (AssemblyInformationalVersion without the SourceLink
-        /// commit hash), so the help and --version output match the GUI footer (issue #134).
+        /// commit hash), so the help and --version output match the GUI footer.
         /// </summary>
         internal static string GetProductVersion()
         {
@@ -1357,7 +1355,7 @@ namespace AppProfileSafe.CLI
             }
         }
 
-        /// <summary>D8: Startup HMAC audit-trail integrity check (mirrors GUI AppStartupValidator.CheckAuditIntegrity).</summary>
+        /// <summary>Startup HMAC audit-trail integrity check (the same StartupAuditIntegrityCheck the GUI runs at startup).</summary>
         private void PerformAuditIntegrityCheck(bool isSilent)
         {
             // StartupAuditIntegrityCheck.Run returns true when the trail is clean, hence the
@@ -1500,7 +1498,7 @@ namespace AppProfileSafe.CLI
 
                 var reportService = new AuditReportService(_logger, _config.AuditFolder);
 
-                // SEC-02: Create verifier for tamper-detection (ADR-005)
+                // Create verifier for tamper-detection (ADR-005)
                 AuditIntegrityService verifier = AuditVerifierFactory.Create(_logger, _config.AuditFolder);
 
                 var complianceService = new ComplianceReportService(_logger, reportService, verifier);

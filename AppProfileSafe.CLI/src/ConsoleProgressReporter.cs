@@ -46,7 +46,7 @@ public sealed class ConsoleProgressReporter : IProgressCallback
     private TextWriter Writer => _output ?? Console.Out;
 
     // ***********************
-    // * Interface Methods *
+    // * Report Methods *
     // ***********************
     public void ReportOperation(string appName, string operation, bool success)
     {
@@ -101,6 +101,6 @@ public sealed class ConsoleProgressReporter : IProgressCallback
     {
         // Fields join in fixed order app, type, source, destination, result; for example ("A",
         // "File", "x", "y", "Success") gives "A|File|x|y|Success".
-        return string.Join(ProgressLineSeparator, new[] { app, type, source, destination, result });
+        return string.Join(ProgressLineSeparator, app, type, source, destination, result);
     }
 }

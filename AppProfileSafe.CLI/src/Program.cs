@@ -95,7 +95,7 @@ public static class Program
         catch (Exception ex)
         {
             Console.Error.WriteLine("Fatal error: " + ex.Message);
-            return 2;
+            return CliRunner.RETURN_CODE_SYSTEM_ERROR;
         }
     }
 }
