@@ -115,17 +115,16 @@ public sealed class ConfigService : IConfigService
 
         // Passing null as the default means an absent or blank element yields null, which the next
         // line turns into an exception.
-        _logFolder = ReadPathOrDefault(pathsSection, ns, "LogFolder", null!, appRoot);
+        _logFolder = ReadPathOrDefault(pathsSection, ns, "LogFolder", null, appRoot);
         if (string.IsNullOrWhiteSpace(_logFolder)) throw new InvalidOperationException("settings.xml is missing required element <LogFolder> in <Paths>.");
 
-        _eventPipelineQueueFolder = ReadPathOrDefault(pathsSection, ns, "EventPipelineQueueFolder", null!, appRoot);
+        _eventPipelineQueueFolder = ReadPathOrDefault(pathsSection, ns, "EventPipelineQueueFolder", null, appRoot);
         if (string.IsNullOrWhiteSpace(_eventPipelineQueueFolder)) throw new InvalidOperationException("settings.xml is missing required element <EventPipelineQueueFolder> in <Paths>.");
 
         // ReportFolder wins when present and non-blank; otherwise the older ComplianceReportFolder
         // name is read, then the ProgramData default.
-        var reportFolderElement = pathsSection?.Element(ns + "ReportFolder");
-        var reportFolderValue = ReadPathOrDefault(pathsSection, ns, "ReportFolder", null!, appRoot);
-        if (string.IsNullOrWhiteSpace(reportFolderValue) || reportFolderElement is null)
+        var reportFolderValue = ReadPathOrDefault(pathsSection, ns, "ReportFolder", null, appRoot);
+        if (string.IsNullOrWhiteSpace(reportFolderValue))
         {
             reportFolderValue = ReadPathOrDefault(pathsSection, ns, "ComplianceReportFolder", Path.Combine(expandedBase, "Report"), appRoot);
         }
@@ -383,7 +382,7 @@ public sealed class ConfigService : IConfigService
             ? Path.Combine(AppContext.BaseDirectory, "Schema")
             : Path.GetFullPath(schemaFolder);
         const string UserSettingsNamespace = "urn:appprofilesafe:usersettings:v1";
-        var schemaFile = Path.Combine(effectiveSchemaFolder, "AppProfileSafe.UserSettings-v1.0.0.xsd");
+        var schemaFile = Path.Combine(effectiveSchemaFolder, SchemaConstants.UserSettingsSchema);
         XDocument document;
 
         // The user schema is looked up only under the schema folder, not beside the user file.
@@ -448,23 +447,23 @@ public sealed class ConfigService : IConfigService
     /// <summary>
     /// Tries to locate the schema file for settings.xml at multiple canonical locations.
     /// </summary>
-    private static string? ResolveSchemaPath(string appRoot)
+    private static string? ResolveSchemaPath(string folder)
     {
         // Versioned schema first (AppProfileSafe.Settings-v1.1.0.xsd)
-        var versioned = Path.Combine(appRoot, "Schema", "AppProfileSafe.Settings-v1.1.0.xsd");
+        var versioned = Path.Combine(folder, "Schema", SchemaConstants.SettingsSchema);
         // Probe order is versioned then unversioned, Schema subfolder before flat layout; the
         // first file found wins.
         if (File.Exists(versioned)) return versioned;
 
         // Unversioned fallback (AppProfileSafe.Settings.xsd)
-        var unversioned = Path.Combine(appRoot, "Schema", "AppProfileSafe.Settings.xsd");
+        var unversioned = Path.Combine(folder, "Schema", SchemaConstants.SettingsSchemaLegacy);
         if (File.Exists(unversioned)) return unversioned;
 
         // Flat layout (no Schema/ subfolder)
-        var flatVersioned = Path.Combine(appRoot, "AppProfileSafe.Settings-v1.1.0.xsd");
+        var flatVersioned = Path.Combine(folder, SchemaConstants.SettingsSchema);
         if (File.Exists(flatVersioned)) return flatVersioned;
 
-        var flatUnversioned = Path.Combine(appRoot, "AppProfileSafe.Settings.xsd");
+        var flatUnversioned = Path.Combine(folder, SchemaConstants.SettingsSchemaLegacy);
         if (File.Exists(flatUnversioned)) return flatUnversioned;
 
         return null;
@@ -539,7 +538,7 @@ public sealed class ConfigService : IConfigService
             var document = new XDocument(
                 new XDeclaration("1.0", "utf-8", null),
                 new XElement(ns + "Settings",
-                    new XAttribute("SchemaVersion", "1.1.0"),
+                    new XAttribute("SchemaVersion", SchemaConstants.SettingsSchemaVersion),
                     new XElement(ns + "Paths",
                         new XElement(ns + "LogFolder", MakeRelativeIfPossible(_logFolder, appRoot)),
                         new XElement(ns + "EventPipelineQueueFolder", MakeRelativeIfPossible(_eventPipelineQueueFolder, appRoot)),

@@ -66,7 +66,7 @@ public class LayeredConfigService : IConfigService
             : Path.GetFullPath(schemaFolder);
     }
 
-    // ── Legacy IConfigService path members (now layered) ────────────
+    // ── IConfigService path members ─────────────────────────────────
 
     public string LicenseFilePath          { get { return ResolveString("License.LicenseFilePath"); } }
     public string AppDefinitionsFolder     { get { return ResolveString("General.AppDefinitionsFolder"); } }
@@ -76,7 +76,7 @@ public class LayeredConfigService : IConfigService
     public string ReportFolder             { get { return ResolveString("Reporting.ReportFolder"); } }
     public string LogFolder                { get { return ResolveString("Logging.LogFolder"); } }
 
-    // ── Event Pipeline paths (now layered) ──────────────────────────
+    // ── Event Pipeline paths ────────────────────────────────────────
 
     public string EventPipelineQueueFolder { get { return ResolveString("EventPipeline.EventPipelineQueueFolder"); } }
     public string EventPipelineConfigPath  { get { return ResolveString("EventPipeline.EventPipelineConfigPath"); } }
@@ -84,7 +84,7 @@ public class LayeredConfigService : IConfigService
     public string WebhookConfigPath        { get { return ResolveString("EventPipeline.WebhookConfigPath"); } }
     public string RedactionConfigPath      { get { return ResolveString("EventPipeline.RedactionConfigPath"); } }
 
-    // ── Legacy scalar members (now layered) ─────────────────────────
+    // ── IConfigService scalar members ───────────────────────────────
 
     public long MaxLogSizeBytes     { get { return ResolveOrDefault("Logging.MaxLogSizeBytes", 10485760L); } }
     public int MaxLogFiles          { get { return ResolveOrDefault("Logging.MaxLogFiles", 10); } }
@@ -104,20 +104,20 @@ public class LayeredConfigService : IConfigService
     {
         // Checked from highest to lowest precedence, so the first layer that holds the key wins
         // and lower layers are never consulted.
-        if (_cliValues.TryGetValue(key, out var raw))
+        if (_cliValues.TryGetValue(key, out var cliValue))
         {
             return new ResolvedValue<T>
             {
-                Value = Convert<T>(raw),
+                Value = Convert<T>(cliValue),
                 Source = ConfigSource.CliArgument,
                 RawKey = key,
             };
         }
-        if (_envValues.TryGetValue(key, out var env))
+        if (_envValues.TryGetValue(key, out var envValue))
         {
             return new ResolvedValue<T>
             {
-                Value = Convert<T>(env),
+                Value = Convert<T>(envValue),
                 Source = ConfigSource.EnvironmentVariable,
                 RawKey = key,
             };
@@ -131,11 +131,11 @@ public class LayeredConfigService : IConfigService
                 RawKey = key,
             };
         }
-        if (_defaults.TryGetValue(key, out var defStr))
+        if (_defaults.TryGetValue(key, out var defaultValue))
         {
             return new ResolvedValue<T>
             {
-                Value = Convert<T>(defStr),
+                Value = Convert<T>(defaultValue),
                 Source = ConfigSource.Default,
                 RawKey = key,
             };
@@ -144,15 +144,13 @@ public class LayeredConfigService : IConfigService
         return null;
     }
 
-    public Configuration.EffectiveConfig GetEffectiveConfig()
+    public EffectiveConfig GetEffectiveConfig()
     {
-        // Union already drops duplicates, so Distinct changes nothing; the ordinal-default
-        // ordering gives a stable listing.
+        // Union drops duplicate keys; sorting with the default string comparer gives a stable listing.
         var keys = _defaults.Keys
             .Union(_xmlValues.Keys)
             .Union(_envValues.Keys)
             .Union(_cliValues.Keys)
-            .Distinct()
             .OrderBy(k => k);
 
         var entries = keys.Select(key =>
@@ -171,7 +169,7 @@ public class LayeredConfigService : IConfigService
             };
         }).ToList();
 
-        return new Configuration.EffectiveConfig { Entries = entries };
+        return new EffectiveConfig { Entries = entries };
     }
 
     // ── Env-var loading ─────────────────────────────────────────────

@@ -10,8 +10,8 @@ namespace AppProfileSafe.Shared.DependencyInjection;
 
 /// <summary>
 /// Shared DI registration providing a single consistent bootstrap surface for:
-/// - <see cref="ConfigService"/> (settings from XML, CLI overrides win)
-/// - <see cref="IAppPaths"/> (resolution of AppDefinitions/Mappings/Logs/License/Audit paths from the settings path)
+/// - <see cref="IConfigService"/> (<see cref="ConfigService"/> over settings.xml, or <see cref="LayeredConfigService"/> when CLI overrides are passed)
+/// - <see cref="IAppPaths"/> (settings file, license, AppDefinitions, Mappings, Schema, Report and per-user folders)
 /// - <see cref="FileLogger"/> (canonical CSV <c>app.csv</c> in the logs folder)
 /// - Optional event-pipeline and core services (registered via callbacks so each host can keep its own wiring)
 /// </summary>

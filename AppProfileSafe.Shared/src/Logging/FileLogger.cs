@@ -197,8 +197,8 @@ public sealed class FileLogger : ILogger
         if (File.Exists(current))
         {
             string first = Path.Combine(logFolder, "app.1.csv");
-            // This runs last, after app.1.csv has moved to app.2.csv, so the overwrite only
-            // matters when maxFiles is 1.
+            // This runs last, after app.1.csv has been deleted (maxFiles 1) or moved to app.2.csv,
+            // so the overwrite only guards against a file recreated in between.
             File.Move(current, first, overwrite: true);
         }
     }

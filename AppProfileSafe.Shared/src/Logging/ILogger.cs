@@ -1,7 +1,7 @@
 namespace AppProfileSafe.Shared.Logging;
 
 /// <summary>
-/// Minimum severity that the logger will record.
+/// Severity of a log entry.
 /// Ordered from least to most severe.
 /// </summary>
 public enum LogLevel

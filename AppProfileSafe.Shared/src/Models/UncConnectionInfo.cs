@@ -46,7 +46,7 @@ public sealed class UncConnectionInfo
         return !string.IsNullOrWhiteSpace(path) && path.StartsWith("\\\\");
     }
 
-    /// <summary>Converts to <see cref="NetworkCredential"/> for WinNet API.</summary>
+    /// <summary>Converts to <see cref="NetworkCredential"/> for the WNet API.</summary>
     public NetworkCredential? ToNetworkCredential()
     {
         if (!HasCredentials)

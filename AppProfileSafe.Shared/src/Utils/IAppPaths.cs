@@ -1,7 +1,7 @@
 namespace AppProfileSafe.Shared.Utils;
 
 /// <summary>
-/// Fixed file-system locations of the application, separate from the layered configuration values.
+/// File-system locations of the application: the settings file, the per-user folders and the folders taken from the configuration.
 /// </summary>
 public interface IAppPaths
 {

@@ -30,7 +30,7 @@ public static class PathUtil
             char c = trimmed[i];
             // Each invalid character becomes one underscore, so the output has the same length as
             // the trimmed input.
-            if (System.Array.IndexOf(invalidChars, c) >= 0)
+            if (Array.IndexOf(invalidChars, c) >= 0)
             {
                 sb.Append('_');
                 continue;

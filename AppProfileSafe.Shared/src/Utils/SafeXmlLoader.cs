@@ -88,7 +88,7 @@ public static class SafeXmlLoader
         else
         {
             // Default behavior: capture errors and throw a consolidated exception at the end.
-            var errors = new System.Collections.Generic.List<string>();
+            var errors = new List<string>();
             // Events are collected instead of thrown so that one exception can list every problem
             // in the file.
             settings.ValidationEventHandler += (_, e) =>

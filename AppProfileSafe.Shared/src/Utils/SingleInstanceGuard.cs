@@ -43,8 +43,8 @@ public sealed class SingleInstanceGuard : IDisposable
         try
         {
             // The mutex is not owned at creation; ownership comes only from the zero-timeout wait
-            // below, and createdNew is not used.
-            mutex = new Mutex(initiallyOwned: false, name: mutexName, out bool createdNew);
+            // below.
+            mutex = new Mutex(initiallyOwned: false, name: mutexName, out _);
 
             bool owned;
             try
