@@ -62,7 +62,7 @@ namespace AppProfileSafe.Core.Audit
         AppSchemaValidationFailed,
 
         /// <summary>
-        /// Unauthorized access attempt (Domain/AD user blocked from Optimize).
+        /// Unauthorized access attempt.
         /// </summary>
         UnauthorizedAccess,
 

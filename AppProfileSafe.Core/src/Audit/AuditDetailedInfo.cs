@@ -1,7 +1,7 @@
 namespace AppProfileSafe.Core.Audit;
 
 /// <summary>
-/// Detailed information attached to audit log entries beyond target, exit code, and error message.
+/// Affected folder, file, registry key and registry value lists that AuditLogService appends to an audit entry's Details.
 /// </summary>
 public sealed class AuditDetailedInfo
 {

@@ -4,35 +4,35 @@ using AppProfileSafe.Shared.Utils;
 
 namespace AppProfileSafe.Core.Audit;
 
-/// <summary>Reads audit sequence files, parses them, and produces reports and summaries.</summary>
+/// <summary>Reads the monthly audit files (audit_*.csv), parses them, and produces reports and summaries.</summary>
 public sealed class AuditReportService
 {
     private readonly ILogger _logger;
-    private readonly string _auditLogPath;
+    private readonly string _auditFolder;
 
     public AuditReportService(ILogger logger, string auditLogPath)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        _auditLogPath = auditLogPath ?? throw new ArgumentNullException(nameof(auditLogPath));
+        _auditFolder = auditLogPath ?? throw new ArgumentNullException(nameof(auditLogPath));
     }
 
     /// <summary>Gets the folder where audit files are stored.</summary>
-    public string AuditFolder => _auditLogPath;
+    public string AuditFolder => _auditFolder;
 
-    /// <summary>Gets all available audit sequence files.</summary>
+    /// <summary>Gets all available audit files.</summary>
     public List<string> GetAvailableLogFiles()
     {
-        if (!Directory.Exists(_auditLogPath))
+        if (!Directory.Exists(_auditFolder))
             return [];
 
-        // File names sort by ordinal descending, so newest-first holds only while the part after
+        // Full paths sort descending with the default string comparer, so newest-first holds only while the part after
         // "audit_" sorts the same way as creation order.
-        return Directory.GetFiles(_auditLogPath, "audit_*.csv")
+        return Directory.GetFiles(_auditFolder, "audit_*.csv")
             .OrderByDescending(f => f)
             .ToList();
     }
 
-    /// <summary>Reads all audit entries from all sequence files.</summary>
+    /// <summary>Reads all audit entries from all audit files.</summary>
     public List<AuditEntry> ReadAllEntries()
     {
         // Files that fail to read are logged and skipped, so one damaged file never hides the
@@ -44,8 +44,7 @@ public sealed class AuditReportService
         {
             try
             {
-                var logEntries = ReadEntriesFromFile(logFile);
-                entries.AddRange(logEntries);
+                entries.AddRange(ReadEntriesFromFile(logFile));
             }
             catch (Exception ex)
             {
@@ -58,7 +57,7 @@ public sealed class AuditReportService
         return entries.OrderBy(e => e.SequenceNumber).ToList();
     }
 
-    /// <summary>Reads entries from a specific log sequence file (CSV).</summary>
+    /// <summary>Reads entries from a specific audit file (CSV).</summary>
     public List<AuditEntry> ReadEntriesFromFile(string filePath)
     {
         var entries = new List<AuditEntry>();
@@ -183,7 +182,7 @@ public sealed class AuditReportService
             // TimestampUtc, SequenceNumber, Action and Success are strict, and any failure among
             // them rejects the whole row. Unknown enums fall back to Unknown, a bad duration
             // becomes 0, and a bad count becomes null.
-            var entry = new AuditEntry
+            return new AuditEntry
             {
                 TimestampUtc = DateTime.Parse(Field("TimestampUtc"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal),
                 SequenceNumber = long.Parse(Field("SequenceNumber"), CultureInfo.InvariantCulture),
@@ -209,8 +208,6 @@ public sealed class AuditReportService
                 PreviousHash = string.IsNullOrWhiteSpace(Field("PreviousHash")) ? null : Field("PreviousHash"),
                 OperationId = string.IsNullOrWhiteSpace(Field("OperationId")) ? null : Field("OperationId")
             };
-
-            return entry;
         }
         catch (Exception ex)
         {

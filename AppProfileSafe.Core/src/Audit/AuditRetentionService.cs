@@ -8,13 +8,13 @@ namespace AppProfileSafe.Core.Audit;
 public sealed class AuditRetentionService
 {
     private readonly ILogger _logger;
-    private readonly string _auditLogPath;
+    private readonly string _auditFolder;
     private readonly AuditLogService? _auditLogService;
 
     public AuditRetentionService(ILogger logger, string auditLogPath, AuditLogService? auditLogService = null)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        _auditLogPath = auditLogPath ?? throw new ArgumentNullException(nameof(auditLogPath));
+        _auditFolder = auditLogPath ?? throw new ArgumentNullException(nameof(auditLogPath));
         _auditLogService = auditLogService;
     }
 
@@ -27,7 +27,7 @@ public sealed class AuditRetentionService
         {
             // Files are ordered oldest-first by write time, not by name, and age is judged by
             // write time alone.
-            var logFiles = Directory.GetFiles(_auditLogPath, "audit_*.csv")
+            var logFiles = Directory.GetFiles(_auditFolder, "audit_*.csv")
                 .Select(f => new FileInfo(f))
                 .OrderBy(f => f.LastWriteTimeUtc)
                 .ToList();
@@ -214,25 +214,22 @@ public sealed class AuditRetentionService
         try
         {
             var allLines = File.ReadAllLines(auditLogFile.FullName);
-            string auditDir = auditLogFile.DirectoryName ?? _auditLogPath;
+            string auditDir = auditLogFile.DirectoryName ?? _auditFolder;
 
             // Scan each data row for DiffCSV references
             for (int i = 1; i < allLines.Length; i++)
             {
-                string detailsRaw = allLines[i];
-                // Each whole raw line is searched, not just the Details column. The name ends at "
-                // | ", then at a comma, then at the end of the line. For example "DiffCSV=d1.csv |
-                // x" gives "d1.csv".
-                if (!detailsRaw.Contains("DiffCSV="))
-                    continue;
-
-                int diffIdx = detailsRaw.IndexOf("DiffCSV=", StringComparison.Ordinal);
+                string line = allLines[i];
+                // Each whole raw line is searched, not just the Details column. The name ends at " | ",
+                // then at a comma, then at the end of the line. For example "DiffCSV=d1.csv | x"
+                // gives "d1.csv".
+                int diffIdx = line.IndexOf("DiffCSV=", StringComparison.Ordinal);
                 if (diffIdx < 0) continue;
                 int pathStart = diffIdx + "DiffCSV=".Length;
-                int pathEnd = detailsRaw.IndexOf(" | ", pathStart, StringComparison.Ordinal);
-                if (pathEnd < 0) pathEnd = detailsRaw.IndexOf(",", pathStart, StringComparison.Ordinal);
-                if (pathEnd < 0) pathEnd = detailsRaw.Length;
-                string diffCsvFileName = detailsRaw.Substring(pathStart, pathEnd - pathStart).Trim();
+                int pathEnd = line.IndexOf(" | ", pathStart, StringComparison.Ordinal);
+                if (pathEnd < 0) pathEnd = line.IndexOf(",", pathStart, StringComparison.Ordinal);
+                if (pathEnd < 0) pathEnd = line.Length;
+                string diffCsvFileName = line.Substring(pathStart, pathEnd - pathStart).Trim();
                 if (string.IsNullOrWhiteSpace(diffCsvFileName))
                     continue;
 
@@ -263,10 +260,10 @@ public sealed class AuditRetentionService
 
         try
         {
-            if (!Directory.Exists(_auditLogPath))
+            if (!Directory.Exists(_auditFolder))
                 return info;
 
-            var logFiles = Directory.GetFiles(_auditLogPath, "audit_*.csv")
+            var logFiles = Directory.GetFiles(_auditFolder, "audit_*.csv")
                 .Select(f => new FileInfo(f))
                 .ToList();
 

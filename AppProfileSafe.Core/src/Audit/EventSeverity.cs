@@ -11,12 +11,12 @@ namespace AppProfileSafe.Core.Audit
         Info,
 
         /// <summary>
-        /// Minor security events (e.g. unauthorized access attempt).
+        /// Minor events (e.g. application schema validation failed, or an operation completed with errors).
         /// </summary>
         Warning,
 
         /// <summary>
-        /// Significant events that could indicate manipulation (e.g. schema validation failed).
+        /// Significant events (e.g. export or import failed).
         /// </summary>
         Error,
 

@@ -65,14 +65,7 @@ public sealed class ComplianceReportService
         var fileName = FormattableString.Invariant($"ComplianceReport_{Environment.MachineName}_{DateTime.UtcNow:yyyyMMdd_HHmmss}{extension}");
         var filePath = Path.Combine(reportFolder, fileName);
 
-        if (actualFormat == ReportFormat.Pdf)
-        {
-            File.WriteAllText(filePath, html, Encoding.UTF8);
-        }
-        else
-        {
-            File.WriteAllText(filePath, html, Encoding.UTF8);
-        }
+        File.WriteAllText(filePath, html, Encoding.UTF8);
 
         _logger.LogInfo("ComplianceReportService",
             FormattableString.Invariant($"Compliance report generated: {filePath} ({entries.Count} entries, {from:yyyy-MM-dd} to {to:yyyy-MM-dd})"));
@@ -199,7 +192,7 @@ public sealed class ComplianceReportService
         sb.AppendLine("</style></head><body>");
 
         // Header
-        sb.AppendLine($"<h1>AppProfileSafe – Compliance Report</h1>");
+        sb.AppendLine("<h1>AppProfileSafe – Compliance Report</h1>");
         // The period prints dates only. A 'to' of 23:59 and one of 00:00 on the same day look
         // identical.
         sb.AppendLine(CultureInfo.InvariantCulture, $"<p class=\"meta\">Host: <strong>{Esc(summary.Hostname)}</strong> | " +
@@ -327,7 +320,7 @@ public sealed class ComplianceReportService
     /// <summary>
     /// Invariant formatting keeps the numbers independent of the current thread culture.
     /// </summary>
-    private static string Num(int value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    private static string Num(int value) => value.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>
     /// A 70-character value becomes its first 60 characters plus "…", which is 61 characters.

@@ -62,8 +62,8 @@ public sealed class DefinitionLoader : IDefinitionLoader
         XmlValidator.ValidateFileAgainstFirstAvailableSchema(
             _appPaths.SchemaFolder,
             definitionPath,
-            "AppProfileSafe.App-v1.0.0.xsd",
-            "AppProfileSafe.App.xsd");
+            SchemaConstants.AppSchema,
+            SchemaConstants.AppSchemaLegacy);
 
         // Parse XML
         XDocument doc = SafeXmlLoader.Load(definitionPath);
@@ -92,7 +92,7 @@ public sealed class DefinitionLoader : IDefinitionLoader
             // between the two kinds is not kept.
             foreach (XElement regKey in registryElement.Elements(AppNs + "RegKey"))
             {
-                string path = (regKey.Value ?? string.Empty).Trim();
+                string path = regKey.Value.Trim();
                 // Blank or whitespace-only entries are dropped rather than rejected, so the loaded
                 // lists never contain empty paths.
                 if (!string.IsNullOrWhiteSpace(path))
@@ -103,7 +103,7 @@ public sealed class DefinitionLoader : IDefinitionLoader
 
             foreach (XElement regValue in registryElement.Elements(AppNs + "RegValue"))
             {
-                string path = (regValue.Value ?? string.Empty).Trim();
+                string path = regValue.Value.Trim();
                 if (!string.IsNullOrWhiteSpace(path))
                 {
                     definition.RegistryValuePaths.Add(path);
@@ -118,7 +118,7 @@ public sealed class DefinitionLoader : IDefinitionLoader
         {
             foreach (XElement folder in filesElement.Elements(AppNs + "Folder"))
             {
-                string path = (folder.Value ?? string.Empty).Trim();
+                string path = folder.Value.Trim();
                 if (!string.IsNullOrWhiteSpace(path))
                 {
                     definition.FolderPaths.Add(path);
@@ -127,7 +127,7 @@ public sealed class DefinitionLoader : IDefinitionLoader
 
             foreach (XElement file in filesElement.Elements(AppNs + "File"))
             {
-                string path = (file.Value ?? string.Empty).Trim();
+                string path = file.Value.Trim();
                 if (!string.IsNullOrWhiteSpace(path))
                 {
                     definition.FilePaths.Add(path);

@@ -82,7 +82,7 @@ public sealed class DefinitionService : IDefinitionService
             Utils.XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                 _appPaths.SchemaFolder,
                 tempPath,
-                "AppProfileSafe.App-v1.0.0.xsd");
+                SchemaConstants.AppSchema);
         });
     }
 
@@ -140,7 +140,7 @@ public sealed class DefinitionService : IDefinitionService
         }
 
         // Check for empty paths in lists
-        var pathPropertyNames = new List<(string Name, List<string> Paths)>
+        var pathLists = new List<(string Name, List<string> Paths)>
         {
             ("RegKey", definition.RegistryKeyPaths),
             ("RegValue", definition.RegistryValuePaths),
@@ -148,7 +148,7 @@ public sealed class DefinitionService : IDefinitionService
             ("File", definition.FilePaths)
         };
 
-        foreach (var (propName, paths) in pathPropertyNames)
+        foreach (var (kind, paths) in pathLists)
         {
             for (int i = 0; i < paths.Count; i++)
             {
@@ -156,7 +156,7 @@ public sealed class DefinitionService : IDefinitionService
                 {
                     // Entry numbers are 1-based within each kind, e.g. the third Folder reads
                     // "Folder entry 3".
-                    errors.Add($"{propName} entry {i + 1} has an empty path.");
+                    errors.Add($"{kind} entry {i + 1} has an empty path.");
                 }
             }
         }
@@ -195,7 +195,7 @@ public sealed class DefinitionService : IDefinitionService
         // SchemaVersion is fixed at 1.0.0 to match the only schema used when saving.
         XElement root = new XElement(AppNs + "AppDefinition",
             new XAttribute("EntryName", definition.EntryName),
-            new XAttribute("SchemaVersion", "1.0.0"));
+            new XAttribute("SchemaVersion", SchemaConstants.AppSchemaVersion));
 
         // Build Registry section
         if (definition.RegistryKeyPaths.Count > 0 || definition.RegistryValuePaths.Count > 0)
@@ -234,8 +234,7 @@ public sealed class DefinitionService : IDefinitionService
             root.Add(files);
         }
 
-        XDocument doc = new XDocument(new XDeclaration("1.0", "utf-8", null), root);
-        return doc;
+        return new XDocument(new XDeclaration("1.0", "utf-8", null), root);
     }
 
     /// <summary>

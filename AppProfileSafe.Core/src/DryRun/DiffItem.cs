@@ -11,7 +11,7 @@ namespace AppProfileSafe.Core.DryRun
         public string App { get; set; } = string.Empty;
 
         /// <summary>
-        /// "Registry" or "File".
+        /// RegKey, RegValue, File or Folder.
         /// </summary>
         public DiffItemType Type { get; set; }
 
@@ -31,7 +31,7 @@ namespace AppProfileSafe.Core.DryRun
         public string NewValue { get; set; } = string.Empty;
 
         /// <summary>
-        /// "Created", "Changed", or "Unchanged".
+        /// Created, Changed, Unchanged or Error.
         /// </summary>
         public DiffAction Action { get; set; }
     }

@@ -8,12 +8,12 @@ namespace AppProfileSafe.Core.DryRun
     public sealed class DiffReport
     {
         /// <summary>
-        /// Backup or Restore.
+        /// DryRun or Import.
         /// </summary>
         public DiffReportKind Kind { get; set; }
 
         /// <summary>
-        /// Path to the mapping JSON file used to generate this report.
+        /// Path to the mapping XML file used to generate this report.
         /// </summary>
         public string? MappingFilePath { get; set; }
 
@@ -59,7 +59,7 @@ namespace AppProfileSafe.Core.DryRun
         }
 
         /// <summary>
-        /// Path to the manifest JSON file associated with this report.
+        /// Path to the manifest XML file associated with this report.
         /// </summary>
         public string ManifestFilePath { get; set; } = string.Empty;
 

@@ -65,8 +65,8 @@ public sealed class DryRunService : IDryRunService
             Utils.XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                 _appPaths.SchemaFolder,
                 manifestFilePath,
-                "AppProfileSafe.Manifest-v1.1.0.xsd",
-                "AppProfileSafe.Manifest.xsd");
+                SchemaConstants.ManifestSchema,
+                SchemaConstants.ManifestSchemaLegacy);
 
             var manifest = _manifestReader.ReadManifest(manifestFilePath);
 
@@ -150,23 +150,23 @@ public sealed class DryRunService : IDryRunService
     {
         try
         {
-            var doc = AppProfileSafe.Shared.Utils.SafeXmlLoader.Load(registryFile);
+            var doc = SafeXmlLoader.Load(registryFile);
             var root = doc.Root;
             if (root == null) return;
 
             // New format: KeyPathItem containers
-            foreach (var kpi in root.Elements(RegNs + "KeyPathItem"))
+            foreach (var keyPathItem in root.Elements(RegNs + "KeyPathItem"))
             {
-                foreach (var subKey in kpi.Elements(RegNs + "SubKey"))
+                foreach (var subKey in keyPathItem.Elements(RegNs + "SubKey"))
                 {
                     AnalyzeRegistryKeyRecursive(appName, subKey, report);
                 }
             }
 
             // Legacy format: ValueItem containers (backward compatibility)
-            foreach (var vi in root.Elements(RegNs + "ValueItem"))
+            foreach (var valueItem in root.Elements(RegNs + "ValueItem"))
             {
-                AnalyzeValueItem(appName, vi, report);
+                AnalyzeValueItem(appName, valueItem, report);
             }
         }
         catch (Exception ex)
@@ -268,11 +268,11 @@ public sealed class DryRunService : IDryRunService
     }
 
     // Legacy ValueItem format (kept for backward compatibility)
-    private void AnalyzeValueItem(string appName, XElement vi, DiffReport report)
+    private void AnalyzeValueItem(string appName, XElement valueItem, DiffReport report)
     {
-        var rawKeyPath = (vi.Element(RegNs + "KeyPath")?.Value ?? string.Empty).Trim();
-        var rawValueName = (vi.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
-        var valueType = (vi.Element(RegNs + "ValueType")?.Value ?? "REG_SZ").Trim();
+        var rawKeyPath = (valueItem.Element(RegNs + "KeyPath")?.Value ?? string.Empty).Trim();
+        var rawValueName = (valueItem.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
+        var valueType = (valueItem.Element(RegNs + "ValueType")?.Value ?? "REG_SZ").Trim();
         if (string.IsNullOrWhiteSpace(rawKeyPath) || string.IsNullOrWhiteSpace(rawValueName)) return;
 
         var keyPath = RegistryImporter.NormalizeRegistryPath(rawKeyPath);
@@ -312,7 +312,7 @@ public sealed class DryRunService : IDryRunService
         }
 
         // Check value
-        var manifestValue = FormatRegistryValue(vi, valueType);
+        var manifestValue = FormatRegistryValue(valueItem, valueType);
         var displayName = mappedKeyPath + "::" + mappedValueName;
         var liveValue = ReadLiveRegistryValue(mappedKeyPath, mappedValueName);
 
@@ -554,26 +554,26 @@ public sealed class DryRunService : IDryRunService
         {
             case "REG_SZ":
             case "REG_EXPAND_SZ":
-                var sv = valueEl.Elements(ns + "StringValue").FirstOrDefault()?.Value ?? string.Empty;
+                var stringValue = valueEl.Elements(ns + "StringValue").FirstOrDefault()?.Value ?? string.Empty;
                 // The type label is upper-cased on both sides, so "reg_sz" in the manifest still
                 // compares equal.
-                return valueType.ToUpperInvariant() + ":" + sv;
+                return valueType.ToUpperInvariant() + ":" + stringValue;
 
             case "REG_MULTI_SZ":
-                var mv = valueEl.Elements(ns + "StringValue").Select(e => e.Value);
-                return valueType.ToUpperInvariant() + ":" + string.Join("|", mv);
+                var strings = valueEl.Elements(ns + "StringValue").Select(e => e.Value);
+                return valueType.ToUpperInvariant() + ":" + string.Join("|", strings);
 
             case "REG_DWORD":
             case "REG_QWORD":
                 // A missing number reads as "0".
-                var num = valueEl.Element(ns + "NumberValue")?.Value ?? "0";
-                return valueType.ToUpperInvariant() + ":" + num;
+                var number = valueEl.Element(ns + "NumberValue")?.Value ?? "0";
+                return valueType.ToUpperInvariant() + ":" + number;
 
             case "REG_BINARY":
             default:
                 // Unrecognised types are imported as binary, so they are labelled so.
-                var b64 = valueEl.Element(ns + "BinaryValueBase64")?.Value ?? string.Empty;
-                return "REG_BINARY:" + b64;
+                var base64 = valueEl.Element(ns + "BinaryValueBase64")?.Value ?? string.Empty;
+                return "REG_BINARY:" + base64;
         }
     }
 
