@@ -19,10 +19,6 @@ namespace AppProfileSafe.Core.Events;
 /// </summary>
 public sealed class EventPipelineConfigLoader
 {
-    /// <summary>
-    /// Parses eventpipeline.xml into settings. A missing file gives defaults, while a file that
-    /// fails the schema or cannot be parsed throws.
-    /// </summary>
     private readonly ILogger _logger;
     private const string Namespace = "urn:appprofilesafe:eventpipeline:v1";
 
@@ -32,7 +28,8 @@ public sealed class EventPipelineConfigLoader
     }
 
     /// <summary>
-    /// Loads and optionally validates the event pipeline config from the given XML path.
+    /// Loads and optionally validates the event pipeline config from the given XML path. A missing
+    /// file gives defaults, while a file that fails the schema or cannot be parsed throws.
     /// </summary>
     public EventPipelineFullConfig Load(string xmlPath, string? schemaPath = null)
     {
@@ -128,7 +125,7 @@ public sealed class EventPipelineConfigLoader
     }
 
     /// <summary>
-    /// Builds the internal EventPipelineConfig used by EventPipelineStorage from the loaded full config.
+    /// Builds the internal EventPipelineConfig used by EventPipelineService and the queue store from the loaded full config.
     /// </summary>
     public static EventPipelineConfig ToInternalConfig(EventPipelineFullConfig full, string eventPipelineQueueFolder)
     {
@@ -246,7 +243,7 @@ public sealed class SinkDeclaration
 }
 
 /// <summary>
-/// Contextual fields injected by EventContextEnricher.
+/// Machine and user context of an event; the defaults come from the current process environment.
 /// </summary>
 public class EventContext
 {

@@ -63,7 +63,7 @@ namespace AppProfileSafe.Core.Events
                 // RedactionConfigLoader decides what a missing schema means.
                 var schemaPath = Path.Combine(
                     configService.SchemaFolder,
-                    "AppProfileSafe.Redaction-v1.0.0.xsd");
+                    SchemaConstants.RedactionSchema);
 
                 var (policies, envVarOverrides) = RedactionConfigLoader.Load(
                     configService.RedactionConfigPath,
@@ -102,7 +102,7 @@ namespace AppProfileSafe.Core.Events
                         return null;
                     }
 
-                    var schemaPath = Path.Combine(config.SchemaFolder, "AppProfileSafe.Webhook-v1.0.0.xsd");
+                    var schemaPath = Path.Combine(config.SchemaFolder, SchemaConstants.WebhookSchema);
                     // The schema is optional: when the file is missing, null is passed and the
                     // config loads without schema checks.
                     var webhookConfigService = new WebhookConfigService(logger, File.Exists(schemaPath) ? schemaPath : null);
@@ -166,7 +166,7 @@ namespace AppProfileSafe.Core.Events
                         return null;
                     }
 
-                    var schemaPath = Path.Combine(config.SchemaFolder, "AppProfileSafe.Siem-v1.0.0.xsd");
+                    var schemaPath = Path.Combine(config.SchemaFolder, SchemaConstants.SiemSchema);
                     var secretStore = provider.GetService<ISecretStore>();
                     var siemConfigService = new SiemConfigService(path, File.Exists(schemaPath) ? schemaPath : null, secretStore, logger);
                     var siemConfig = siemConfigService.LoadConfiguration();
@@ -197,7 +197,7 @@ namespace AppProfileSafe.Core.Events
                         return null;
                     }
 
-                    var schemaPath = Path.Combine(config.SchemaFolder, "AppProfileSafe.Siem-v1.0.0.xsd");
+                    var schemaPath = Path.Combine(config.SchemaFolder, SchemaConstants.SiemSchema);
                     var secretStore = provider.GetService<ISecretStore>();
                     var siemConfigService = new SiemConfigService(path, File.Exists(schemaPath) ? schemaPath : null, secretStore, logger);
                     var siemConfig = siemConfigService.LoadConfiguration();
@@ -281,7 +281,7 @@ namespace AppProfileSafe.Core.Events
             EventSinkRegistry registry,
             AppProfileSafe.Shared.Logging.ILogger logger,
             string name,
-            Func<AppProfileSafe.Core.Events.Pipeline.IEventSink?> factory)
+            Func<IEventSink?> factory)
         {
             // Any exception from a factory, including bad config or schema errors, is logged with
             // the sink name and swallowed.

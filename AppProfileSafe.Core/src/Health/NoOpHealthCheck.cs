@@ -1,7 +1,7 @@
 namespace AppProfileSafe.Core.Health;
 
 /// <summary>
-/// Placeholder health check used when no real checks are injected.
+/// Stand-in for a single health check whose dependency is not configured or whose config failed to load.
 /// Always returns Ok so the health snapshot can be produced without false failures.
 /// </summary>
 public sealed class NoOpHealthCheck : IHealthCheck

@@ -11,8 +11,7 @@ using AppProfileSafe.Core.Utils;
 namespace AppProfileSafe.Core.Siem
 {
     /// <summary>
-    /// Manages SIEM configuration (siem.xml) with strict validation against bundled XSD schema.
-    /// VULN-01 Fix: Validates siem.xml structure before parsing (strict XML schema validation).
+    /// Manages SIEM configuration (siem.xml); when the XSD schema file exists, siem.xml is strictly validated against it before parsing.
     /// </summary>
     public sealed class SiemConfigService
     {
@@ -32,7 +31,7 @@ namespace AppProfileSafe.Core.Siem
 
         /// <summary>
         /// Loads and validates siem.xml if it exists. Returns default config if file does not exist (SIEM disabled).
-        /// VULN-01 Fix: Strict validation against XSD schema.
+        /// Validation against the XSD schema is strict (any validation event throws) and runs only when the schema file exists.
         /// </summary>
         public SiemConfiguration LoadConfiguration()
         {
@@ -41,7 +40,6 @@ namespace AppProfileSafe.Core.Siem
             if (!File.Exists(_siemConfigPath))
                 return new SiemConfiguration { Connection = new ConnectionSettings { Active = false } };
 
-            // VULN-01 Fix: Validate siem.xml against schema before parsing
             XmlSchemaSet? schemas = null;
             // Schema validation happens only when a schema file exists. Without one, the file is
             // loaded without any structural check.
@@ -132,12 +130,11 @@ namespace AppProfileSafe.Core.Siem
         private static XDocument LoadAndValidate(string xmlPath, XmlSchemaSet schemas)
         {
             // Load document with schema validation enabled
-            var doc = SafeXmlLoader.LoadAndValidate(xmlPath, schemas, (_, e) =>
+            return SafeXmlLoader.LoadAndValidate(xmlPath, schemas, (_, e) =>
             {
                 // In strict mode, validation errors are thrown as exceptions
                 throw new XmlSchemaValidationException($"siem.xml validation failed: {e.Message}", e.Exception);
             });
-            return doc;
         }
 
         private static bool ParseBool(XElement? element) 
@@ -291,7 +288,7 @@ namespace AppProfileSafe.Core.Siem
 
         /// <summary>
         /// HTTP authentication scheme.
-        /// Values: Auto | LogAnalytics | ApiKey | SharedKey | Bearer | Basic | None
+        /// Values: Auto | ApiKey | Bearer | Basic | Splunk | None
         /// </summary>
         public string AuthScheme { get; set; } = "Auto";
 
@@ -311,7 +308,7 @@ namespace AppProfileSafe.Core.Siem
     /// </summary>
     public sealed class FormatSettings
     {
-        public string MessageFormat { get; set; } = "CEF"; // CEF, LEEF, JSON
+        public string MessageFormat { get; set; } = "CEF"; // CEF, LEEF, JSON, CSV, SYSLOG
         public int SyslogFacility { get; set; } = 16; // Local0
         public string SyslogSeverity { get; set; } = "Informational";
         public string ApplicationName { get; set; } = "AppProfileSafe";

@@ -165,8 +165,8 @@ namespace AppProfileSafe.Core.Siem
                 try
                 {
                     using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(_config.Connection.TimeoutSeconds) };
-                    var protocol = _config.Connection.Protocol.ToUpperInvariant().Contains("HTTPS") ? "https" : "http";
-                    var url = $"{protocol}://{_config.Connection.Host}:{_config.Connection.Port}";
+                    var scheme = _config.Connection.Protocol.ToUpperInvariant().Contains("HTTPS") ? "https" : "http";
+                    var url = $"{scheme}://{_config.Connection.Host}:{_config.Connection.Port}";
                     EndpointSecurity.Validate(url, false);
                     // Any HTTP status, including an error code, counts as success. Only transport
                     // failures and timeouts return false.

@@ -16,7 +16,7 @@ namespace AppProfileSafe.Core.Startup
     /// The single, canonical way to bootstrap an AppProfileSafe host.
     /// Handles service container construction, eager config resolution,
     /// integrity validation, and AppPaths initialization.
-    /// No UI dependency - works for all hosts (UI, Agent, Workers, Service).
+    /// No UI dependency - used by both hosts (GUI and CLI).
     /// </summary>
     public static class ApplicationBootstrapper
     {
@@ -69,7 +69,7 @@ namespace AppProfileSafe.Core.Startup
                 registerEventPipeline: svc => svc.AddEventPipelineServices().AddEventPipeline(),
                 registerCoreServices: svc => svc.AddCoreServices());
 
-            // Optional host-specific service overrides (e.g. Worker LocalAuditService)
+            // Optional host-specific service overrides (e.g. the GUI's ThemeManager)
             configureServices?.Invoke(services);
 
             var provider = buildServiceProvider(services);

@@ -115,15 +115,13 @@ namespace AppProfileSafe.Core.Events.Formatters
             bool first = true;
             foreach (var kv in CefExtensions(evt, format))
             {
-                string key = kv.Key;
-                string value = kv.Value;
                 if (!first)
                 {
                     sb.Append(' ');
                 }
                 // Keys are written unescaped: built-in keys are fixed literals and custom keys
                 // pass through SanitizeKey, so only values need escaping.
-                sb.Append(key).Append('=').Append(EscapeCefValue(value));
+                sb.Append(kv.Key).Append('=').Append(EscapeCefValue(kv.Value));
                 first = false;
             }
             return sb.ToString();

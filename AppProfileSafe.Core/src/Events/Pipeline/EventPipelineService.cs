@@ -141,7 +141,7 @@ public class EventPipelineService : IEventDispatcher
         }
     }
 
-    /// <summary>Dispatch then flush one batch, observing cancellation between sink calls.</summary>
+    /// <summary>Dispatch then flush one batch, observing cancellation between queue entries.</summary>
     public async Task DispatchAndFlushAsync(ProfileSafeEvent evt, CancellationToken cancellationToken = default)
     {
         Dispatch(evt);
@@ -150,7 +150,7 @@ public class EventPipelineService : IEventDispatcher
 
     /// <summary>
     /// Awaitable counterpart of <see cref="FlushQueue"/> for async hosts; observes the
-    /// cancellation token between sink deliveries so a graceful stop cannot hang.
+    /// cancellation token between queue entries so a graceful stop cannot hang.
     /// </summary>
     public async Task FlushQueueAsync(CancellationToken cancellationToken = default)
     {

@@ -39,28 +39,28 @@ public interface IEventQueueStore
     /// <summary>
     /// Requeues a dead-lettered entry (or a single sink within it when the entry is
     /// multicast). All failed sinks of the matching entry are reset to Pending with
-    /// AttemptCount=0, LastError=null, and ResolutionComment=null. The top-level
+    /// AttemptCount=0, LastError=null, and ResolvedComment=null. The top-level
     /// DeliveryState is reset to Pending regardless of the sink set so that no stale
     /// DeadLettered state survives the requeue. The entry is moved from the dead-letter
-    /// directory back into the active queue directory. No-op if the entry does not
+    /// file back into the active queue file. No-op if the entry does not
     /// exist in the dead-letter queue.
     /// </summary>
     void RequeueDeadLettered(Guid eventId, string? sinkId = null);
 
     /// <summary>
-    /// Marks a dead-lettered entry as resolved without requeueing it. ResolvedAtUtc is
-    /// set to <c>DateTime.UtcNow</c>; the entry remains in the dead-letter directory but
+    /// Marks a dead-lettered entry as resolved without requeueing it. ResolvedUtc is
+    /// set to <c>DateTime.UtcNow</c>; the entry remains in the dead-letter file but
     /// is no longer listed by <see cref="GetDeadLettered"/>. The optional comment is
-    /// appended to the <c>ResolutionComment</c> field for audit purposes. No-op if the
+    /// appended to the <c>ResolvedComment</c> field for audit purposes. No-op if the
     /// entry does not exist in the dead-letter queue.
     /// </summary>
     void ResolveDeadLetter(Guid eventId, string? comment = null);
 
     /// <summary>
     /// Permanently deletes dead-lettered entries older than <paramref name="olderThan"/>.
-    /// Comparison is done against <see cref="QueueEntry.CreatedAtUtc"/>; entries with a
-    /// CreatedAtUtc strictly before the threshold are deleted. Entries that are
-    /// unresolved or whose CreatedAtUtc lies on or after the threshold are kept.
+    /// Comparison is done against <see cref="QueueEntry.CreatedUtc"/>; entries with a
+    /// CreatedUtc strictly before the threshold are deleted. Entries that are
+    /// unresolved or whose CreatedUtc lies on or after the threshold are kept.
     /// Destructive — there is no recovery.
     /// </summary>
     void PurgeDeadLettered(DateTime olderThan);

@@ -156,23 +156,22 @@ public class NdjsonEventQueueStore : IEventQueueStore, IDisposable
 
     private static QueueSummary BuildSummary(List<QueueEntry> entries)
     {
-        var list = entries;
         var summary = new QueueSummary
         {
-            TotalPending = list.Count(e => e.OverallState == DeliveryState.Pending),
-            TotalPartiallyDelivered = list.Count(e => e.OverallState == DeliveryState.PartiallyDelivered),
-            TotalDeadLettered = list.Count(e => e.OverallState == DeliveryState.DeadLettered),
-            OldestPendingUtc = list.Where(e => e.OverallState is DeliveryState.Pending or DeliveryState.PartiallyDelivered)
+            TotalPending = entries.Count(e => e.OverallState == DeliveryState.Pending),
+            TotalPartiallyDelivered = entries.Count(e => e.OverallState == DeliveryState.PartiallyDelivered),
+            TotalDeadLettered = entries.Count(e => e.OverallState == DeliveryState.DeadLettered),
+            OldestPendingUtc = entries.Where(e => e.OverallState is DeliveryState.Pending or DeliveryState.PartiallyDelivered)
                 .OrderBy(e => e.CreatedUtc).FirstOrDefault()?.CreatedUtc
         };
 
         // Null or empty sink ids are counted nowhere in PerSink but their entries still count in
         // the totals.
-        var sinkIds = list.SelectMany(e => e.Sinks).Select(s => s.SinkId).Distinct();
+        var sinkIds = entries.SelectMany(e => e.Sinks).Select(s => s.SinkId).Distinct();
         foreach (var sinkId in sinkIds)
         {
             if (string.IsNullOrEmpty(sinkId)) continue;
-            var sinkStates = list.SelectMany(e => e.Sinks).Where(s => s.SinkId == sinkId).ToList();
+            var sinkStates = entries.SelectMany(e => e.Sinks).Where(s => s.SinkId == sinkId).ToList();
             summary.PerSink[sinkId] = new SinkSummary
             {
                 Pending = sinkStates.Count(s => s.Status == SinkDeliveryStatus.Pending),

@@ -5,8 +5,8 @@ public enum SinkDeliveryStatus
     Pending,
     Delivered,
     /// <summary>
-    /// No shown code in this store sets or reads FailedRetryable; GetDue and requeue only act on
-    /// Pending and FailedPermanent.
+    /// Nothing in the pipeline sets or reads FailedRetryable; a retryable failure stays Pending
+    /// with a NextAttemptUtc.
     /// </summary>
     FailedRetryable,
     FailedPermanent,

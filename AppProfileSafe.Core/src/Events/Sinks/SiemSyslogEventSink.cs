@@ -139,7 +139,7 @@ public class SiemSyslogEventSink : IEventSink
         var priority = (facility * 8) + severity;
 
         var appName = string.IsNullOrWhiteSpace(_config.Format.ApplicationName)
-            ? "AppProfileSafe"
+            ? SiemMessageFormatter.DefaultProduct
             : _config.Format.ApplicationName;
 
         var body = SiemMessageFormatter.Format(evt, _config.Format);

@@ -54,7 +54,7 @@ public class WebhookEventSink : IEventSink
                 var request = CreateRequest(endpoint, evt, json);
                 // An endpoint's own positive timeout overrides the pipeline timeout passed in by
                 // the caller.
-                using var cts = new System.Threading.CancellationTokenSource(
+                using var cts = new CancellationTokenSource(
                     TimeSpan.FromSeconds(endpoint.TimeoutSeconds > 0 ? endpoint.TimeoutSeconds : timeoutSeconds));
                 var response = _http.Send(request, cts.Token);
 
@@ -159,7 +159,7 @@ public class WebhookEventSink : IEventSink
     }
 
     /// <summary>
-    /// The filter is an exact case-insensitive match on the action, despite the variable name. An
+    /// The filter is an exact case-insensitive match on the action. An
     /// empty filter or "All" matches every event.
     /// </summary>
     private static bool MatchesEventFilter(WebhookEndpoint endpoint, ProfileSafeEvent evt)
@@ -170,7 +170,7 @@ public class WebhookEventSink : IEventSink
         if (string.Equals(endpoint.Events.Trim(), "All", StringComparison.OrdinalIgnoreCase))
             return true;
 
-        var prefixes = endpoint.Events.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return prefixes.Any(p => string.Equals(p, evt.Action, StringComparison.OrdinalIgnoreCase));
+        var actions = endpoint.Events.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return actions.Any(a => string.Equals(a, evt.Action, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -40,7 +40,7 @@ public class WindowsEventLogSink : IEventSink
         try
         {
             _eventLog.Write(
-                action: (evt.Action ?? "Unknown"),
+                action: evt.Action ?? "Unknown",
                 severity: MapSeverity(evt.Severity),
                 eventId: evt.EventId.ToString(),
                 sourceName: _sourceName,
