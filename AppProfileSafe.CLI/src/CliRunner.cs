@@ -686,7 +686,7 @@ namespace AppProfileSafe.CLI
 
             var progressReporter = new ConsoleProgressReporter(isSilent);
             var failureCollector = new CliFailureCollector(CliMode.Export, progressReporter);
-            var reportBuilder = new RunReportBuilder("Export", options.Apps, manifestFilePath, TriggeredBy: "CLI", progressCallback: failureCollector);
+            var reportBuilder = new RunReportBuilder("Export", options.Apps, manifestFilePath, triggeredBy: "CLI", progressCallback: failureCollector);
 
             int exitCode;
             // A false return means the export did not complete (exit 2). A completed export with
@@ -818,7 +818,7 @@ namespace AppProfileSafe.CLI
             {
                 var progressReporter = new ConsoleProgressReporter(isSilent);
                 var failureCollector = new CliFailureCollector(CliMode.Import, progressReporter);
-                var reportBuilder = new RunReportBuilder(operationName, options.Apps, manifestFilePath, TriggeredBy: "CLI", progressCallback: failureCollector);
+                var reportBuilder = new RunReportBuilder(operationName, options.Apps, manifestFilePath, triggeredBy: "CLI", progressCallback: failureCollector);
                 reportBuilder.SetMappingFile(options.MappingFile);
 
                 _importService.ImportApplications(BuildImportOptions(options, reportBuilder, _mappingService));
@@ -934,7 +934,7 @@ namespace AppProfileSafe.CLI
             WriteOutput($"Applications: {appsList}", isSilent);
 
             var progressReporter = new ConsoleProgressReporter(isSilent);
-            var reportBuilder = new RunReportBuilder("Verify", options.Apps ?? new List<string>(), manifestFilePath, TriggeredBy: "CLI", progressCallback: progressReporter);
+            var reportBuilder = new RunReportBuilder("Verify", options.Apps ?? new List<string>(), manifestFilePath, triggeredBy: "CLI", progressCallback: progressReporter);
 
             BackupVerificationResult result;
             try
@@ -1070,10 +1070,10 @@ namespace AppProfileSafe.CLI
         {
             // The versioned schema is preferred, with the unversioned name as a fallback. If
             // neither exists, validation is skipped and the export proceeds.
-            string schemaPath = Path.Combine(_config.SchemaFolder, "AppProfileSafe.App-v1.0.0.xsd");
+            string schemaPath = Path.Combine(_config.SchemaFolder, SchemaConstants.AppSchema);
             if (!File.Exists(schemaPath))
             {
-                schemaPath = Path.Combine(_config.SchemaFolder, "AppProfileSafe.App.xsd");
+                schemaPath = Path.Combine(_config.SchemaFolder, SchemaConstants.AppSchemaLegacy);
             }
 
             if (!File.Exists(schemaPath))
@@ -1103,7 +1103,7 @@ namespace AppProfileSafe.CLI
                         AppProfileSafe.Core.Utils.XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                             _config.SchemaFolder,
                             appDefPath,
-                            "AppProfileSafe.App-v1.0.0.xsd", "AppProfileSafe.App.xsd");
+                            SchemaConstants.AppSchema, SchemaConstants.AppSchemaLegacy);
                         _logger.LogInfo(nameof(CliRunner), $"App definition validated: {appName}");
                     }
                     catch (Exception ex)
@@ -1232,7 +1232,7 @@ namespace AppProfileSafe.CLI
                     return true; // No SIEM config = OK, but logging disabled
                 }
 
-                string siemSchemaPath = Path.Combine(_config.SchemaFolder, "AppProfileSafe.Siem-v1.0.0.xsd");
+                string siemSchemaPath = Path.Combine(_config.SchemaFolder, SchemaConstants.SiemSchema);
                 var siemConfigService = new SiemConfigService(siemConfigPath, siemSchemaPath, null, _logger);
                 var siemConfig = siemConfigService.LoadConfiguration();
 

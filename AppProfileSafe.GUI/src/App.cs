@@ -256,7 +256,7 @@ namespace AppProfileSafe.GUI
                 if (!File.Exists(siemPath))
                     return null;
 
-                string siemSchemaPath = Path.Combine(configService.SchemaFolder, "AppProfileSafe.Siem-v1.0.0.xsd");
+                string siemSchemaPath = Path.Combine(configService.SchemaFolder, SchemaConstants.SiemSchema);
                 var siemConfigService = new AppProfileSafe.Core.Siem.SiemConfigService(
                     siemPath, siemSchemaPath, null, logger);
                 var siemConfig = siemConfigService.LoadConfiguration();

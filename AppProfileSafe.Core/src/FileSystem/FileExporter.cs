@@ -372,13 +372,12 @@ public sealed class FileExporter : IFileExporter
     {
         // Ensure baseDir doesn't end with a separator for trimming
         var normalizedBase = baseDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        var normalizedFull = fullPath;
 
         // The prefix test ignores case to match case-insensitive paths; if the file is not under
         // the base only its name is kept, placing it at the folder root.
-        if (normalizedFull.StartsWith(normalizedBase, StringComparison.OrdinalIgnoreCase))
+        if (fullPath.StartsWith(normalizedBase, StringComparison.OrdinalIgnoreCase))
         {
-            return normalizedFull.Substring(normalizedBase.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            return fullPath.Substring(normalizedBase.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         }
 
         return Path.GetFileName(fullPath);
@@ -386,7 +385,7 @@ public sealed class FileExporter : IFileExporter
 
     private string? TryComputeIntegrityHash(string destFilePath, string originPath)
     {
-        var hash = AppProfileSafe.Shared.Utils.HashUtil.ComputeFileHash(destFilePath);
+        var hash = HashUtil.ComputeFileHash(destFilePath);
         // An empty result is treated as a hash failure; the entry is still exported but with no
         // hash to check later.
         if (hash.Length > 0)
@@ -417,7 +416,7 @@ public sealed class FileExporter : IFileExporter
             }
 
             var fileInfo = new FileInfo(filePath);
-            var sections = AppProfileSafe.Shared.Utils.PrivilegeHelper.AclSections;
+            var sections = PrivilegeHelper.AclSections;
 
             var acl = fileInfo.GetAccessControl(sections);
             // The same sections are read and serialized, so the SDDL holds exactly what
@@ -448,7 +447,7 @@ public sealed class FileExporter : IFileExporter
             }
 
             var dirInfo = new DirectoryInfo(dirPath);
-            var sections = AppProfileSafe.Shared.Utils.PrivilegeHelper.AclSections;
+            var sections = PrivilegeHelper.AclSections;
 
             var acl = dirInfo.GetAccessControl(sections);
             return acl.GetSecurityDescriptorSddlForm(sections);

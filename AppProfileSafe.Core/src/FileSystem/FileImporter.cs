@@ -90,23 +90,23 @@ namespace AppProfileSafe.Core.FileSystem
             _changeCollector = changeCollector;
             _dryRunFilter = dryRunFilter;
 
-            foreach (var it in items)
+            foreach (var item in items)
             {
                 // Null entries are skipped quietly. They are not logged and not reported to the
                 // progress callback.
-                if (it is null) continue;
+                if (item is null) continue;
 
                 try
                 {
                     // Any exception from one item is logged here and the loop moves on, so one bad
                     // item never stops the rest of the restore.
-                    RestoreSingleItem(entryName, it, backupBaseDir, progressCallback, isSimulation);
+                    RestoreSingleItem(entryName, item, backupBaseDir, progressCallback, isSimulation);
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError("FileImporter", $"{_modeText}: Restore failed for item Origin='{it.OriginPath}', Safe='{it.SafePath}': {ex.Message}");
-                    progressCallback.ReportDetailedProgressEx(entryName, it.ItemType == FileSystemItemType.Folder ? "Folder" : "File",
-                        it.OriginPath ?? string.Empty, string.Empty, string.Empty, "Failed (error)");
+                    _logger.LogError("FileImporter", $"{_modeText}: Restore failed for item Origin='{item.OriginPath}', Safe='{item.SafePath}': {ex.Message}");
+                    progressCallback.ReportDetailedProgressEx(entryName, item.ItemType == FileSystemItemType.Folder ? "Folder" : "File",
+                        item.OriginPath ?? string.Empty, string.Empty, string.Empty, "Failed (error)");
                 }
             }
         }

@@ -10,7 +10,7 @@ namespace AppProfileSafe.Core.Manifest
         /// <summary>
         /// Reads and parses a backup manifest file.
         /// </summary>
-        /// <param name="manifestPath">The path to the manifest file (manifest.json).</param>
+        /// <param name="manifestPath">The path to the manifest XML file.</param>
         /// <returns>The parsed manifest model.</returns>
         ManifestModel ReadManifest(string manifestPath);
     }

@@ -83,8 +83,8 @@ public sealed class ManifestBuilder : IManifestBuilder
             XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                 _appPaths.SchemaFolder,
                 tempPath,
-                "AppProfileSafe.Manifest-v1.1.0.xsd",
-                "AppProfileSafe.Manifest.xsd");
+                SchemaConstants.ManifestSchema,
+                SchemaConstants.ManifestSchemaLegacy);
         });
 
         return manifestPath;
@@ -108,7 +108,7 @@ public sealed class ManifestBuilder : IManifestBuilder
             return null;
         }
 
-        var hash = AppProfileSafe.Shared.Utils.HashUtil.ComputeFileHash(registryPath);
+        var hash = HashUtil.ComputeFileHash(registryPath);
         if (!string.IsNullOrEmpty(hash))
         {
             return new XAttribute("Sha256", hash);

@@ -36,8 +36,8 @@ public sealed class ManifestReader : IManifestReader
         XmlValidator.ValidateFileAgainstFirstAvailableSchema(
             _appPaths.SchemaFolder,
             manifestPath,
-            "AppProfileSafe.Manifest-v1.1.0.xsd",
-            "AppProfileSafe.Manifest.xsd");
+            SchemaConstants.ManifestSchema,
+            SchemaConstants.ManifestSchemaLegacy);
 
         var doc = SafeXmlLoader.Load(manifestPath);
         var root = doc.Root ?? throw new InvalidOperationException("Manifest XML has no root element.");

@@ -39,7 +39,7 @@ namespace AppProfileSafe.Core.Mapping
         void LoadMappings(string mappingFilePath);
 
         /// <summary>
-        /// Loads mapping definitions from the default configured mapping file path.
+        /// Clears all loaded mapping rules and marks the mappings as not loaded.
         /// </summary>
         void LoadMappings();
 

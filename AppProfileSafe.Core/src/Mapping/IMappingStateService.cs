@@ -4,8 +4,7 @@ using AppProfileSafe.Core.Mapping;
 namespace AppProfileSafe.Core.Mapping
 {
     /// <summary>
-    /// Centralized state service for mapping configuration. Replaces the legacy <see cref="MappingProvider"/>
-    /// singleton: holds the current mapping file path, the currently active <see cref="IMappingService"/>,
+    /// Centralized state service for mapping configuration: holds the current mapping file path, the currently active <see cref="IMappingService"/>,
     /// and notifies subscribers when the mapping file changes.
     /// </summary>
     public interface IMappingStateService
@@ -32,20 +31,19 @@ namespace AppProfileSafe.Core.Mapping
         IMappingService CurrentMappingService { get; }
 
         /// <summary>
-        /// Sets the current mapping file path and switches to a new mapping service.
+        /// Sets the current mapping file path and loads its rules into the mapping service.
+        /// A null or blank path clears the selection, as <see cref="ClearMappingFilePath"/> does.
         /// </summary>
         /// <param name="mappingFilePath">Absolute or relative path to the mapping file.</param>
-        /// <exception cref="ArgumentNullException">Thrown when <paramref name="mappingFilePath"/> is <c>null</c>.</exception>
         void SetMappingFilePath(string mappingFilePath);
 
         /// <summary>
-        /// Clears the current mapping file path and switches back to the default mapping service.
+        /// Clears the current mapping file path and the loaded mapping rules.
         /// </summary>
         void ClearMappingFilePath();
 
         /// <summary>
-        /// Returns the filename of the current mapping file, or the default-mapping marker when no
-        /// mapping file is configured.
+        /// Returns the filename of the current mapping file, or null when no mapping file is configured.
         /// </summary>
         string GetMappingFileName();
     }

@@ -14,7 +14,7 @@ public sealed class MappingService : IMappingService
 {
     private static readonly XNamespace MappingsNs = "urn:appprofilesafe:mappings:v1";
 
-    private readonly AppProfileSafe.Shared.Logging.ILogger? _logger;
+    private readonly ILogger? _logger;
     private readonly IAppPaths _appPaths;
 
     public bool MappingsLoaded { get; private set; }
@@ -42,7 +42,7 @@ public sealed class MappingService : IMappingService
     /// </summary>
     /// <param name="logger">Logger instance.</param>
     /// <param name="appPaths">Application paths abstraction.</param>
-    public MappingService(AppProfileSafe.Shared.Logging.ILogger logger, IAppPaths appPaths)
+    public MappingService(ILogger logger, IAppPaths appPaths)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _appPaths = appPaths ?? throw new ArgumentNullException(nameof(appPaths));
@@ -94,8 +94,8 @@ public sealed class MappingService : IMappingService
             XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                 _appPaths.SchemaFolder,
                 mappingFilePath,
-                "AppProfileSafe.Mappings-v1.0.0.xsd",
-                "AppProfileSafe.Mappings.xsd");
+                SchemaConstants.MappingsSchema,
+                SchemaConstants.MappingsSchemaLegacy);
         }
         catch (Exception ex)
         {
@@ -199,8 +199,8 @@ public sealed class MappingService : IMappingService
         XmlValidator.ValidateFileAgainstFirstAvailableSchema(
             _appPaths.SchemaFolder,
             mappingFilePath,
-            "AppProfileSafe.Mappings-v1.0.0.xsd",
-            "AppProfileSafe.Mappings.xsd");
+            SchemaConstants.MappingsSchema,
+            SchemaConstants.MappingsSchemaLegacy);
     }
 
     public string ApplyRegistryMappings(string input)
@@ -234,14 +234,14 @@ public sealed class MappingService : IMappingService
             {
                 // String rules escape the pattern and, below, the "$" of the replacement, so both
                 // are taken literally.
-                var pattern = rule.Type == AppProfileSafe.Core.Models.PatternType.String
+                var pattern = rule.Type == PatternType.String
                     ? Regex.Escape(rule.Pattern)
                     : rule.Pattern;
 
                 // Variables are expanded on every call, so results follow the current process
                 // environment, not the one at load time.
                 var replacement = ExpandEnvironmentVariables(rule.Replacement ?? string.Empty);
-                if (rule.Type == AppProfileSafe.Core.Models.PatternType.String)
+                if (rule.Type == PatternType.String)
                     replacement = replacement.Replace("$", "$$");
 
                 // No timeout is passed, so a costly regex runs to completion on each input.
@@ -275,7 +275,7 @@ public sealed class MappingService : IMappingService
         });
     }
 
-    private static AppProfileSafe.Core.Models.MappingRule? ParseRule(XElement ruleEl)
+    private static MappingRule? ParseRule(XElement ruleEl)
     {
         // Pattern and replacement are trimmed, so leading or trailing spaces in the XML cannot be
         // part of a rule.
@@ -297,14 +297,14 @@ public sealed class MappingService : IMappingService
         }
 
         var typeAttr = ruleEl.Attribute("Type");
-        var type = AppProfileSafe.Core.Models.PatternType.String;
+        var type = PatternType.String;
         // An unknown Type falls back to String, the literal match.
-        if (typeAttr != null && Enum.TryParse<AppProfileSafe.Core.Models.PatternType>(typeAttr.Value, ignoreCase: true, out var patternType))
+        if (typeAttr != null && Enum.TryParse<PatternType>(typeAttr.Value, ignoreCase: true, out var patternType))
         {
             type = patternType;
         }
 
-        return new AppProfileSafe.Core.Models.MappingRule
+        return new MappingRule
         {
             Enabled = enabled,
             Type = type,
@@ -316,7 +316,7 @@ public sealed class MappingService : IMappingService
     /// <summary>
     /// Writes the same attributes and elements that ParseRule reads back.
     /// </summary>
-    private XElement CreateRuleElement(AppProfileSafe.Core.Models.MappingRule rule)
+    private XElement CreateRuleElement(MappingRule rule)
     {
         return new XElement(
             MappingsNs + "Rule",

@@ -7,12 +7,12 @@ namespace AppProfileSafe.Core.Mapping;
 /// </summary>
 public sealed class MappingStateService : IMappingStateService
 {
-    private readonly AppProfileSafe.Shared.Logging.ILogger _logger;
+    private readonly ILogger _logger;
     private readonly IMappingService _mappingService;
 
     private string? _currentMappingFilePath;
 
-    public MappingStateService(AppProfileSafe.Shared.Logging.ILogger logger, IMappingService mappingService)
+    public MappingStateService(ILogger logger, IMappingService mappingService)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _mappingService = mappingService ?? throw new ArgumentNullException(nameof(mappingService));

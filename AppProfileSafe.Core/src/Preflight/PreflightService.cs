@@ -11,7 +11,7 @@ using AppProfileSafe.Shared.Utils;
 namespace AppProfileSafe.Core.Preflight;
 
 /// <summary>
-/// F-010: Preflight checks before Import/Export.
+/// Preflight checks before Import/Export.
 /// </summary>
 public sealed class PreflightService : IPreflightService
 {
@@ -474,7 +474,7 @@ public sealed class PreflightService : IPreflightService
             XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                 _appPaths.SchemaFolder,
                 path,
-                new[] { "AppProfileSafe.App-v1.0.0.xsd", "AppProfileSafe.App.xsd" });
+                new[] { SchemaConstants.AppSchema, SchemaConstants.AppSchemaLegacy });
             sw.Stop();
             return new PreflightCheckResult
             {
@@ -854,7 +854,7 @@ public sealed class PreflightService : IPreflightService
             XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                 _appPaths.SchemaFolder,
                 manifestFilePath,
-                new[] { "AppProfileSafe.Manifest-v1.1.0.xsd", "AppProfileSafe.Manifest.xsd" });
+                new[] { SchemaConstants.ManifestSchema, SchemaConstants.ManifestSchemaLegacy });
 
             sw.Stop();
             return new PreflightCheckResult
@@ -1065,7 +1065,7 @@ public sealed class PreflightService : IPreflightService
             XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                 _appPaths.SchemaFolder,
                 mappingFilePath,
-                new[] { "AppProfileSafe.Mappings-v1.0.0.xsd", "AppProfileSafe.Mappings.xsd" });
+                new[] { SchemaConstants.MappingsSchema, SchemaConstants.MappingsSchemaLegacy });
 
             sw.Stop();
             return new PreflightCheckResult
@@ -1119,7 +1119,7 @@ public sealed class PreflightService : IPreflightService
 
             // The SIEM schema is taken from the config service's SchemaFolder, while the other
             // schema checks use the app paths' SchemaFolder.
-            var schemaPath = Path.Combine(_config.SchemaFolder, "AppProfileSafe.Siem-v1.0.0.xsd");
+            var schemaPath = Path.Combine(_config.SchemaFolder, SchemaConstants.SiemSchema);
             // No audit service is passed to the config service, so loading the SIEM configuration
             // during preflight does not itself write audit events.
             var siemService = new AppProfileSafe.Core.Siem.SiemConfigService(siemConfigPath, schemaPath, secretStore: null, logger: _logger);

@@ -12,8 +12,8 @@ using AppProfileSafe.Shared.Logging;
 namespace AppProfileSafe.Core.Registry
 {
     /// <summary>
-    /// Imports Windows registry keys and values from a .registry XML document
-    /// with constructed path mapping.
+    /// Imports Windows registry keys and values from a registry export XML document
+    /// (written by RegistryExporter), applying the registry path mappings.
     /// </summary>
     public sealed class RegistryImporter : IRegistryImporter
     {
@@ -142,9 +142,9 @@ namespace AppProfileSafe.Core.Registry
                 progressCallback.ReportDetailedProgressEx(entryName, "Key", dstKeyPath,
                     string.Empty, string.Empty, "Skipped");
                 // Still need to process child keys and values that might be individually selected
-                foreach (XElement va in keyEl.Elements(RegNs + "Value"))
+                foreach (XElement valueEl in keyEl.Elements(RegNs + "Value"))
                 {
-                    string rawSolo = (va.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
+                    string rawSolo = (valueEl.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
                     string mappedSolo = _mappingService.ApplyRegistryMappings(rawSolo);
                     string soloPath = dstKeyPath + "::" + mappedSolo;
                     if (!_dryRunFilter.Contains((entryName, "RegValue", soloPath)))
@@ -189,9 +189,9 @@ namespace AppProfileSafe.Core.Registry
                     progressCallback.ReportDetailedProgressEx(entryName, "Key", dstKeyPath,
                         string.Empty, string.Empty, "Failed (access denied)");
 
-                    foreach (XElement va in keyEl.Elements(RegNs + "Value"))
+                    foreach (XElement valueEl in keyEl.Elements(RegNs + "Value"))
                     {
-                        string rawFail = (va.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
+                        string rawFail = (valueEl.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
                         string mappedFail = _mappingService.ApplyRegistryMappings(rawFail);
                         string failPath = dstKeyPath + "::" + mappedFail;
                         progressCallback.ReportDetailedProgressEx(entryName, "Value",
@@ -209,7 +209,7 @@ namespace AppProfileSafe.Core.Registry
                     return;
                 }
 
-                // Log only destination path (NEVER mapping recipe)
+                // Log the source and destination paths, never the mapping rule
                 _logger.LogInfo("RegistryImporter",
                     $"{_modeText}: Key created. Source='{sourceKeyPath}', Dest='{dstKeyPath}'");
 
@@ -248,9 +248,9 @@ namespace AppProfileSafe.Core.Registry
                 progressCallback.ReportDetailedProgressEx(entryName, "Key", dstKeyPath,
                     string.Empty, string.Empty, "Failed (access denied)");
 
-                foreach (XElement va in keyEl.Elements(RegNs + "Value"))
+                foreach (XElement valueEl in keyEl.Elements(RegNs + "Value"))
                 {
-                    string rawSec = (va.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
+                    string rawSec = (valueEl.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
                     string mappedSec = _mappingService.ApplyRegistryMappings(rawSec);
                     string secPath = dstKeyPath + "::" + mappedSec;
                     progressCallback.ReportDetailedProgressEx(entryName, "Value",
@@ -275,9 +275,9 @@ namespace AppProfileSafe.Core.Registry
                 progressCallback.ReportDetailedProgressEx(entryName, "Key", dstKeyPath,
                     string.Empty, string.Empty, "Failed (access denied)");
 
-                foreach (XElement va in keyEl.Elements(RegNs + "Value"))
+                foreach (XElement valueEl in keyEl.Elements(RegNs + "Value"))
                 {
-                    string rawUa = (va.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
+                    string rawUa = (valueEl.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
                     string mappedUa = _mappingService.ApplyRegistryMappings(rawUa);
                     string uaPath = dstKeyPath + "::" + mappedUa;
                     progressCallback.ReportDetailedProgressEx(entryName, "Value",
@@ -302,9 +302,9 @@ namespace AppProfileSafe.Core.Registry
                 progressCallback.ReportDetailedProgressEx(entryName, "Key", dstKeyPath,
                     string.Empty, string.Empty, "Failed (error)");
 
-                foreach (XElement va in keyEl.Elements(RegNs + "Value"))
+                foreach (XElement valueEl in keyEl.Elements(RegNs + "Value"))
                 {
-                    string rawErr = (va.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
+                    string rawErr = (valueEl.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
                     string mappedErr = _mappingService.ApplyRegistryMappings(rawErr);
                     string errPath = dstKeyPath + "::" + mappedErr;
                     progressCallback.ReportDetailedProgressEx(entryName, "Value",
@@ -347,14 +347,14 @@ namespace AppProfileSafe.Core.Registry
                 ? string.Empty
                 : mappedValueName;
 
-            // Build the source path for DryRun filter lookup
-            string sourceKeyPath = keyPath + "::" + mappedValueName;
+            // Build the value id used by the DryRun filter and the diff
+            string valueId = keyPath + "::" + mappedValueName;
 
             // DryRun-UI: Skip this value if user deselected it
-            if (_dryRunFilter != null && !_dryRunFilter.Contains((entryName, "RegValue", sourceKeyPath)))
+            if (_dryRunFilter != null && !_dryRunFilter.Contains((entryName, "RegValue", valueId)))
             {
-                _logger.LogInfo("RegistryImporter", $"{_modeText}: Skipped (DryRun filter): {sourceKeyPath}");
-                progressCallback.ReportDetailedProgressEx(entryName, "Value", sourceKeyPath, string.Empty, string.Empty, "Skipped");
+                _logger.LogInfo("RegistryImporter", $"{_modeText}: Skipped (DryRun filter): {valueId}");
+                progressCallback.ReportDetailedProgressEx(entryName, "Value", valueId, string.Empty, string.Empty, "Skipped");
                 return;
             }
 
@@ -362,21 +362,21 @@ namespace AppProfileSafe.Core.Registry
             {
                 // Read value data from XML
                 List<string> stringVals = valueEl.Elements(RegNs + "StringValue").Select(e => e.Value).ToList();
-                string? bin = valueEl.Element(RegNs + "BinaryValueBase64")?.Value;
-                string? num = valueEl.Element(RegNs + "NumberValue")?.Value;
+                string? binaryBase64 = valueEl.Element(RegNs + "BinaryValueBase64")?.Value;
+                string? numberText = valueEl.Element(RegNs + "NumberValue")?.Value;
 
                 (bool existed, string oldValue) = ReadOldValueForDiff(key, regValueName, _changeCollector);
 
                 if (!isSimulation)
-                    WriteRegistryValue(key, regValueName, valueType, stringVals, num, bin);
+                    WriteRegistryValue(key, regValueName, valueType, stringVals, numberText, binaryBase64);
 
-                string newValue = FormatNewValueForDiff(valueType, stringVals, num, bin);
+                string newValue = FormatNewValueForDiff(valueType, stringVals, numberText, binaryBase64);
 
                 // Report progress with old and new values
                 if (!isSimulation)
                 {
                     // Verify value was correctly written
-                    string actualValue = ReadOldValueForDiff(key, regValueName, _changeCollector is not null ? _changeCollector : null).Item2;
+                    string actualValue = ReadOldValueForDiff(key, regValueName, _changeCollector).Item2;
                     // An empty read-back is replaced by the expected value, so an empty REG_SZ or
                     // an unreadable value counts as verified. Verification therefore only catches
                     // a value that reads back as something different and non-empty.
@@ -398,7 +398,7 @@ namespace AppProfileSafe.Core.Registry
                         status = string.Equals(oldValue, newValue, StringComparison.Ordinal)
                             ? "Unchanged"
                             : "Changed";
-                    progressCallback.ReportDetailedProgressEx(entryName, "Value", sourceKeyPath,
+                    progressCallback.ReportDetailedProgressEx(entryName, "Value", valueId,
                         oldValue, actualValue, status);
                     if (!verified)
                     {
@@ -417,17 +417,16 @@ namespace AppProfileSafe.Core.Registry
                     $"{_modeText}: Value set. Key='{keyPath}', Value='{mappedValueName}'");
 
                 // Collect for diff (DryRun)
-                string afterValue = FormatNewValueForDiff(valueType, stringVals, num, bin);
                 _changeCollector?.Record(new DiffItem
                 {
                     App = entryName,
                     Type = DiffItemType.RegValue,
-                    Path = sourceKeyPath,
+                    Path = valueId,
                     OldValue = oldValue,
-                    NewValue = afterValue,
+                    NewValue = newValue,
                     Action = !existed
                         ? DiffAction.Created
-                        : string.Equals(oldValue, afterValue, StringComparison.Ordinal)
+                        : string.Equals(oldValue, newValue, StringComparison.Ordinal)
                             ? DiffAction.Unchanged
                             : DiffAction.Changed,
                 });
@@ -445,13 +444,13 @@ namespace AppProfileSafe.Core.Registry
 
         private void ImportValueItem(
             string entryName,
-            XElement vi,
+            XElement valueItem,
             IProgressCallback progressCallback,
             bool isSimulation)
         {
-            string sourceKeyPath = (vi.Element(RegNs + "KeyPath")?.Value ?? string.Empty).Trim();
-            string rawValueName = (vi.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
-            string valueType = (vi.Element(RegNs + "ValueType")?.Value ?? "REG_SZ").Trim();
+            string sourceKeyPath = (valueItem.Element(RegNs + "KeyPath")?.Value ?? string.Empty).Trim();
+            string rawValueName = (valueItem.Element(RegNs + "ValueName")?.Value ?? string.Empty).Trim();
+            string valueType = (valueItem.Element(RegNs + "ValueType")?.Value ?? "REG_SZ").Trim();
 
             // A ValueItem needs an explicit value name, so the default value cannot be addressed
             // this way with an empty name.
@@ -513,14 +512,13 @@ namespace AppProfileSafe.Core.Registry
                 {
                     _logger.LogError("RegistryImporter",
                         $"{_modeText}: Failed to create/open registry key: {mappedKeyPath}");
-                    string fullErr = mappedKeyPath + "::" + mappedValueName;
-                    progressCallback.ReportDetailedProgressEx(entryName, "Value", fullErr,
+                    progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedValueId,
                         string.Empty, string.Empty, "Failed (access denied)");
                     _changeCollector?.Record(new DiffItem
                     {
                         App = entryName,
                         Type = DiffItemType.RegValue,
-                        Path = fullErr,
+                        Path = mappedValueId,
                         OldValue = string.Empty,
                         NewValue = string.Empty,
                         Action = DiffAction.Error,
@@ -534,22 +532,22 @@ namespace AppProfileSafe.Core.Registry
 
                 try
                 {
-                    List<string> stringVals = vi.Elements(RegNs + "StringValue").Select(e => e.Value).ToList();
-                    string? bin = vi.Element(RegNs + "BinaryValueBase64")?.Value;
-                    string? num = vi.Element(RegNs + "NumberValue")?.Value;
+                    List<string> stringVals = valueItem.Elements(RegNs + "StringValue").Select(e => e.Value).ToList();
+                    string? binaryBase64 = valueItem.Element(RegNs + "BinaryValueBase64")?.Value;
+                    string? numberText = valueItem.Element(RegNs + "NumberValue")?.Value;
 
                     (bool existed, string oldValue) = ReadOldValueForDiff(key, regValueName, _changeCollector);
 
                     // key is non-null here outside simulation because of the null check above.
                     if (!isSimulation)
-                        WriteRegistryValue(key!, regValueName, valueType, stringVals, num, bin);
+                        WriteRegistryValue(key!, regValueName, valueType, stringVals, numberText, binaryBase64);
 
-                    string newValue = FormatNewValueForDiff(valueType, stringVals, num, bin);
+                    string newValue = FormatNewValueForDiff(valueType, stringVals, numberText, binaryBase64);
 
                     if (!isSimulation)
                     {
                         // Verify value was correctly written
-                        string actualValue = ReadOldValueForDiff(key, regValueName, _changeCollector is not null ? _changeCollector : null).Item2;
+                        string actualValue = ReadOldValueForDiff(key, regValueName, _changeCollector).Item2;
                         if (string.IsNullOrEmpty(actualValue))
                         {
                             // Fallback if nothing could be read back
@@ -566,7 +564,7 @@ namespace AppProfileSafe.Core.Registry
                                 ? "Unchanged"
                                 : "Changed";
                         progressCallback.ReportDetailedProgressEx(entryName, "Value",
-                            mappedKeyPath + "::" + mappedValueName,
+                            mappedValueId,
                             oldValue, actualValue, statusLabel);
                         if (!verified)
                         {
@@ -585,17 +583,16 @@ namespace AppProfileSafe.Core.Registry
                         $"{_modeText}: Value set. Source='{sourceFullPath}', Dest='{mappedFullPath}'");
 
                     // Collect for diff (DryRun)
-                    string afterValue = FormatNewValueForDiff(valueType, stringVals, num, bin);
                     _changeCollector?.Record(new DiffItem
                     {
                         App = entryName,
                         Type = DiffItemType.RegValue,
-                        Path = mappedKeyPath + "::" + mappedValueName,
+                        Path = mappedValueId,
                         OldValue = oldValue,
-                        NewValue = afterValue,
+                        NewValue = newValue,
                         Action = !existed
                             ? DiffAction.Created
-                            : string.Equals(oldValue, afterValue, StringComparison.Ordinal)
+                            : string.Equals(oldValue, newValue, StringComparison.Ordinal)
                                 ? DiffAction.Unchanged
                                 : DiffAction.Changed,
                     });
@@ -604,9 +601,7 @@ namespace AppProfileSafe.Core.Registry
                 {
                     _logger.LogError("RegistryImporter",
                         $"{_modeText}: Failed to set registry value '{mappedFullPath}': {ex.Message}");
-
-                    string fullFail = mappedKeyPath + "::" + mappedValueName;
-                    progressCallback.ReportDetailedProgressEx(entryName, "Value", fullFail,
+                    progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedValueId,
                         string.Empty, string.Empty, "Failed (error)");
                 }
             }
@@ -614,27 +609,21 @@ namespace AppProfileSafe.Core.Registry
             {
                 _logger.LogWarning("RegistryImporter",
                     $"{_modeText}: Access denied to registry key '{mappedKeyPath}': {secEx.Message}");
-
-                string fullSec = mappedKeyPath + "::" + mappedValueName;
-                progressCallback.ReportDetailedProgressEx(entryName, "Value", fullSec,
+                progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedValueId,
                     string.Empty, string.Empty, "Failed (access denied)");
             }
             catch (UnauthorizedAccessException uaEx)
             {
                 _logger.LogWarning("RegistryImporter",
                     $"{_modeText}: Access denied to registry key '{mappedKeyPath}': {uaEx.Message}");
-
-                string fullAcc = mappedKeyPath + "::" + mappedValueName;
-                progressCallback.ReportDetailedProgressEx(entryName, "Value", fullAcc,
+                progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedValueId,
                     string.Empty, string.Empty, "Failed (access denied)");
             }
             catch (Exception ex)
             {
                 _logger.LogError("RegistryImporter",
                     $"{_modeText}: Failed to prepare target key for '{mappedFullPath}': {ex.Message}");
-
-                string fullPrep = mappedKeyPath + "::" + mappedValueName;
-                progressCallback.ReportDetailedProgressEx(entryName, "Value", fullPrep,
+                progressCallback.ReportDetailedProgressEx(entryName, "Value", mappedValueId,
                     string.Empty, string.Empty, "Failed (error)");
             }
         }
@@ -826,8 +815,8 @@ namespace AppProfileSafe.Core.Registry
             string regValueName,
             string valueType,
             List<string> stringVals,
-            string? num,
-            string? bin)
+            string? numberText,
+            string? binaryBase64)
         {
             switch (valueType.ToUpperInvariant())
             {
@@ -855,14 +844,14 @@ namespace AppProfileSafe.Core.Registry
                     // bits. For example, 4294967295 is written as DWORD -1, which is the
                     // 0xFFFFFFFF bit pattern, and 4294967296 is written as 0. Unparsable or empty
                     // text is written as 0.
-                    key.SetValue(regValueName, unchecked((int)ParseU64(num)),
+                    key.SetValue(regValueName, unchecked((int)ParseU64(numberText)),
                         RegistryValueKind.DWord);
                     break;
 
                 case "REG_QWORD":
                     // Values above long.MaxValue wrap into negative longs. The bit pattern is
                     // kept, and FormatRegistryValueForDiff casts back to ulong when displaying.
-                    key.SetValue(regValueName, unchecked((long)ParseU64(num)),
+                    key.SetValue(regValueName, unchecked((long)ParseU64(numberText)),
                         RegistryValueKind.QWord);
                     break;
 
@@ -871,9 +860,9 @@ namespace AppProfileSafe.Core.Registry
                 // throws FormatException here, and the caller's catch reports it as "Failed
                 // (error)".
                 default:
-                    byte[] blob = string.IsNullOrWhiteSpace(bin)
+                    byte[] blob = string.IsNullOrWhiteSpace(binaryBase64)
                         ? Array.Empty<byte>()
-                        : Convert.FromBase64String(bin);
+                        : Convert.FromBase64String(binaryBase64);
                     key.SetValue(regValueName, blob, RegistryValueKind.Binary);
                     break;
             }
@@ -948,13 +937,13 @@ namespace AppProfileSafe.Core.Registry
             // DWORD and QWORD are read back as signed int and long; casting to unsigned makes the
             // text match the decimal the export stores. For example, a stored -1 prints as
             // 4294967295, not -1.
-            if (value is int di) return $"{prefix}:{(uint)di}";
-            if (value is long dq) return $"{prefix}:{(ulong)dq}";
+            if (value is int dword) return $"{prefix}:{(uint)dword}";
+            if (value is long qword) return $"{prefix}:{(ulong)qword}";
             return prefix + ":" + value;   // string and anything else
         }
 
         private static string FormatNewValueForDiff(
-            string valueType, List<string> stringVals, string? num, string? bin)
+            string valueType, List<string> stringVals, string? numberText, string? binaryBase64)
         {
             // The text uses the canonical upper-case prefix and, for DWORD and QWORD, the number
             // as ParseU64 and WriteRegistryValue store it, so it compares equal to the read-back
@@ -964,9 +953,9 @@ namespace AppProfileSafe.Core.Registry
                 "REG_SZ" => "REG_SZ:" + (stringVals.FirstOrDefault() ?? string.Empty),
                 "REG_EXPAND_SZ" => "REG_EXPAND_SZ:" + (stringVals.FirstOrDefault() ?? string.Empty),
                 "REG_MULTI_SZ" => "REG_MULTI_SZ:" + string.Join("|", stringVals),
-                "REG_DWORD" => "REG_DWORD:" + unchecked((uint)ParseU64(num)),
-                "REG_QWORD" => "REG_QWORD:" + ParseU64(num),
-                _ => "REG_BINARY:" + (bin ?? string.Empty)
+                "REG_DWORD" => "REG_DWORD:" + unchecked((uint)ParseU64(numberText)),
+                "REG_QWORD" => "REG_QWORD:" + ParseU64(numberText),
+                _ => "REG_BINARY:" + (binaryBase64 ?? string.Empty)
             };
         }
     }

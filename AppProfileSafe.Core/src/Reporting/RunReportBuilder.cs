@@ -19,20 +19,20 @@ public sealed class RunReportBuilder : IProgressCallback
     /// <param name="mode">Operation name.</param>
     /// <param name="apps">Requested applications; null or empty when all were requested.</param>
     /// <param name="manifestFilePath">Manifest file of the backup.</param>
-    /// <param name="TriggeredBy">Who started the run, e.g. "CLI".</param>
+    /// <param name="triggeredBy">Who started the run, e.g. "CLI".</param>
     /// <param name="progressCallback">Callback every call is handed on to; may be null.</param>
     public RunReportBuilder(
         string mode,
         IEnumerable<string>? apps,
         string manifestFilePath,
-        string TriggeredBy,
+        string triggeredBy,
         IProgressCallback? progressCallback)
     {
         _inner = progressCallback;
         _report = new RunReport
         {
             Mode = mode,
-            TriggeredBy = TriggeredBy,
+            TriggeredBy = triggeredBy,
             MachineName = Environment.MachineName,
             Applications = apps?.ToList() ?? new List<string>(),
             ManifestFilePath = manifestFilePath,

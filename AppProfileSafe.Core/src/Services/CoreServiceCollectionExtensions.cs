@@ -44,7 +44,7 @@ public static class CoreServiceCollectionExtensions
 
             // The schema is used only if the file exists; otherwise xsdPath stays null and the
             // config is loaded without a schema.
-            var defaultXsd = Path.Combine(config.SchemaFolder, "AppProfileSafe.EventPipeline-v1.0.0.xsd");
+            var defaultXsd = Path.Combine(config.SchemaFolder, SchemaConstants.EventPipelineSchema);
             if (File.Exists(defaultXsd))
                 xsdPath = defaultXsd;
 
@@ -56,8 +56,7 @@ public static class CoreServiceCollectionExtensions
         {
             // Resolves the same singleton, so IEventPipelinePaths and EventPipelineFullConfig are
             // one instance and the config file is loaded once.
-            var full = provider.GetRequiredService<EventPipelineFullConfig>();
-            return full;
+            return provider.GetRequiredService<EventPipelineFullConfig>();
         });
 
         return services;
@@ -185,7 +184,7 @@ public static class CoreServiceCollectionExtensions
                 }
 
                 // The webhook schema is optional; it is passed as null when the file is absent.
-                var xsdPath = Path.Combine(config.SchemaFolder, "AppProfileSafe.Webhook-v1.0.0.xsd");
+                var xsdPath = Path.Combine(config.SchemaFolder, SchemaConstants.WebhookSchema);
                 var webhookSvc = new WebhookConfigService(logger, File.Exists(xsdPath) ? xsdPath : null);
                 var webhookConfig = webhookSvc.LoadConfiguration(config.WebhookConfigPath);
                 return new WebhookHealthCheck(webhookConfig);
@@ -212,7 +211,7 @@ public static class CoreServiceCollectionExtensions
                     return new NoOpHealthCheck("SIEM", "Not configured");
                 }
 
-                var xsdPath = Path.Combine(config.SchemaFolder, "AppProfileSafe.Siem-v1.0.0.xsd");
+                var xsdPath = Path.Combine(config.SchemaFolder, SchemaConstants.SiemSchema);
                 var siemSvc = new SiemConfigService(config.SiemConfigPath, File.Exists(xsdPath) ? xsdPath : null);
                 var siemConfig = siemSvc.LoadConfiguration();
                 return new SiemHealthCheck(siemConfig);

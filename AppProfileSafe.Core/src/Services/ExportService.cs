@@ -192,8 +192,8 @@ public sealed class ExportService : IExportService
                 XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                     _appPaths.SchemaFolder,
                     tempPath,
-                    "AppProfileSafe.Registry-v1.1.0.xsd",
-                    "AppProfileSafe.Registry.xsd"));
+                    SchemaConstants.RegistrySchema,
+                    SchemaConstants.RegistrySchemaLegacy));
 
             XNamespace ns = registryDoc.Root!.Name.Namespace;
             details.RegistryKeys.AddRange(registryDoc.Descendants(ns + "SubKey").Select(k => (string?)k.Element(ns + "KeyPath") ?? string.Empty));

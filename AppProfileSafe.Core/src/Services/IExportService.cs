@@ -23,6 +23,6 @@ namespace AppProfileSafe.Core.Services
         /// Async counterpart of ExportApplications; the token allows the caller to cancel a long
         /// export.
         /// </summary>
-        System.Threading.Tasks.Task<bool> ExportApplicationsAsync(IEnumerable<string> appNames, string manifestFilePath, IProgressCallback progressCallback, System.Threading.CancellationToken cancellationToken = default);
+        Task<bool> ExportApplicationsAsync(IEnumerable<string> appNames, string manifestFilePath, IProgressCallback progressCallback, CancellationToken cancellationToken = default);
     }
 }

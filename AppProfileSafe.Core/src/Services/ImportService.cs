@@ -100,7 +100,7 @@ public sealed class ImportService : IImportService
         IMappingService? mappingService,
         IProgressCallback? progressCallback,
         bool isSimulation,
-        HashSet<(string ItemType, string SourcePath, string TargetPath)>? dryRunFilter)
+        HashSet<(string App, string Type, string Path)>? dryRunFilter)
     {
         progressCallback ??= NullProgressCallback.Instance;
 
@@ -128,17 +128,16 @@ public sealed class ImportService : IImportService
         // Materialized once so that the audit target text and the "All" fallback agree. An empty
         // list means every entry is imported, exactly like null.
         var appNamesList = appNamesToImport?.ToList() ?? new List<string>();
-        var appsList = appNamesList.Any() ? string.Join(", ", appNamesList) : "All";
+        var auditTarget = appNamesList.Any() ? string.Join(", ", appNamesList) : "All";
 
-        // Audit entries are only written for real imports. A simulation leaves no audit trail, so
-        // the ternary in the details below always yields the "Import from" text.
+        // Audit entries are only written for real imports; a simulation leaves no audit trail.
         if (!isSimulation)
         {
             _auditLogService?.LogAudit(
                 action: AuditAction.ImportStarted,
-                target: appsList,
+                target: auditTarget,
                 success: true,
-                details: isSimulation ? $"Simulation from: {manifestFilePath}" : $"Import from: {manifestFilePath}");
+                details: $"Import from: {manifestFilePath}");
         }
 
         try
@@ -171,12 +170,12 @@ public sealed class ImportService : IImportService
             // original as its inner exception.
             try
             {
-                // The v1.1.0 schema is tried first; the v1.0.0 schema remains the fallback.
+                // The v1.1.0 schema is tried first; the unversioned AppProfileSafe.Manifest.xsd is the fallback.
                 XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                     _appPaths.SchemaFolder,
                     manifestFilePath,
-                    "AppProfileSafe.Manifest-v1.1.0.xsd",
-                    "AppProfileSafe.Manifest.xsd");
+                    SchemaConstants.ManifestSchema,
+                    SchemaConstants.ManifestSchemaLegacy);
                 manifest = _manifestReader.ReadManifest(manifestFilePath);
             }
             catch (Exception ex)
@@ -203,10 +202,10 @@ public sealed class ImportService : IImportService
                     .Where(e => requestedNames.Contains(e.EntryName))
                     .ToList();
 
-                var missingNames = new HashSet<string>(entriesToProcess.Select(e => e.EntryName), StringComparer.OrdinalIgnoreCase);
+                var foundNames = new HashSet<string>(entriesToProcess.Select(e => e.EntryName), StringComparer.OrdinalIgnoreCase);
                 foreach (var name in appNamesToImport)
                 {
-                    if (!missingNames.Contains(name))
+                    if (!foundNames.Contains(name))
                     {
                         _logger.LogWarning("ImportService", $"Application '{name}' not found in manifest.");
                     }
@@ -219,7 +218,7 @@ public sealed class ImportService : IImportService
                     {
                         _auditLogService?.LogAudit(
                             action: AuditAction.ImportFailed,
-                            target: appsList,
+                            target: auditTarget,
                             success: false,
                             details: "No matching applications found in manifest",
                             durationMs: sw.ElapsedMilliseconds,
@@ -234,10 +233,10 @@ public sealed class ImportService : IImportService
 
             // The change collector exists only for real imports. In simulation it stays null and
             // no change report is built.
-            DryRun.ImportChangeCollector? changeCollector = null;
+            ImportChangeCollector? changeCollector = null;
             if (!isSimulation)
             {
-                changeCollector = new DryRun.ImportChangeCollector();
+                changeCollector = new ImportChangeCollector();
                 changeCollector.SetManifestFilePath(manifestFilePath);
             }
 
@@ -251,7 +250,7 @@ public sealed class ImportService : IImportService
 
             // Cancellation is checked once per entry. An entry that is already running is only
             // interrupted where the importers themselves honor the token.
-            var ct = progressCallback?.CancellationToken ?? System.Threading.CancellationToken.None;
+            var ct = progressCallback.CancellationToken;
             foreach (var entry in entriesToProcess)
             {
                 // Cancellation is not caught by the per-entry handler below. It reaches the outer
@@ -284,16 +283,16 @@ public sealed class ImportService : IImportService
                                 XmlValidator.ValidateFileAgainstFirstAvailableSchema(
                                     _appPaths.SchemaFolder,
                                     registryXmlPath,
-                                    "AppProfileSafe.Registry-v1.1.0.xsd",
-                                    "AppProfileSafe.Registry.xsd");
-                                XDocument regDoc = AppProfileSafe.Shared.Utils.SafeXmlLoader.Load(registryXmlPath);
+                                    SchemaConstants.RegistrySchema,
+                                    SchemaConstants.RegistrySchemaLegacy);
+                                XDocument regDoc = SafeXmlLoader.Load(registryXmlPath);
                                 SimulateRegistryImport(entry.EntryName, regDoc, progressCallback);
                             }
                             else
                             {
                                 XDocument regDoc = SafeXmlLoader.Load(registryXmlPath);
                                 _registryImporter.ImportRegistry(entry.EntryName, regDoc,
-                                    progressCallback ?? NullProgressCallback.Instance, isSimulation, changeCollector, dryRunFilter);
+                                    progressCallback, isSimulation, changeCollector, dryRunFilter);
 
                                 // Collect registry details for audit
                                 var rootNs = regDoc.Root?.Name.Namespace ?? XNamespace.None;
@@ -351,7 +350,7 @@ public sealed class ImportService : IImportService
                                     entry.EntryName,
                                     entry.Files,
                                     filesDir,
-                                    progressCallback ?? NullProgressCallback.Instance,
+                                    progressCallback,
                                     isSimulation,
                                     changeCollector,
                                     dryRunFilter);
@@ -413,12 +412,12 @@ public sealed class ImportService : IImportService
                     try
                     {
                         var report = changeCollector.BuildReport();
-                        diffCsvFileName = DryRun.DiffCsvWriter.GenerateFileName(DryRun.DiffReportKind.Import);
+                        diffCsvFileName = DiffCsvWriter.GenerateFileName(DiffReportKind.Import);
                         string diffCsvPath = Path.Combine(_auditLogPath, diffCsvFileName);
                         // When the protected write fails, no report is kept and its name is
                         // dropped from the audit details, so the audit never points to a file that
                         // does not exist.
-                        if (DryRun.DiffCsvWriter.Write(report, diffCsvPath, true))
+                        if (DiffCsvWriter.Write(report, diffCsvPath, true))
                         {
                             diffCsvHash = report.CsvHash;
                             _logger.LogInfo("ImportService", $"Import change report written: {diffCsvFileName} ({report.TotalCount} items)");
@@ -440,7 +439,7 @@ public sealed class ImportService : IImportService
                 var action = importHasErrors ? AuditAction.ImportFailed : AuditAction.ImportCompleted;
                 _auditLogService?.LogAudit(
                     action: action,
-                    target: appsList,
+                    target: auditTarget,
                     success: !importHasErrors,
                     details: $"Imported {entriesToProcess.Count} applications{(importHasErrors ? " (with errors)" : "")}" +
                              (diffCsvFileName is not null ? $" | DiffCSV={diffCsvFileName}" : string.Empty) +
@@ -463,7 +462,7 @@ public sealed class ImportService : IImportService
             {
                 _auditLogService?.LogAudit(
                     action: AuditAction.ImportFailed,
-                    target: appsList,
+                    target: auditTarget,
                     success: false,
                     details: "Import failed",
                     durationMs: sw.ElapsedMilliseconds,
@@ -485,7 +484,6 @@ public sealed class ImportService : IImportService
     /// <param name="progressCallback">Progress callback for UI updates.</param>
     private void SimulateRegistryImport(string appName, XDocument regDoc, IProgressCallback? progressCallback)
     {
-        string normalizedKeyPath, mappedKeyPath, keyPath, valueName;
         // Simulation parses with this fixed namespace, unlike the real-import audit path, which
         // takes the namespace from the document root.
         const string ns = "urn:appprofilesafe:registry:v1";
@@ -502,18 +500,18 @@ public sealed class ImportService : IImportService
 
         // Top-level KeyPathItem elements hold nested SubKey trees. The returned count includes
         // every key found at any depth.
-        foreach (var keyPathIndice in root.Elements(regNs + "KeyPathItem"))
+        foreach (var keyPathItem in root.Elements(regNs + "KeyPathItem"))
         {
-            keysProcessed += SimulateRegistryKeyImportRecursive(regNs, appName, keyPathIndice, progressCallback);
+            keysProcessed += SimulateRegistryKeyImportRecursive(regNs, appName, keyPathItem, progressCallback);
         }
 
         foreach (var valueItem in root.Elements(regNs + "ValueItem"))
         {
             valuesProcessed++;
-            keyPath = valueItem.Element(regNs + "KeyPath")?.Value ?? "Unknown";
-            valueName = valueItem.Element(regNs + "ValueName")?.Value ?? "Unknown";
+            string keyPath = valueItem.Element(regNs + "KeyPath")?.Value ?? "Unknown";
+            string valueName = valueItem.Element(regNs + "ValueName")?.Value ?? "Unknown";
 
-            normalizedKeyPath = RegistryImporter.NormalizeRegistryPath(keyPath);
+            string? normalizedKeyPath = RegistryImporter.NormalizeRegistryPath(keyPath);
             if (!string.IsNullOrWhiteSpace(normalizedKeyPath))
             {
                 // Apply registry mapping to the full value path for simulation
@@ -527,7 +525,7 @@ public sealed class ImportService : IImportService
                 int lastBackslash = mappedValuePath.LastIndexOf('\\');
                 if (lastBackslash > 0)
                 {
-                    mappedKeyPath = mappedValuePath.Substring(0, lastBackslash);
+                    string mappedKeyPath = mappedValuePath.Substring(0, lastBackslash);
                     string mappedValueName = mappedValuePath.Substring(lastBackslash + 1);
 
                     _logger.LogInfo("ImportService", $"[SIMULATION] Would create registry value: {mappedKeyPath}\\{mappedValueName}");
@@ -549,14 +547,14 @@ public sealed class ImportService : IImportService
     /// </summary>
     /// <param name="regNs">Registry namespace for XML parsing.</param>
     /// <param name="appName">Application name for logging.</param>
-    /// <param name="kpi">Current key path item element.</param>
+    /// <param name="parentEl">Element whose SubKey children are processed (a KeyPathItem or a SubKey).</param>
     /// <param name="progressCallback">Progress callback for UI updates.</param>
     /// <returns>Total number of keys that would be processed.</returns>
-    private int SimulateRegistryKeyImportRecursive(XNamespace regNs, string appName, XElement kpi, IProgressCallback? progressCallback)
+    private int SimulateRegistryKeyImportRecursive(XNamespace regNs, string appName, XElement parentEl, IProgressCallback? progressCallback)
     {
         int keysProcessed = 0;
 
-        foreach (var subKey in kpi.Elements(regNs + "SubKey"))
+        foreach (var subKey in parentEl.Elements(regNs + "SubKey"))
         {
             keysProcessed++;
 
@@ -615,7 +613,7 @@ public sealed class ImportService : IImportService
     /// <param name="files">List of file/folder entries to simulate import.</param>
     /// <param name="filesDir">Source directory containing files to import.</param>
     /// <param name="progressCallback">Progress callback for UI updates.</param>
-    private int SimulateFileImport(string appName, List<AppProfileSafe.Core.Models.FileOrFolderEntry> files, string filesDir, IProgressCallback? progressCallback)
+    private int SimulateFileImport(string appName, List<FileOrFolderEntry> files, string filesDir, IProgressCallback? progressCallback)
     {
         int integrityFailures = 0;
 
@@ -624,12 +622,12 @@ public sealed class ImportService : IImportService
             string sourcePath = PathGuard.SafeCombine(filesDir, item.SafePath);
             string originPath = Environment.ExpandEnvironmentVariables(item.OriginPath ?? string.Empty);
             string mappedTargetPath = _mappingService.ApplyFileMappings(originPath);
-            string itemType = item.ItemType == AppProfileSafe.Core.Models.FileSystemItemType.Folder ? "Folder" : "File";
+            string itemType = item.ItemType == FileSystemItemType.Folder ? "Folder" : "File";
             bool hasAcl = !string.IsNullOrEmpty(item.Sddl);
 
             _logger.LogInfo("ImportService", $"[SIMULATION] Would copy {itemType}: {sourcePath} → {mappedTargetPath}" + (hasAcl ? " (with ACL)" : ""));
 
-            if (item.ItemType == AppProfileSafe.Core.Models.FileSystemItemType.Folder)
+            if (item.ItemType == FileSystemItemType.Folder)
             {
                 if (!Directory.Exists(sourcePath))
                 {
@@ -655,7 +653,7 @@ public sealed class ImportService : IImportService
                         string actualHash;
                         try
                         {
-                            actualHash = AppProfileSafe.Shared.Utils.HashUtil.ComputeFileHash(sourcePath);
+                            actualHash = HashUtil.ComputeFileHash(sourcePath);
                         }
                         catch (Exception ex)
                         {
@@ -696,7 +694,7 @@ public sealed class ImportService : IImportService
     /// <inheritdoc />
     public Task ImportApplicationsAsync(
         ImportOptions options,
-        System.Threading.CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default)
     {
         // Synchronous work runs on the thread pool. The token stops a task that has not started
         // yet and the check at the start of the delegate, but the loop itself watches only the

@@ -25,7 +25,7 @@ public static class EnvironmentVariableHelper
         var envValues = new List<(string Name, string Value)>();
         foreach (var name in KnownVariables)
         {
-            var val = System.Environment.GetEnvironmentVariable(name);
+            var val = Environment.GetEnvironmentVariable(name);
             if (!string.IsNullOrWhiteSpace(val))
                 envValues.Add((name, val));
         }
@@ -47,7 +47,7 @@ public static class EnvironmentVariableHelper
 
     public static List<(string Name, string Value)> GetKnownVariables()
     {
-        return KnownVariables.Select(v => (v, System.Environment.GetEnvironmentVariable(v) ?? string.Empty))
+        return KnownVariables.Select(v => (v, Environment.GetEnvironmentVariable(v) ?? string.Empty))
             .Where(x => !string.IsNullOrWhiteSpace(x.Item2)).ToList();
     }
 }

@@ -46,7 +46,7 @@ public static class RetryPolicy
             catch (Exception) when (i < retryCount)
             {
                 var delayMs = (int)(Math.Pow(2, i) * 500) + Random.Shared.Next(0, 200);
-                System.Threading.Thread.Sleep(delayMs);
+                Thread.Sleep(delayMs);
             }
         }
     }

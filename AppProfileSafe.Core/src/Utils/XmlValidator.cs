@@ -106,9 +106,6 @@ namespace AppProfileSafe.Core.Utils
                 schemas.Add(schema);
                 schemas.Compile();
 
-                // This reader is not passed to the safe reader, which takes the content string
-                // directly.
-                using var sr = new StringReader(xmlContent);
                 using var reader = Shared.Utils.SafeXmlLoader.CreateSafeReaderFromString(xmlContent, s =>
                 {
                     s.ValidationType = ValidationType.Schema;
