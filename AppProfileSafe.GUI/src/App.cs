@@ -59,7 +59,7 @@ namespace AppProfileSafe.GUI
                 MessageBox.Show(ex.Message, "License Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown(1);
             }
-            catch (AppProfileSafe.Shared.Configuration.ConfigIntegrityException ex)
+            catch (ConfigIntegrityException ex)
             {
                 MessageBox.Show(ex.Message, "Security - Missing Configuration", MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown(1);
@@ -172,7 +172,7 @@ namespace AppProfileSafe.GUI
             _instanceGuard = instance.Guard;
             // The theme manager is created before the bootstrapper so that this same instance can
             // be registered as the singleton.
-            var themeManager = new ThemeManager(new RegistryThemePreferenceStore(null), null, null);
+            var themeManager = new ThemeManager(new RegistryThemePreferenceStore(null));
             _themeManager = themeManager;
 
             var startup = ApplicationBootstrapper.Start(
@@ -206,15 +206,14 @@ namespace AppProfileSafe.GUI
                 licenseStatus = new LicenseValidationResult { IsValid = false };
             }
 
-            string? siemError = TestSiemConnection(_serviceProvider, _logger!);
+            string? siemError = TestSiemConnection(_serviceProvider, _logger);
 
             StartupAuditIntegrityCheck.Run(
-                _logger!,
+                _logger,
                 startup.Config,
                 _serviceProvider.GetService<IEventDispatcher>(),
                 "App",
-                "GUI",
-                0);
+                "GUI");
 
             var guiService = new SharedGuiService(_logger, licenseStatus, licenseFailed, _serviceProvider.GetRequiredService<IAppPaths>());
             var dashVm = new DashboardViewModel(_serviceProvider, guiService);
@@ -257,7 +256,7 @@ namespace AppProfileSafe.GUI
                     return null;
 
                 string siemSchemaPath = Path.Combine(configService.SchemaFolder, SchemaConstants.SiemSchema);
-                var siemConfigService = new AppProfileSafe.Core.Siem.SiemConfigService(
+                var siemConfigService = new SiemConfigService(
                     siemPath, siemSchemaPath, null, logger);
                 var siemConfig = siemConfigService.LoadConfiguration();
 
@@ -267,7 +266,7 @@ namespace AppProfileSafe.GUI
                     return null;
                 }
 
-                var siemConnectionTester = new AppProfileSafe.Core.Siem.SiemConnectionTester(logger, siemConfig);
+                var siemConnectionTester = new SiemConnectionTester(logger, siemConfig);
 
                 bool connected = siemConnectionTester.TestConnection();
 

@@ -29,7 +29,7 @@ public sealed class ExportViewModel : ViewModelBase
         SharedGui = gui ?? throw new ArgumentNullException(nameof(gui));
 
         foreach (AppEntry entry in SharedGui.LoadApplications())
-            List(entry);
+            AddByValidity(entry);
 
         BrowseCommand = new RelayCommand(_ => Browse(), _ => !IsBusy);
         ExportCommand = new RelayCommand(async _ => await ExportAsync(), _ => !IsBusy);
@@ -83,11 +83,11 @@ public sealed class ExportViewModel : ViewModelBase
 
         AppEntry? entry = SharedGui.LoadSingleApplication(name);
         if (entry is not null)
-            List(entry);
+            AddByValidity(entry);
     }
 
     /// <summary>Lists the entry by its validity and moves it to the other list when that changes.</summary>
-    private void List(AppEntry entry)
+    private void AddByValidity(AppEntry entry)
     {
         (entry.IsValid ? Apps : InvalidApps).Add(entry);
         entry.PropertyChanged += (_, e) =>

@@ -26,7 +26,7 @@ namespace AppProfileSafe.GUI.Views
             InitializeComponent();
             
             // Wire up ViewModel events after DataContext is set
-            this.DataContextChanged += OnDataContextChanged;
+            DataContextChanged += OnDataContextChanged;
         }
         
         /// <summary>
@@ -71,9 +71,7 @@ namespace AppProfileSafe.GUI.Views
                 return;
 
             // Determine if this is a registry or file system entry
-            bool isRegistryType = entry.IsRegistryType;
-            
-            if (isRegistryType)
+            if (entry.IsRegistryType)
             {
                 OnBrowseRegistry(entry);
             }
@@ -125,7 +123,7 @@ namespace AppProfileSafe.GUI.Views
             
             if (entry.Type == DefinitionEntryType.File)
             {
-                var dialog = new Microsoft.Win32.OpenFileDialog
+                var dialog = new OpenFileDialog
                 {
                     Title = "Select a file",
                     CheckFileExists = true,
@@ -160,8 +158,8 @@ namespace AppProfileSafe.GUI.Views
             
             // Built here from the view model's AppPaths so the duplicate check reads the same
             // location the view model saves to.
-            var definitionService = new AppProfileSafe.Core.Definition.DefinitionService(editorVm.AppPaths);
-            string result;
+            var definitionService = new DefinitionService(editorVm.AppPaths);
+            string? result;
             
             do
             {
@@ -190,7 +188,7 @@ namespace AppProfileSafe.GUI.Views
                 
                 // Reset on every pass so a name from an earlier rejected attempt cannot be
                 // returned after cancel.
-                result = null!;
+                result = null;
                 var okButton = new Button { Content = "OK", Width = 80, Margin = new Thickness(0, 0, 5, 0), IsDefault = true };
                 var cancelButton = new Button { Content = "Cancel", Width = 80, IsCancel = true };
                 
@@ -252,7 +250,7 @@ namespace AppProfileSafe.GUI.Views
         
         private string? OnImportRegFile()
         {
-            var dialog = new Microsoft.Win32.OpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Title = "Import Registry Export File",
                 Filter = "Registry files (*.reg)|*.reg|All files (*.*)|*.*",
@@ -276,12 +274,12 @@ namespace AppProfileSafe.GUI.Views
             if (editorVm == null)
                 return null;
             
-            var definitionService = new AppProfileSafe.Core.Definition.DefinitionService(editorVm.AppPaths);
+            var definitionService = new DefinitionService(editorVm.AppPaths);
             
             return PromptForDefinitionName(definitionService);
         }
         
-        private string? PromptForDefinitionName(AppProfileSafe.Core.Definition.IDefinitionService definitionService)
+        private string? PromptForDefinitionName(IDefinitionService definitionService)
         {
             // A new window is built on each pass because a WPF window cannot be shown again once
             // it has closed.
@@ -316,8 +314,7 @@ namespace AppProfileSafe.GUI.Views
                 // false result.
                 okButton.Click += (s, ev) => inputWindow.DialogResult = true;
                 
-                bool? dialogResult = inputWindow.ShowDialog();
-                if (dialogResult != true)
+                if (inputWindow.ShowDialog() != true)
                     return null;
                     
                 // Read after the dialog closes; leading and trailing spaces are dropped before the

@@ -13,8 +13,7 @@ public partial class AuditDetailsWindow : Window
     public AuditDetailsWindow(AuditEntryViewModel entry)
     {
         InitializeComponent();
-        var vm = new AuditDetailsViewModel(entry);
-        DataContext = vm;
+        DataContext = new AuditDetailsViewModel(entry);
     }
 
     private void Window_KeyDown(object sender, KeyEventArgs e)

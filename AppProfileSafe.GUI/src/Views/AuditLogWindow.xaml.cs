@@ -36,7 +36,7 @@ public partial class AuditLogWindow : Window
         ShowDetails();
     }
 
-    private void DataGrid_KeyDown(object sender, KeyEventArgs e)
+    private void DataGrid_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Enter)
         {

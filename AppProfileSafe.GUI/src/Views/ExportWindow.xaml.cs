@@ -28,16 +28,14 @@ public partial class ExportWindow
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        AppProfileSafe.GUI.ViewModels.ExportViewModel? vm = DataContext as AppProfileSafe.GUI.ViewModels.ExportViewModel;
+        ExportViewModel? vm = DataContext as ExportViewModel;
         if (vm == null) return;
         AppProfileSafe.GUI.Services.SharedGuiService sharedGui = vm.SharedGui;
         // A network share service is created and registered only when the shared service has none,
         // so an instance set elsewhere is kept.
         if (!sharedGui.HasNetworkShareService)
         {
-            AppProfileSafe.Core.Services.NetworkShareService networkShareService =
-                new AppProfileSafe.Core.Services.NetworkShareService(sharedGui.Logger);
-            sharedGui.SetNetworkShareService(networkShareService);
+            sharedGui.SetNetworkShareService(new AppProfileSafe.Core.Services.NetworkShareService(sharedGui.Logger));
         }
         // The method group turns into a new delegate each time it is converted; storing it keeps
         // one reference for both adding and removing.
@@ -50,7 +48,7 @@ public partial class ExportWindow
         // Nothing is subscribed when OnLoaded returned early because DataContext was not an
         // ExportViewModel.
         if (_uncHandler == null) return;
-        AppProfileSafe.GUI.ViewModels.ExportViewModel? vm = DataContext as AppProfileSafe.GUI.ViewModels.ExportViewModel;
+        ExportViewModel? vm = DataContext as ExportViewModel;
         if (vm != null)
         {
             vm.SharedGui.RequestUncCredentials -= _uncHandler;
@@ -125,8 +123,8 @@ public partial class ExportWindow
             if (string.IsNullOrWhiteSpace(newName)) return;
 
             AppProfileSafe.Shared.Models.AppDefinition newDefinition = definitionService.CreateDefinition(newName);
-            AppProfileSafe.GUI.ViewModels.AppDefinitionEditorViewModel editorVm =
-                new AppProfileSafe.GUI.ViewModels.AppDefinitionEditorViewModel(definitionService, paths, newDefinition);
+            AppDefinitionEditorViewModel editorVm =
+                new AppDefinitionEditorViewModel(definitionService, paths, newDefinition);
             AppDefinitionEditorWindow editorWindow = new AppDefinitionEditorWindow
             {
                 DataContext = editorVm,
@@ -166,8 +164,8 @@ public partial class ExportWindow
             AppProfileSafe.Core.Definition.DefinitionLoader definitionLoader =
                 new AppProfileSafe.Core.Definition.DefinitionLoader(paths);
             AppProfileSafe.Shared.Models.AppDefinition definition = definitionLoader.LoadDefinition(entryName);
-            AppProfileSafe.GUI.ViewModels.AppDefinitionEditorViewModel editorVm =
-                new AppProfileSafe.GUI.ViewModels.AppDefinitionEditorViewModel(definitionService, paths, definition);
+            AppDefinitionEditorViewModel editorVm =
+                new AppDefinitionEditorViewModel(definitionService, paths, definition);
             AppDefinitionEditorWindow editorWindow = new AppDefinitionEditorWindow
             {
                 DataContext = editorVm,
@@ -253,7 +251,7 @@ public partial class ExportWindow
             // place. If the reload returns null, the entry is left unchanged.
             if (editorVm.SaveSucceeded)
             {
-                AppProfileSafe.GUI.Models.AppEntry? refreshedEntry = vm.SharedGui.LoadSingleApplication(appEntry.Name);
+                AppEntry? refreshedEntry = vm.SharedGui.LoadSingleApplication(appEntry.Name);
                 if (refreshedEntry != null)
                 {
                     appEntry.IsValid = refreshedEntry.IsValid;
@@ -297,7 +295,7 @@ public partial class ExportWindow
             StackPanel buttonPanel = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right
+                HorizontalAlignment = HorizontalAlignment.Right
             };
             Button okButton = new Button { Content = "OK", Width = 80, Margin = new Thickness(0, 0, 5, 0), IsDefault = true };
             Button cancelButton = new Button { Content = "Cancel", Width = 80, IsCancel = true };
@@ -316,8 +314,7 @@ public partial class ExportWindow
             stackPanel.Children.Add(buttonPanel);
             inputWindow.Content = stackPanel;
 
-            bool? dialogResult = inputWindow.ShowDialog();
-            if (dialogResult != true || string.IsNullOrWhiteSpace(result)) return null;
+            if (inputWindow.ShowDialog() != true || string.IsNullOrWhiteSpace(result)) return null;
 
             // The name becomes a file name (name + ".xml" in the definitions folder), so
             // characters such as '/' or ':' are rejected and the prompt is shown again.

@@ -3,7 +3,7 @@ using System.Windows;
 namespace AppProfileSafe.GUI.Views;
 
 /// <summary>
-/// Modal overlay window that shows pipeline health checks for an app.
+/// Dialog that shows the health checks of the last dashboard refresh: overall status, time and each check's result.
 /// </summary>
 public partial class HealthDetailWindow
 {

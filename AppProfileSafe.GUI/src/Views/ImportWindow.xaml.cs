@@ -23,15 +23,13 @@ public partial class ImportWindow
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        AppProfileSafe.GUI.ViewModels.ImportViewModel? vm = DataContext as AppProfileSafe.GUI.ViewModels.ImportViewModel;
+        ImportViewModel? vm = DataContext as ImportViewModel;
         if (vm == null) return;
         AppProfileSafe.GUI.Services.SharedGuiService sharedGui = vm.SharedGui;
         // Registers a network share service only when none is set, so an existing one is kept.
         if (!sharedGui.HasNetworkShareService)
         {
-            AppProfileSafe.Core.Services.NetworkShareService networkShareService =
-                new AppProfileSafe.Core.Services.NetworkShareService(sharedGui.Logger);
-            sharedGui.SetNetworkShareService(networkShareService);
+            sharedGui.SetNetworkShareService(new AppProfileSafe.Core.Services.NetworkShareService(sharedGui.Logger));
         }
         _uncHandler = OnRequestUncCredentials;
         sharedGui.RequestUncCredentials += _uncHandler;
@@ -40,7 +38,7 @@ public partial class ImportWindow
     private void OnClosed(object? sender, EventArgs e)
     {
         if (_uncHandler == null) return;
-        AppProfileSafe.GUI.ViewModels.ImportViewModel? vm = DataContext as AppProfileSafe.GUI.ViewModels.ImportViewModel;
+        ImportViewModel? vm = DataContext as ImportViewModel;
         if (vm != null)
         {
             vm.SharedGui.RequestUncCredentials -= _uncHandler;

@@ -3,7 +3,7 @@ using System.Windows;
 namespace AppProfileSafe.GUI.Views;
 
 /// <summary>
-/// Modal overlay window that shows pipeline step results in a detailed view.
+/// Dialog that shows the event pipeline's queue and dead-letter counts per sink.
 /// </summary>
 public partial class PipelineDetailWindow
 {
