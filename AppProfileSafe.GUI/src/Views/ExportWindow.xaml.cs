@@ -1,8 +1,13 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using AppProfileSafe.Core.Definition;
+using AppProfileSafe.Core.Services;
 using AppProfileSafe.GUI.Models;
+using AppProfileSafe.GUI.Services;
 using AppProfileSafe.GUI.ViewModels;
+using AppProfileSafe.Shared.Models;
+using AppProfileSafe.Shared.Utils;
 
 namespace AppProfileSafe.GUI.Views;
 
@@ -15,7 +20,7 @@ public partial class ExportWindow
     /// Holds the exact delegate added in OnLoaded, so OnClosed can remove that same instance from
     /// the shared service's event.
     /// </summary>
-    private Func<string, AppProfileSafe.Shared.Models.UncConnectionInfo?>? _uncHandler;
+    private Func<string, UncConnectionInfo?>? _uncHandler;
 
     public ExportWindow()
     {
@@ -30,12 +35,12 @@ public partial class ExportWindow
     {
         ExportViewModel? vm = DataContext as ExportViewModel;
         if (vm == null) return;
-        AppProfileSafe.GUI.Services.SharedGuiService sharedGui = vm.SharedGui;
+        SharedGuiService sharedGui = vm.SharedGui;
         // A network share service is created and registered only when the shared service has none,
         // so an instance set elsewhere is kept.
         if (!sharedGui.HasNetworkShareService)
         {
-            sharedGui.SetNetworkShareService(new AppProfileSafe.Core.Services.NetworkShareService(sharedGui.Logger));
+            sharedGui.SetNetworkShareService(new NetworkShareService(sharedGui.Logger));
         }
         // The method group turns into a new delegate each time it is converted; storing it keeps
         // one reference for both adding and removing.
@@ -61,12 +66,12 @@ public partial class ExportWindow
     /// no view model or the user cancels; otherwise it returns connection info built from what was
     /// entered.
     /// </summary>
-    private AppProfileSafe.Shared.Models.UncConnectionInfo? OnRequestUncCredentials(string shareRoot)
+    private UncConnectionInfo? OnRequestUncCredentials(string shareRoot)
     {
         ExportViewModel? vm = DataContext as ExportViewModel;
         if (vm == null) return null;
         UncCredentialViewModel credVm = new UncCredentialViewModel(
-            new AppProfileSafe.Core.Services.NetworkShareService(vm.SharedGui.Logger), shareRoot);
+            new NetworkShareService(vm.SharedGui.Logger), shareRoot);
         UncCredentialDialog dialog = new UncCredentialDialog { DataContext = credVm, Owner = this };
         // ShowDialog returns false or null on cancel or close; only an explicit true builds
         // connection info.
@@ -114,15 +119,15 @@ public partial class ExportWindow
         if (vm == null) return;
         try
         {
-            AppProfileSafe.Shared.Utils.IAppPaths paths = vm.SharedGui.AppPaths;
-            AppProfileSafe.Core.Definition.DefinitionService definitionService =
-                new AppProfileSafe.Core.Definition.DefinitionService(paths);
+            IAppPaths paths = vm.SharedGui.AppPaths;
+            DefinitionService definitionService =
+                new DefinitionService(paths);
 
             // Null or blank means the prompt was cancelled, so no definition is created.
             string? newName = PromptForDefinitionName(definitionService);
             if (string.IsNullOrWhiteSpace(newName)) return;
 
-            AppProfileSafe.Shared.Models.AppDefinition newDefinition = definitionService.CreateDefinition(newName);
+            AppDefinition newDefinition = definitionService.CreateDefinition(newName);
             AppDefinitionEditorViewModel editorVm =
                 new AppDefinitionEditorViewModel(definitionService, paths, newDefinition);
             AppDefinitionEditorWindow editorWindow = new AppDefinitionEditorWindow
@@ -158,12 +163,12 @@ public partial class ExportWindow
         if (vm == null) return;
         try
         {
-            AppProfileSafe.Shared.Utils.IAppPaths paths = vm.SharedGui.AppPaths;
-            AppProfileSafe.Core.Definition.DefinitionService definitionService =
-                new AppProfileSafe.Core.Definition.DefinitionService(paths);
-            AppProfileSafe.Core.Definition.DefinitionLoader definitionLoader =
-                new AppProfileSafe.Core.Definition.DefinitionLoader(paths);
-            AppProfileSafe.Shared.Models.AppDefinition definition = definitionLoader.LoadDefinition(entryName);
+            IAppPaths paths = vm.SharedGui.AppPaths;
+            DefinitionService definitionService =
+                new DefinitionService(paths);
+            DefinitionLoader definitionLoader =
+                new DefinitionLoader(paths);
+            AppDefinition definition = definitionLoader.LoadDefinition(entryName);
             AppDefinitionEditorViewModel editorVm =
                 new AppDefinitionEditorViewModel(definitionService, paths, definition);
             AppDefinitionEditorWindow editorWindow = new AppDefinitionEditorWindow
@@ -196,9 +201,9 @@ public partial class ExportWindow
         if (vm == null) return;
         try
         {
-            AppProfileSafe.Shared.Utils.IAppPaths paths = vm.SharedGui.AppPaths;
-            AppProfileSafe.Core.Definition.DefinitionService definitionService =
-                new AppProfileSafe.Core.Definition.DefinitionService(paths);
+            IAppPaths paths = vm.SharedGui.AppPaths;
+            DefinitionService definitionService =
+                new DefinitionService(paths);
             string definitionFilePath = System.IO.Path.Combine(paths.AppDefinitionsFolder, appEntry.Name + ".xml");
 
             if (!System.IO.File.Exists(definitionFilePath))
@@ -271,7 +276,7 @@ public partial class ExportWindow
     /// cancel, close or blank input. Otherwise it returns the trimmed name, which has no invalid
     /// file-name characters and matches no existing definition.
     /// </summary>
-    private static string? PromptForDefinitionName(AppProfileSafe.Core.Definition.IDefinitionService definitionService)
+    private static string? PromptForDefinitionName(IDefinitionService definitionService)
     {
         string? result;
         while (true)

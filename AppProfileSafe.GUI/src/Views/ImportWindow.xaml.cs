@@ -1,5 +1,8 @@
 using System.Windows;
+using AppProfileSafe.Core.Services;
+using AppProfileSafe.GUI.Services;
 using AppProfileSafe.GUI.ViewModels;
+using AppProfileSafe.Shared.Models;
 
 namespace AppProfileSafe.GUI.Views;
 
@@ -12,7 +15,7 @@ public partial class ImportWindow
     /// Keeps the delegate added in OnLoaded, so OnClosed removes that same instance from the shared
     /// service.
     /// </summary>
-    private Func<string, AppProfileSafe.Shared.Models.UncConnectionInfo?>? _uncHandler;
+    private Func<string, UncConnectionInfo?>? _uncHandler;
 
     public ImportWindow()
     {
@@ -25,11 +28,11 @@ public partial class ImportWindow
     {
         ImportViewModel? vm = DataContext as ImportViewModel;
         if (vm == null) return;
-        AppProfileSafe.GUI.Services.SharedGuiService sharedGui = vm.SharedGui;
+        SharedGuiService sharedGui = vm.SharedGui;
         // Registers a network share service only when none is set, so an existing one is kept.
         if (!sharedGui.HasNetworkShareService)
         {
-            sharedGui.SetNetworkShareService(new AppProfileSafe.Core.Services.NetworkShareService(sharedGui.Logger));
+            sharedGui.SetNetworkShareService(new NetworkShareService(sharedGui.Logger));
         }
         _uncHandler = OnRequestUncCredentials;
         sharedGui.RequestUncCredentials += _uncHandler;
@@ -46,12 +49,12 @@ public partial class ImportWindow
         }
     }
 
-    private AppProfileSafe.Shared.Models.UncConnectionInfo? OnRequestUncCredentials(string shareRoot)
+    private UncConnectionInfo? OnRequestUncCredentials(string shareRoot)
     {
         ImportViewModel? vm = DataContext as ImportViewModel;
         if (vm == null) return null;
         UncCredentialViewModel credVm = new UncCredentialViewModel(
-            new AppProfileSafe.Core.Services.NetworkShareService(vm.SharedGui.Logger), shareRoot);
+            new NetworkShareService(vm.SharedGui.Logger), shareRoot);
         UncCredentialDialog dialog = new UncCredentialDialog { DataContext = credVm, Owner = this };
         // Cancel or close returns null; only OK builds connection info from the entered
         // credentials.
